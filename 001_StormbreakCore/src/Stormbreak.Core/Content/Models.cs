@@ -1,0 +1,23 @@
+namespace Stormbreak.Core.Content;
+
+/// <summary>
+/// One projectile owned by a muzzle.
+/// Adding a muzzle to a definition means appending an instance of this with a different offset
+/// and angle: a centre gun is <c>(0, 0, ...)</c>, an angled pair is <c>±x, ±angle</c>.
+/// Effective death comes from Speed, Radius and the arena, never from a lifetime counter.
+/// </summary>
+public readonly record struct Muzzle(float OffsetU, float AngleDegrees, float Speed, float Damage, float Radius, ProjectileStyle Style);
+
+/// <summary>The ordered set of muzzles an upgrade stage grants. The design's cap is three.</summary>
+public sealed record WeaponLevel(IReadOnlyList<Muzzle> Muzzles);
+
+/// <summary>A weapon powered up in place: its name changes with level, its cadence never does.</summary>
+public sealed record WeaponDefinition
+{
+    public required string Id { get; init; }
+    public required string Name { get; init; }
+    /// <summary>Ticks a muzzle must idle before it can fire again. A per-weapon knob, not a constant.</summary>
+    public int CooldownTicks { get; init; }
+    public required IReadOnlyList<WeaponLevel> Levels { get; init; }
+    public int MaxLevel => Levels.Count;
+}

@@ -1,0 +1,25 @@
+namespace Stormbreak.Core.Content;
+
+/// <summary>Patent doc §19.5: Assist and Ace are behaviour presets, not a fork. Values apply on the fixed core.
+/// Ace is experimental until the <i>GDD.md</i> promotion thresholds are met; it is never merged into the
+/// shipped campaign record — its medals and runs live in competition mode and their own leaderboard reader, and a
+/// record it writes could be stranded if Ace were ever promoted. Ruleset effects are bounded and declared: only the
+/// named multipliers below, carried in each record / score hash / replay's Dynamic &amp; dynamic ruleset section.</summary>
+public sealed record RulesetModifiers
+{
+    public Ruleset Ruleset { get; init; } = Ruleset.Standard;
+    public float EnemyShotSpeedScale { get; init; } = 1f;
+    public int ExtraArmour { get; init; }
+    public int RollWindowBonusTicks { get; init; }
+    public float ScoreScale { get; init; } = 1f;
+
+    /// <summary>Score rules version per §19.5.</summary>
+    public const int ScoreRulesVersion = 1;
+
+    public static RulesetModifiers For(Ruleset r) => r switch
+    {
+        Ruleset.Assist => new RulesetModifiers { Ruleset = r, EnemyShotSpeedScale = 0.8f, ExtraArmour = 2, RollWindowBonusTicks = 6, ScoreScale = 0.5f },
+        Ruleset.Ace => new RulesetModifiers { Ruleset = r, EnemyShotSpeedScale = 1.15f, ScoreScale = 1.5f },
+        _ => new RulesetModifiers { Ruleset = Ruleset.Standard },
+    };
+}

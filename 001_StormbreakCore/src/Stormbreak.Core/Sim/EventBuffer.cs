@@ -1,0 +1,22 @@
+namespace Stormbreak.Core.Sim;
+
+// The per-tick event list the host consumes each frame (spec §71.4). Overflow
+// beyond Capacity is dropped AND COUNTED — the original either overwrote
+// old events or ran out of room silently (engine-inventory §6.3, §7.3).
+public sealed class EventBuffer
+{
+    public const int Capacity = 4096;
+
+    private readonly System.Collections.Generic.List<GameEvent> _events = new(512);
+    public int Dropped { get; private set; }
+    public System.Collections.Generic.IReadOnlyList<GameEvent> Items => _events;
+    public int Count => _events.Count;
+
+    public void Add(in GameEvent e)
+    {
+        if (_events.Count >= Capacity) { Dropped++; return; }
+        _events.Add(e);
+    }
+
+    public void Clear() => _events.Clear();
+}

@@ -1,0 +1,37 @@
+using Stormbreak.Core.Math;
+
+namespace Stormbreak.Core.Sim;
+
+public enum GameEventType
+{
+    BulletFired,
+    EnemyKilled,
+    BossDefeated,
+    PlayerHit,
+    PlayerKilled,
+    PlayerRespawnBegin,
+    BombReleased,
+    BombNuke,
+    PickupCollected,
+    WeatherChanged,
+    WarningStarted,
+    ObjectiveCompleted,
+    SurfaceTargetDestroyed,
+    ExtraLife,
+}
+
+public enum EffectSize { Small, Medium, Large, Boss }
+
+// One gameplay happening, for the event pipeline (spec §71). A, B and C carry
+// event-specific data; Entity carries the subject. Unused fields stay
+// zero/default.
+public readonly record struct GameEvent(
+    GameEventType Type,
+    int Tick,
+    Vec2 Position,
+    int A = 0,
+    float B = 0f,
+    EffectSize Size = EffectSize.Small,
+    bool Surface = false,
+    EntityId Entity = default,
+    int C = 0);
