@@ -70,7 +70,7 @@ public static class ContentValidator
         else
         {
             if (a.ShotSpeed <= 0 || a.ShotSpeed > 20) errors.Add($"{p}: shot speed {a.ShotSpeed} out of range");
-            if (a.Aim is AimRule.Aimed or AimRule.Fan && a.Fan < 1) errors.Add($"{p}: fan count must be ≥ 1");
+            if (a.Aim is AimRule.AimedFan && a.Fan < 1) errors.Add($"{p}: fan count must be ≥ 1");
             if (a.Aim == AimRule.Spiral && (a.Fan < 3 || a.SpinDegrees == 0)) errors.Add($"{p}: spirals need ≥ 3 bullets and a spin");
         }
     }

@@ -1,8 +1,5 @@
 namespace Stormbreak.Core.Content;
 
-/// <summary>Difficulty rulesets. <b>Standard</b> leaves existing enemy behaviour unchanged while experimental competition scoring stays explicitly separate.</summary>
-public enum Ruleset { Standard, Assist, Ace }
-
 /// <summary>§1: finite mission definition — named ordered sections with entry thresholds and completion rules.</summary>
 public sealed record MissionDefinition
 {

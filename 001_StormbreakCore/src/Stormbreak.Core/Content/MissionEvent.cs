@@ -26,11 +26,11 @@ public sealed record MissionEvent
     public PickupKind Pickup { get; init; }
 
     public static MissionEvent Spawn(float seconds, string enemy, Formation f, float u,
-        int count = 1, int path = 0, bool mirror = false, int spacingTicks = 20) => new()
+        int count = 1, int path = 0, bool flipX = false, int wave = 20) => new()
     {
         OffsetTicks = Ticks.FromSeconds(seconds), Kind = MissionEventKind.Spawn,
         EnemyId = enemy, Formation = f, U = u, Count = count,
-        PathVariant = path, Mirror = mirror, SpacingTicks = spacingTicks,
+        PathVariant = path, Mirror = flipX, SpacingTicks = wave,
     };
 
     public static MissionEvent PowerUp(float seconds, float u, PickupKind kind = PickupKind.Power) => new()
@@ -41,10 +41,10 @@ public sealed record MissionEvent
     public static MissionEvent ShieldCrate(float seconds, float u) => PowerUp(seconds, u, PickupKind.Shield);
     public static MissionEvent BombCrate(float seconds, float u) => PowerUp(seconds, u, PickupKind.Bomb);
 
-    public static MissionEvent Weather(float seconds, float target, float blendSeconds) => new()
+    public static MissionEvent Weather(float seconds, float coverage, float rampSeconds) => new()
     {
         OffsetTicks = Ticks.FromSeconds(seconds), Kind = MissionEventKind.Weather,
-        WeatherTarget = target, BlendTicks = Ticks.FromSeconds(blendSeconds),
+        WeatherTarget = coverage, BlendTicks = Ticks.FromSeconds(rampSeconds),
     };
 
     public static MissionEvent Objective(float seconds, string text) => new()

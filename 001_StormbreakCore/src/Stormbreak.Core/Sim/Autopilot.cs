@@ -16,7 +16,7 @@ public sealed class Autopilot
 
         float targetU = pl.Pos.X;
         float best = float.MaxValue;
-        foreach (ref readonly var e in s.Enemies.Slots)
+        foreach (var e in s.Enemies.Slots)
         {
             if (!e.Active || e.Pos.Y > 16f || e.Pos.Y < pl.Pos.Y + 1f) continue;
             float score = MathF.Abs(e.Pos.X - pl.Pos.X) + e.Pos.Y * 0.3f;

@@ -2,26 +2,6 @@ using Stormbreak.Core.Math;
 
 namespace Stormbreak.Core.Sim;
 
-public enum GameEventType
-{
-    BulletFired,
-    EnemyKilled,
-    BossDefeated,
-    PlayerHit,
-    PlayerKilled,
-    PlayerRespawnBegin,
-    BombReleased,
-    BombNuke,
-    PickupCollected,
-    WeatherChanged,
-    WarningStarted,
-    ObjectiveCompleted,
-    SurfaceTargetDestroyed,
-    ExtraLife,
-}
-
-public enum EffectSize { Small, Medium, Large, Boss }
-
 // One gameplay happening, for the event pipeline (spec §71). A, B and C carry
 // event-specific data; Entity carries the subject. Unused fields stay
 // zero/default.

@@ -40,7 +40,7 @@ public sealed class MissionPlan
 
     public static void Expand(MissionEvent e, List<PlannedEvent> into)
     {
-        if (e.Kind != MissionEventKind.SpawnFormation)
+        if (e.Kind != MissionEventKind.Spawn)
         {
             into.Add(new PlannedEvent(e.OffsetTicks, e.Kind, null, e.U, (int)e.Pickup, false, e.WeatherTarget, e.BlendTicks, e.Text));
             return;

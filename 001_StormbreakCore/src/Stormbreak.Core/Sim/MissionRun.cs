@@ -44,6 +44,7 @@ public enum GameEventType : byte
     MissionComplete = 22,
     MissionFailed = 23,
     MultiplierChanged = 24,
+    ScoreAwarded = 25,
 }
 
 public struct PlayerCommand

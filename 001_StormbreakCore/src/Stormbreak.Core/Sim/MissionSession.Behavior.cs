@@ -154,6 +154,42 @@ public sealed partial class MissionSession
         return 1;
     }
 
+    /// <summary>
+    /// One release of an attack from every muzzle: an escort launch, or a fan of shots —
+    /// straight down, at the locked aim, at the player now, or a spinning ring.
+    /// </summary>
+    private void FireAttack(Enemy e, in EnemyAttack a)
+    {
+        Span<Vec2> muzzles = stackalloc Vec2[2];
+        int count = Muzzles(e, in a, muzzles);
+        int fan = System.Math.Max(1, a.Fan);
+        for (int m = 0; m < count; m++)
+        {
+            var from = muzzles[m];
+            if (a.Launch is not null)
+            {
+                var escort = SpawnEnemy(ContentDb.GetEnemy(a.Launch), from.X, 0, m % 2 == 1, e.SectionSerial);
+                if (escort is not null) escort.Pos = escort.Prev = from;
+                continue;
+            }
+            var aim = a.Aim switch
+            {
+                AimRule.LockAtRelease => AimAtPlayer(from),
+                AimRule.LockAtTelegraphStart or AimRule.AimedFan => e.AimDir,
+                _ => Vec2.Down,
+            };
+            for (int i = 0; i < fan; i++)
+            {
+                float angle = a.Aim == AimRule.Spiral
+                    ? i * MathF.Tau / fan + e.ShotsFired * a.SpinDegrees * (MathF.PI / 180f)
+                    : fan == 1 ? 0f : (i / (fan - 1f) - 0.5f) * a.Arc * (MathF.PI / 180f);
+                FireEnemyShot(from, aim.Rotated(angle), a.ShotSpeed, a.ShotRadius, a.Style);
+            }
+        }
+        if (a.Launch is null)
+            Emit(GameEventType.EnemyFired, muzzles[0], (int)e.Def.Archetype, surface: e.Surface, entity: e.Id);
+    }
+
     // ------------------------------------------------------------------
     private void UpdateInterceptor(Enemy e)
     {

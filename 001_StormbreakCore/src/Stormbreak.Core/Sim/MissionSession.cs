@@ -75,7 +75,7 @@ public sealed partial class MissionSession
         Boss = new BossState(mission.Boss);
         Tuning = Options.Aircraft;
         var baseRules = RulesetModifiers.For(Options.Ruleset);
-        Rules = !Options.AssistSpeed || Options.Ruleset == Ruleset.Classic
+        Rules = !Options.AssistSpeed || Options.Ruleset == Ruleset.Assist
             ? baseRules
             : RulesetModifiers.For(Ruleset.Assist) with
             {
@@ -155,7 +155,7 @@ public sealed partial class MissionSession
         if (State != SessionState.Running || Player.Alive || Player.Lives > 0) return;
         if (--_gameOverTimer > 0) return;
         State = SessionState.GameOver;
-        Emit(GameEventType.GameOver, Player.Pos);
+        Emit(GameEventType.MissionFailed, Player.Pos);
     }
 
     private void CompleteMission()
@@ -374,12 +374,12 @@ public sealed partial class MissionSession
         d.WaitingForBoundary = false;
         d.Objective = section.Objective;
         d.ObjectiveSerial++;
-        Emit(GameEventType.SectionChanged, Vec2.Zero, index);
+        Emit(GameEventType.SectionStarted, Vec2.Zero, index);
 
         if (section.Checkpoint && recordCheckpoint)
         {
             LastCheckpoint = CaptureCheckpoint(index);
-            Emit(GameEventType.CheckpointCaptured, Player.Pos, index);
+            Emit(GameEventType.CheckpointReached, Player.Pos, index);
         }
 
         if (section.Completion == SectionCompletion.Boss) BeginBoss();
@@ -531,7 +531,7 @@ public sealed partial class MissionSession
         Boss.Reset();
         Boss.Phase = BossPhase.Arrival;
         Boss.Pos = Boss.Prev = BossEntryFrom;
-        Emit(GameEventType.BossEntered, BossStation, -1);
+        Emit(GameEventType.BossWarning, BossStation, -1);
         Emit(GameEventType.BossPhaseChanged, BossStation, (int)BossPhase.Arrival);
     }
 
@@ -657,7 +657,7 @@ public sealed partial class MissionSession
         {
             b.LaneSide = -b.LaneSide;
             b.LaneTelegraphTick = Tick;
-            Emit(GameEventType.BossEntered, b.Pos, b.LaneSide);
+            Emit(GameEventType.BossWarning, b.Pos, b.LaneSide);
         }
         var live = b.LaneSide < 0 ? b.EngineL : b.EngineR;
         if (!live.Destroyed && phase >= 60 && phase <= 108 && (phase - 60) % 12 == 0)
@@ -686,7 +686,7 @@ public sealed partial class MissionSession
         switch (b.Core)
         {
             case CoreCycle.Telegraph:
-                if (b.CoreTick == 1) Emit(GameEventType.BossEntered, pos, 2);
+                if (b.CoreTick == 1) Emit(GameEventType.BossWarning, pos, 2);
                 if (b.CoreTick >= 70) { b.Core = CoreCycle.Sweep; b.CoreTick = 0; }
                 break;
             case CoreCycle.Sweep:
@@ -913,7 +913,7 @@ public sealed partial class MissionSession
         if (c.Destroyed) return;
         if (!c.Vulnerable)
         {
-            Emit(GameEventType.EnemyProtected, at); // spent but unable to register
+            Emit(GameEventType.ArmourDeflect, at); // spent but unable to register
             return;
         }
         c.Health -= damage;

@@ -1,4 +1,3 @@
-using Stormbreak.Core.Entities;
 using Stormbreak.Core.Sim;
 
 namespace Stormbreak.Core.Content.Missions;
@@ -38,7 +37,7 @@ public static class Blackwater
             Biome = "night",
             Briefing = "Night raid · moonlit atolls · glowing shallows",
             Boss = Nightshade,
-            Medals = new MedalThresholds(bronze: 40_000, silver: 85_000, gold: 135_000),
+            Medals = new MedalThresholds(Bronze: 40_000, Silver: 85_000, Gold: 135_000),
             BossTimeMedalSeconds = 125f,
             Sections = new[]
             {

@@ -1,4 +1,3 @@
-using Stormbreak.Core.Entities;
 using Stormbreak.Core.Sim;
 
 namespace Stormbreak.Core.Content.Missions;
@@ -37,7 +36,7 @@ public static class Cinderfall
             Biome = "volcanic",
             Briefing = "Volcanic islands at dusk · lava channels · ashfall",
             Boss = Inferno,
-            Medals = new MedalThresholds(bronze: 35_000, silver: 75_000, gold: 120_000),
+            Medals = new MedalThresholds(Bronze: 35_000, Silver: 75_000, Gold: 120_000),
             BossTimeMedalSeconds = 120f,
             Sections = new[]
             {

@@ -1,4 +1,3 @@
-using Stormbreak.Core.Entities;
 using Stormbreak.Core.Sim;
 
 namespace Stormbreak.Core.Content.Missions;
@@ -37,7 +36,7 @@ public static class Dunewake
             Biome = "desert",
             Briefing = "Desert coast · ruined harbours · sandstorm",
             Boss = Sirocco,
-            Medals = new MedalThresholds(bronze: 30_000, silver: 65_000, gold: 105_000),
+            Medals = new MedalThresholds(Bronze: 30_000, Silver: 65_000, Gold: 105_000),
             BossTimeMedalSeconds = 115f,
             Sections = new[]
             {

@@ -1,4 +1,3 @@
-using Stormbreak.Core.Entities;
 using Stormbreak.Core.Sim;
 
 namespace Stormbreak.Core.Content.Missions;
@@ -37,7 +36,7 @@ public static class Frostline
             Biome = "arctic",
             Briefing = "Ice fjords · gunboats in the floes · blizzard",
             Boss = Glacier,
-            Medals = new MedalThresholds(bronze: 25_000, silver: 55_000, gold: 90_000),
+            Medals = new MedalThresholds(Bronze: 25_000, Silver: 55_000, Gold: 90_000),
             BossTimeMedalSeconds = 110f,
             Sections = new[]
             {

@@ -1,4 +1,3 @@
-using Stormbreak.Core.Entities;
 using Stormbreak.Core.Sim;
 
 namespace Stormbreak.Core.Content.Missions;
@@ -21,7 +20,7 @@ public static class Reefbreak
             Name = "Reefbreak",
             Biome = "tropical",
             Briefing = "Tropical reef · patrol boats · storm front",
-            Medals = new MedalThresholds(bronze: 20_000, silver: 45_000, gold: 75_000),
+            Medals = new MedalThresholds(Bronze: 20_000, Silver: 45_000, Gold: 75_000),
             BossTimeMedalSeconds = 100f,
             Sections = new[]
             {

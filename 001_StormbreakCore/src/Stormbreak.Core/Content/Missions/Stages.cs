@@ -11,31 +11,31 @@ public static class Stages
         P = "patrol_boat", G = "gunboat", D = "dart", S = "strafer", F = "flak_bomber";
     public static readonly TheatreDef[] Theatres =
     {
-        new("reefbreak", "tropical", MissionTheme.Sea, new Roster(I, I, B, B, P, P), new Recipe[]
+        new("reefbreak", "tropical", MissionTheme.Ocean, new Roster(I, I, B, B, P, P), new Recipe[]
         {
             new("Coral Dawn","dawn","First patrol over the reef · fighters and bombers",new[]{Body.Sweep,Body.Bombers,Body.Flank},Finale.BomberLeader,"Bomber leader",0f),
             new("Lagoon Run","","Boats mining the lagoon channels",new[]{Body.Boats,Body.Flank,Body.Sweep},Finale.Flotilla,"Patrol flagship",0.15f),
             new("Atoll Gate","dusk","Hold the atoll gate at sundown",new[]{Body.Flank,Body.Bombers,Body.Sweep,Body.Boats},Finale.AceFlight,"Red Talon flight",0.3f),
         }),
-        new("frostline", "arctic", MissionTheme.Sea, new Roster(I, V, B, H, P, G), new Recipe[]
+        new("frostline", "arctic", MissionTheme.Ocean, new Roster(I, V, B, H, P, G), new Recipe[]
         {
             new("Icebreaker","","Escort the icebreakers north through the pack ice",new[]{Body.Sweep,Body.Boats,Body.Bombers},Finale.BomberLeader,"Bomber leader",0.1f),
             new("Floe Hunt","overcast","Hunt the gunboats hiding among the floes",new[]{Body.Boats,Body.Flank,Body.Sweep},Finale.Flotilla,"Floe flotilla",0.35f),
             new("Fjord Gate","dawn","Force the fjord before the snow closes it",new[]{Body.Flank,Body.Bombers,Body.Sweep,Body.Boats},Finale.AceFlight,"White Fang aces",0.25f),
         }),
-        new("dunewake", "desert", MissionTheme.Sea, new Roster(I, V, B, H, P, G), new Recipe[]
+        new("dunewake", "desert", MissionTheme.Ocean, new Roster(I, V, B, H, P, G), new Recipe[]
         {
             new("Sandstrike","dawn","Raid the coastal airstrips at first light",new[]{Body.Sweep,Body.Bombers,Body.Flank},Finale.AceFlight,"Desert Hawk flight",0f),
             new("Mirage Coast","","Sink the fuel barges along the coast",new[]{Body.Boats,Body.Sweep,Body.Bombers},Finale.Flotilla,"Convoy flagship",0.2f),
             new("Sirocco Pass","dusk","Cross the pass ahead of the sandstorm",new[]{Body.Bombers,Body.Flank,Body.Boats,Body.Sweep},Finale.BomberLeader,"Heavy bomber wing",0.55f),
         }),
-        new("cinderfall", "volcanic", MissionTheme.Sea, new Roster(I, V, B, H, G, G), new Recipe[]
+        new("cinderfall", "volcanic", MissionTheme.Ocean, new Roster(I, V, B, H, G, G), new Recipe[]
         {
             new("Ember Isles","","Cross the ember isles under the ash cloud",new[]{Body.Sweep,Body.Boats,Body.Bombers},Finale.Flotilla,"Gunboat nest",0.15f),
             new("Ashfall","overcast","Stop the bombers rising from the ash",new[]{Body.Bombers,Body.Flank,Body.Sweep},Finale.BomberLeader,"Ash bomber wing",0.45f),
             new("Caldera","dusk","Break into the caldera at dusk",new[]{Body.Flank,Body.Boats,Body.Sweep,Body.Bombers},Finale.AceFlight,"Cinder aces",0.35f),
         }),
-        new("blackwater", "night", MissionTheme.Sea, new Roster(I, V, B, H, P, G), new Recipe[]
+        new("blackwater", "night", MissionTheme.Ocean, new Roster(I, V, B, H, P, G), new Recipe[]
         {
             new("Twilight Patrol","dusk","Patrol the atolls as night falls",new[]{Body.Sweep,Body.Flank,Body.Bombers},Finale.AceFlight,"Night owl flight",0.1f),
             new("Lantern Bay","","Sink the picket boats lighting the bay",new[]{Body.Boats,Body.Bombers,Body.Sweep},Finale.Flotilla,"Picket flagship",0.3f),
@@ -51,7 +51,7 @@ public static class Stages
     public static MissionDefinition Build(int theatreIndex, int stage)
     {
         var th = Theatres[theatreIndex]; var rc = th.Stages[stage - 1]; var r = th.Roster;
-        int k = Math.Min(3, (theatreIndex + stage) / 2);
+        int k = System.Math.Min(3, (theatreIndex + stage) / 2);
         float scroll = th.Theme == MissionTheme.Space ? 7f : 6f + 0.25f * k;
         var sections = new List<SectionDefinition> { new() {
             Id="departure",Objective=rc.Briefing,Completion=SectionCompletion.Timed,MinTicks=Ticks.FromSeconds(5f),ScrollSpeed=scroll,
@@ -65,7 +65,7 @@ public static class Stages
         sections.Add(FinaleSection(rc.Finale == Finale.Flotilla && r.Boat is null ? Finale.AceFlight : rc.Finale, r, k, rc.Leader, scroll));
         sections.Add(new SectionDefinition { Id="outro", Objective=$"{rc.Leader} down — return to the carrier", Completion=SectionCompletion.Timed,
             MinTicks=Ticks.FromSeconds(4f),ScrollSpeed=scroll+2f,
-            Events=new MissionEvent[] { MissionEvent.Weather(0f, Math.Max(0f, rc.Weather - 0.2f), 4f) } });
+            Events=new MissionEvent[] { MissionEvent.Weather(0f, System.Math.Max(0f, rc.Weather - 0.2f), 4f) } });
         var m = new MissionDefinition
         {
             Id = $"{th.Id}_{stage}", Name = rc.Name, Theatre = th.Id, Stage = stage, Biome = th.Biome, Theme = th.Theme, Lighting = rc.Lighting,
@@ -82,11 +82,11 @@ public static class Stages
             var expanded = new List<PlannedEvent>();
             foreach (var e in s.Events) MissionPlan.Expand(e, expanded);
             foreach (var pe in expanded)
-                if (pe.Kind == PlannedEventKind.Spawn && pe.Enemy is not null) total += pe.Enemy.Score;
+                if (pe.Kind == MissionEventKind.Spawn && pe.Enemy is not null) total += pe.Enemy.Score;
         }
         return new MedalThresholds(Nice(total * 1.0), Nice(total * 2.2 + 5000), Nice(total * 3.0 + 12000));
     }
-    internal static long Nice(double v) => (long)(Math.Round(v / 500.0) * 500.0);
+    internal static long Nice(double v) => (long)(System.Math.Round(v / 500.0) * 500.0);
     private static SectionDefinition BodySection(Body kind, Roster r, int k, int index, float scroll)
     {
         float side = index % 2 == 0 ? 1f : -1f;
