@@ -25,6 +25,19 @@ public enum BossPhase : byte
     Escaped = 8,
 }
 
+/// <summary>A boss part by its index in <see cref="BossState.Components"/>.</summary>
+public enum BossComponentKind : byte
+{
+    Core = 0,
+    TurretL = 1,
+    TurretR = 2,
+    EngineL = 3,
+    EngineR = 4,
+    Hull = 5,
+    WingL = 6,
+    WingR = 7,
+}
+
 public enum CoreCycle : byte
 {
     Telegraph = 0,

@@ -206,6 +206,30 @@ public static partial class Ui
         _uiHover = _uiPlayer = null;
     }
 
+    /// <summary>Plays a UI sound from res://Audio/Sfx on the UI bus. Hover ticks have a voice of
+    /// their own so they never cut a click short; both keep playing while the tree is paused.</summary>
+    public static void Sound(string name, float volumeDb)
+    {
+        if (Engine.GetMainLoop() is not SceneTree tree) return;
+        if (!_uiStreams.TryGetValue(name, out var stream))
+        {
+            var path = $"res://Audio/Sfx/{name}.ogg";
+            if (!ResourceLoader.Exists(path)) return;
+            _uiStreams[name] = stream = GD.Load<AudioStream>(path);
+        }
+        bool hover = name == "ui_hover";
+        var player = hover ? _uiHover : _uiPlayer;
+        if (player == null || !GodotObject.IsInstanceValid(player))
+        {
+            player = new AudioStreamPlayer { Bus = AudioSetup.UI, ProcessMode = Node.ProcessModeEnum.Always };
+            tree.Root.AddChild(player);
+            if (hover) _uiHover = player; else _uiPlayer = player;
+        }
+        player.Stream = stream;
+        player.VolumeDb = volumeDb;
+        player.Play();
+    }
+
 
     /// <summary>An optional briefing illustration by name, or null when there is none.</summary>
     public static Texture2D BriefingArt(string name)
@@ -470,9 +494,9 @@ public static partial class Ui
     }
 
     public static Label Label(string text, int size = 22, Color? color = null,
-        HorizontalAlignment align = HorizontalAlignment.Left)
+        HorizontalAlignment alignment = HorizontalAlignment.Left)
     {
-        var l = new Label { Text = text, HorizontalAlignment = align };
+        var l = new Label { Text = text, HorizontalAlignment = alignment };
         l.AddThemeFontSizeOverride("font_size", size);
         if (color.HasValue)
         {

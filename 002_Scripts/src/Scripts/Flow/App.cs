@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
+using FileAccess = Godot.FileAccess;
 using Stormbreak.Core.Content;
 using Stormbreak.Core.Persistence;
 using Stormbreak.Core.Sim;
@@ -114,7 +115,7 @@ public partial class App : Node
 
     static void ApplyMobileDefaults(SettingsDocument s)
     {
-        s.Quality = QualityTier.Standard;
+        s.Quality = QualityTier.Medium;
         s.RenderScale = 0.75f;
         s.MouseControls = false;
     }
@@ -168,12 +169,12 @@ public partial class App : Node
         float scale = s.Quality switch
         {
             QualityTier.Low => Mathf.Min(s.RenderScale, 0.75f),
-            QualityTier.Standard => Mathf.Min(s.RenderScale, 0.9f),
+            QualityTier.Medium => Mathf.Min(s.RenderScale, 0.9f),
             _ => s.RenderScale,
         };
         win.Scaling3DScale = Mathf.Clamp(scale, 0.5f, 1f);
         win.Scaling3DMode = Viewport.Scaling3DModeEnum.Bilinear;
-        win.Msaa3D = s.Quality == QualityTier.High ? Viewport.Msaa.Msaa4X : s.Quality == QualityTier.Standard ? Viewport.Msaa.Msaa2X : Viewport.Msaa.Disabled;
+        win.Msaa3D = s.Quality == QualityTier.High ? Viewport.Msaa.Msaa4X : s.Quality == QualityTier.Medium ? Viewport.Msaa.Msaa2X : Viewport.Msaa.Disabled;
         SettingsChanged?.Invoke();
     }
 
@@ -223,7 +224,7 @@ public partial class App : Node
             WeaponLevel = 1,
             Bombs = c.Bombs,
             Ruleset = c.Ruleset,
-            Mode = GameMode.Historic,
+            Mode = GameMode.Campaign,
             AssistSpeed = Settings.GameSpeed < 0.999f,
         };
         Launch(new MissionLaunch(m.Id, o, false, false, false, true));

@@ -22,8 +22,8 @@ public partial class Boot : Node
             Seed = 2026, WeaponId = Stormbreak.Core.Content.ContentDb.Cannon.Id, WeaponLevel = (int)Cmd.GetFloat("--power", 1),
         };
         var id = Cmd.Get("--mission") ?? Stormbreak.Core.Content.ContentDb.Reefbreak.Id;
-        if (Cmd.Has("--stress")) App.Instance.Launch(new MissionLaunch(id, options with { Mode = Stormbreak.Core.Content.GameMode.TimeTrial }, Stress: true));
-        else if (Cmd.Has("--autoplay") || Cmd.Has("--boss")) App.Instance.Launch(new MissionLaunch(id, options with { Mode = Stormbreak.Core.Content.GameMode.TimeTrial }, Cmd.Has("--autoplay"), Boss: Cmd.Has("--boss")));
+        if (Cmd.Has("--stress")) App.Instance.Launch(new MissionLaunch(id, options with { Mode = Stormbreak.Core.Content.GameMode.ScoreAttack }, Stress: true));
+        else if (Cmd.Has("--autoplay") || Cmd.Has("--boss")) App.Instance.Launch(new MissionLaunch(id, options with { Mode = Stormbreak.Core.Content.GameMode.ScoreAttack }, Cmd.Has("--autoplay"), StartAtBoss: Cmd.Has("--boss")));
         else App.Instance.GoTo("res://Scenes/Menus/MainMenu.tscn");
     }
 }

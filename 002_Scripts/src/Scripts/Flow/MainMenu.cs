@@ -499,7 +499,7 @@ public partial class MainMenu : Node3D
         {
             Seed = (ulong)DateTime.UtcNow.Ticks,
             Ruleset = Ruleset,
-            Mode = GameMode.FinalePractice,
+            Mode = GameMode.Practice,
             WeaponLevel = 6,
         };
         App.Instance.Launch(new MissionLaunch(MissionId, o, false, false, true, false));

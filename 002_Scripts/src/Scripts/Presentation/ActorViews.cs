@@ -92,7 +92,7 @@ public partial class ActorViews : Node3D
         AddChild(_boss);
         // Arena missions draw the boss as a sprite built from its layout; other themes keep the
         // generic tempest build.
-        if (s.Mission.Theme == MissionTheme.Arena)
+        if (s.Mission.Theme == MissionTheme.Space)
             _boss.Setup(fx, _flashMat, SpriteKit.Boss(s.Boss.Layout, 18f), 1.0f, true);
         else
             _boss.Setup(fx, _flashMat, MeshKit.Tempest(_biome.BossHull, _biome.BossPlate), 0.75f, false);
@@ -109,7 +109,7 @@ public partial class ActorViews : Node3D
         foreach (var id in minions)
         {
             var def = ContentDb.GetEnemy(id);
-            int count = def.Archetype switch { EnemyArchetype.BossGunship => 1, EnemyArchetype.Bomber or EnemyArchetype.Strafer => 4, EnemyArchetype.Interceptor or EnemyArchetype.Patroller => 6, _ => 8 };
+            int count = def.Archetype switch { EnemyArchetype.MiniBoss => 1, EnemyArchetype.TorpedoBomber or EnemyArchetype.Strafer => 4, EnemyArchetype.Diver or EnemyArchetype.PatrolBoat => 6, _ => 8 };
             for (int i = 0; i < count; i++) Release(Create(def));
         }
     }
@@ -141,28 +141,28 @@ public partial class ActorViews : Node3D
         var a = def.Archetype;
         bool escort = def.Id == ContentDb.Escort.Id;
         var b = _biome;
-        bool onLand = def.Category == TargetCategory.Installation;
+        bool onLand = def.Category == TargetCategory.EnemySurface;
         Node3D visual = _sprites && !onLand
             ? a switch
             {
-                EnemyArchetype.BossGunship => SpriteKit.MiniBoss("gunship_space", def.Id == ContentDb.HeavyGunship.Id ? 8.4f : 7.6f),
-                EnemyArchetype.Interceptor => SpriteKit.Enemy("dart", 1.8f, "dart_damaged"),
-                EnemyArchetype.Strafer => SpriteKit.Enemy("strafer", 2.5f, "strafer_damaged", BulletRenderer.EnemyColor(ProjectileStyle.Orb)),
-                EnemyArchetype.Bomber => def.Id == ContentDb.FlakBomber.Id
-                    ? SpriteKit.Enemy("flak", 3.4f, "flak_damaged", BulletRenderer.EnemyColor(ProjectileStyle.Flak))
-                    : SpriteKit.Enemy("corsair", 3.6f, null, BulletRenderer.EnemyColor(ProjectileStyle.Flak)),
+                EnemyArchetype.MiniBoss => SpriteKit.MiniBoss("gunship_space", def.Id == ContentDb.HeavyGunship.Id ? 8.4f : 7.6f),
+                EnemyArchetype.Diver => SpriteKit.Enemy("dart", 1.8f, "dart_damaged"),
+                EnemyArchetype.Strafer => SpriteKit.Enemy("strafer", 2.5f, "strafer_damaged", BulletRenderer.EnemyColor(ProjectileStyle.EnemyOrb)),
+                EnemyArchetype.TorpedoBomber => def.Id == ContentDb.FlakBomber.Id
+                    ? SpriteKit.Enemy("flak", 3.4f, "flak_damaged", BulletRenderer.EnemyColor(ProjectileStyle.EnemyFlak))
+                    : SpriteKit.Enemy("corsair", 3.6f, null, BulletRenderer.EnemyColor(ProjectileStyle.EnemyFlak)),
                 _ => escort ? SpriteKit.Enemy("escort", 1.9f, "escort_damaged") : SpriteKit.Enemy("raider", 2.1f, "raider_damaged")
             }
             : a switch
             {
-                EnemyArchetype.BossGunship when onLand => Scaled(MeshKit.Destroyer(b.Boat), def.Id == ContentDb.HeavyDestroyer.Id ? 1.08f : 1f),
-                EnemyArchetype.BossGunship => Scaled(MeshKit.Gunship(), def.Id == ContentDb.HeavyGunship.Id ? 1.1f : 1f),
-                EnemyArchetype.Interceptor => MeshKit.Dart(),
+                EnemyArchetype.MiniBoss when onLand => Scaled(MeshKit.Destroyer(b.Boat), def.Id == ContentDb.HeavyDestroyer.Id ? 1.08f : 1f),
+                EnemyArchetype.MiniBoss => Scaled(MeshKit.Gunship(), def.Id == ContentDb.HeavyGunship.Id ? 1.1f : 1f),
+                EnemyArchetype.Diver => MeshKit.Dart(),
                 EnemyArchetype.Strafer => MeshKit.Strafer(),
-                EnemyArchetype.Bomber => def.Id == ContentDb.FlakBomber.Id ? Scaled(MeshKit.Bomber(FlakPaint), 0.95f)
+                EnemyArchetype.TorpedoBomber => def.Id == ContentDb.FlakBomber.Id ? Scaled(MeshKit.Bomber(FlakPaint), 0.95f)
                     : def.Id == ContentDb.HeavyBomber.Id ? Scaled(MeshKit.Bomber(b.HeavyBomber), 1.0f)
                     : Scaled(MeshKit.Bomber(b.Bomber), 0.85f),
-                EnemyArchetype.Patroller => def.Id == ContentDb.Gunboat.Id ? Scaled(MeshKit.PatrolBoat(b.Boat ?? new Color(0.25f, 0.27f, 0.28f, 1f)), 1.15f)
+                EnemyArchetype.PatrolBoat => def.Id == ContentDb.Gunboat.Id ? Scaled(MeshKit.PatrolBoat(b.Boat ?? new Color(0.25f, 0.27f, 0.28f, 1f)), 1.15f)
                     : MeshKit.PatrolBoat(b.Boat),
                 _ => def.Id == ContentDb.Veteran.Id ? MeshKit.Interceptor(false, b.Veteran)
                     : MeshKit.Interceptor(escort, b.Interceptor)
@@ -286,8 +286,8 @@ public partial class ActorViews : Node3D
                 float diff = Mathf.Wrap(yaw - v.Root.Rotation.Y, -Mathf.Pi, Mathf.Pi);
                 v.Bank = Mathf.Lerp(v.Bank, Mathf.Clamp(-diff * 6f, -0.8f, 0.8f), 0.15f);
                 v.Root.Rotation = new Vector3(0f, yaw, 0f);
-                float strafeBank = e.Def.Archetype == EnemyArchetype.Raider || e.Def.Archetype == EnemyArchetype.Strafer ? e.Vel.X * -0.04f
-                    : e.Def.Archetype == EnemyArchetype.BossGunship ? e.Vel.X * -0.025f : 0f;
+                float strafeBank = e.Def.Archetype == EnemyArchetype.Interceptor || e.Def.Archetype == EnemyArchetype.Strafer ? e.Vel.X * -0.04f
+                    : e.Def.Archetype == EnemyArchetype.MiniBoss ? e.Vel.X * -0.025f : 0f;
                 v.Visual.Rotation = new Vector3(0f, 0f, v.Bank + strafeBank);
             }
             // Individual gun nodes aim at the player rather than following the hull rotation.

@@ -45,6 +45,7 @@ public partial class AudioDirector : Node
     public override void _Ready()
     {
         AudioSetup.EnsureBuses();
+        Prewarm();
         // Every simultaneous voice a bus may carry, each with its own instance.
         AddPool("weapons", "Weapons", 6);
         AddPool("impacts", "Impacts", 8);
@@ -160,15 +161,15 @@ public partial class AudioDirector : Node
         float pitch = (float)GD.RandRange(0.93, 1.07);
         switch (e.Type)
         {
-            case GameEventType.PlayerShot:
+            case GameEventType.PlayerFired:
                 _altShot = !_altShot;
                 Play("weapons", Sfx(_altShot ? "gun_player" : "gun_player2"), e.A == 1 ? -15f : -16f,
                     pitch * (e.A == 1 ? 0.9f : 1.05f), steal: true);
                 break;
-            case GameEventType.EnemyShot:
+            case GameEventType.EnemyFired:
                 Play("weapons", Sfx("gun_enemy"), e.Surface ? -12f : -14f, pitch * (e.Surface ? 0.7f : 0.85f), steal: false);
                 break;
-            case GameEventType.HitMetal:
+            case GameEventType.EnemyHit:
                 // Hits arriving within 55 ms of the previous one are not repeated.
                 double now = Time.GetTicksMsec() / 1000.0;
                 if (now - _lastHit < 0.055) break;
@@ -181,17 +182,17 @@ public partial class AudioDirector : Node
                 }
                 else Play("impacts", impact, -10f, pitch * (0.95f + 0.1f * (float)GD.Randf()));
                 break;
-            case GameEventType.Ricochet:
+            case GameEventType.ArmourDeflect:
                 Play("impacts", Sfx($"ricochet_{1 + (GD.Randi() % 3)}"), -10f, pitch);
                 break;
-            case GameEventType.Destroyed:
+            case GameEventType.EnemyDestroyed:
                 if (e.Surface)
                 {
                     // A water surface overturns in white water and hull collapse, not a fireball.
                     Play("impacts", Sfx("explode_boat"), -3f, pitch, steal: true);
                     Play("impacts", Sfx("splash"), -10f, pitch);
                 }
-                else if ((int)e.Size >= (int)Size.Medium)
+                else if ((int)e.Size >= (int)EffectSize.Medium)
                 {
                     // Gun cruisers break up with a deep hull-rupture report above the fire.
                     Play("impacts", Sfx("explode_ship"), -2f, pitch * 0.85f, steal: true);
@@ -199,12 +200,11 @@ public partial class AudioDirector : Node
                 }
                 else Play("impacts", Sfx("explode_plane"), -4f, pitch * 1.05f, steal: true);
                 break;
-            case GameEventType.PlayerExploded:
+            case GameEventType.PlayerDestroyed:
                 PlayPriority(Sfx("explode_huge"), 2f, 0.95f);
                 Play("impacts", Sfx("explode_ship"), -4f, 0.8f, steal: true);
                 break;
-            case GameEventType.BossExploded:
-            case GameEventType.FleetExploded:
+            case GameEventType.BossDefeated:
                 PlayPriority(Sfx("explode_huge"), 3f, 0.8f);
                 Play("impacts", Sfx("explosion_big"), -4f, 0.6f, steal: true);
                 break;
@@ -212,23 +212,19 @@ public partial class AudioDirector : Node
                 PlayPriority(Sfx("player_hit"), -3f, pitch);
                 Play("impacts", Sfx("clank"), -6f, 0.8f, steal: true);
                 break;
-            case GameEventType.PlayerDowned:
-                PlayPriority(Sfx("explode_plane"), 0f, 0.8f);
-                Play("impacts", Sfx("explosion_big"), -6f, 0.9f, steal: true);
-                break;
-            case GameEventType.BarrelRoll:
+            case GameEventType.RollStarted:
                 Play("weapons", Sfx("roll"), -7f, pitch, steal: true);
                 break;
-            case GameEventType.WeaponChanged:
+            case GameEventType.PickupCollected:
                 Play("ui", Sfx("pickup"), -6f, steal: true);
                 break;
-            case GameEventType.BossAlert when e.A == -1:
+            case GameEventType.BossWarning when e.A == -1:
                 PlayPriority(Sfx("alarm"), 2f, 1f);
                 break;
-            case GameEventType.BossPhaseBegan:
+            case GameEventType.BossPhaseChanged:
                 var phase = (BossPhase)(byte)e.A;
-                if (phase == BossPhase.FleetApproach) RequestIntense(true);
-                if (phase == BossPhase.Victory || phase == BossPhase.Defeat) RequestIntense(false);
+                if (phase == BossPhase.Arrival) RequestIntense(true);
+                if (phase == BossPhase.Defeated || phase == BossPhase.Defeat) RequestIntense(false);
                 break;
         }
     }

@@ -178,9 +178,9 @@ public partial class EffectsDirector : Node3D {
 
     private float FlashScale => _settings.ReducedFlashes ? 0.35f : 1f;
 
-    public void Explosion(Vector3 at, EffectSize size, bool surface) {
+    public void Explosion(Vector3 at, EffectSize size, bool surface = false) {
         var s = size switch {
-            EffectSize.Sentry => 1.2f, EffectSize.Vehicle => 1.8f,
+            EffectSize.Small => 1.2f, EffectSize.Medium => 1.8f,
             EffectSize.Large => 3.0f, _ => 5.5f,
         };
         var pr = size >= EffectSize.Large ? Priority.Critical : Priority.Normal;
@@ -189,14 +189,14 @@ public partial class EffectsDirector : Node3D {
             Flipbook(_explosionFrames, at, s * 3.2f, 0.45f + s * 0.08f, pr);
             Spawn(Kind.Flash, pr, at + Vector3.Up * 0.5f, 0.15f, s * 1.4f, s * 2.2f,
                 new Color(1, 0.9f, 0.6f, 0.7f * FlashScale), new Color(1, 0.5f, 0.2f, 0f));
-            var debNum = size switch { EffectSize.Sentry => 3, EffectSize.Vehicle => 5, EffectSize.Large => 8, _ => 12 };
+            var debNum = size switch { EffectSize.Small => 3, EffectSize.Medium => 5, EffectSize.Large => 8, _ => 12 };
             for (var i = 0; i < debNum; i++) {
                 var dir = new Vector3(_rng.RandfRange(-1, 1), _rng.RandfRange(-0.2f, 0.2f), _rng.RandfRange(-1, 1)).Normalized();
                 var v = dir * _rng.RandfRange(3f, 8f) * Mathf.Sqrt(s);
                 Spawn(Kind.Debris, Priority.Low, at, _rng.RandfRange(0.6f, 1.2f), s * 0.5f, s * 0.2f,
                     Colors.White, Colors.White, v);
             }
-            Shake(size switch { EffectSize.Sentry => 0.08f, EffectSize.Vehicle => 0.15f, EffectSize.Large => 0.35f, _ => 0.6f });
+            Shake(size switch { EffectSize.Small => 0.08f, EffectSize.Medium => 0.15f, EffectSize.Large => 0.35f, _ => 0.6f });
             return;
         }
 
@@ -216,7 +216,7 @@ public partial class EffectsDirector : Node3D {
         }
 
         var burstCount = size switch {
-            EffectSize.Sentry => 5, EffectSize.Vehicle => 7,
+            EffectSize.Small => 5, EffectSize.Medium => 7,
             EffectSize.Large => 10, _ => 15,
         };
         for (var i = 0; i < burstCount; i++) {
@@ -228,7 +228,7 @@ public partial class EffectsDirector : Node3D {
                 vel: o * s * 1.8f, delay: i * 0.025f,
                 spinRate: _rng.RandfRange(-1.5f, 1.5f), drag: 3.5f, glow: 1.55f);
         }
-        var smokeNum = size switch { EffectSize.Sentry => 3, EffectSize.Vehicle => 4,
+        var smokeNum = size switch { EffectSize.Small => 3, EffectSize.Medium => 4,
             EffectSize.Large => 6, _ => 10 };
         for (var i = 0; i < smokeNum; i++) {
             var o = new Vector3(_rng.RandfRange(-1, 1), _rng.RandfRange(0f, 0.5f), _rng.RandfRange(-1, 1)) * s * 0.5f;
@@ -242,7 +242,7 @@ public partial class EffectsDirector : Node3D {
         }
         // Úlomky házené s gravitací, které se za pádu roztáčejí.
         var debrisNum = size switch {
-            EffectSize.Sentry => 3, EffectSize.Vehicle => 5,
+            EffectSize.Small => 3, EffectSize.Medium => 5,
             EffectSize.Large => 8, _ => 12,
         };
         for (var i = 0; i < debrisNum; i++) {
@@ -254,7 +254,7 @@ public partial class EffectsDirector : Node3D {
         }
         if (surface) Splash(at, s);
 
-        Shake(size switch { EffectSize.Sentry => 0.08f, EffectSize.Vehicle => 0.15f, EffectSize.Large => 0.35f, _ => 0.6f });
+        Shake(size switch { EffectSize.Small => 0.08f, EffectSize.Medium => 0.15f, EffectSize.Large => 0.35f, _ => 0.6f });
     }
 
     public void Splash(Vector3 at, float r) {
@@ -271,7 +271,7 @@ public partial class EffectsDirector : Node3D {
         }
     }
 
-    public void Sparks(Vector3 at, bool surface) {
+    public void Sparks(Vector3 at, bool surface = false) {
         Sprite(Fam.Glow, Priority.Low, at, 0.09f, 0.5f, 1.1f,
             new Color(1f, 0.9f, 0.6f, 0.95f * FlashScale), new Color(1, 0.55f, 0.2f, 0f),
             frame: _rng.Randf() < 0.5f ? GlowBurst2 : GlowStar);
@@ -288,7 +288,7 @@ public partial class EffectsDirector : Node3D {
             new Color(1, 0.5f, 0.7f, 0.7f * FlashScale), new Color(1, 0.3f, 0.5f, 0f));
     }
 
-    public void Smoke(Vector3 at, float scale) {
+    public void Smoke(Vector3 at, float scale = 1f) {
         Sprite(Fam.Smoke, Priority.Low, at, 1.6f, scale * 0.45f, scale * 1.3f,
             new Color(0.45f, 0.42f, 0.40f, 0.7f), new Color(0.55f, 0.55f, 0.55f, 0f),
             vel: new Vector3(0.3f, 0.8f, 1.5f), spinRate: _rng.RandfRange(-0.6f, 0.6f));

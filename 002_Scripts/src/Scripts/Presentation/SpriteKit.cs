@@ -136,7 +136,7 @@ public static class SpriteKit
             broken.Visible = false;
             visual.AddChild(broken);
         }
-        Glow(visual, glow ?? BulletRenderer.EnemyColor(ProjectileStyle.Engine),
+        Glow(visual, glow ?? BulletRenderer.EnemyColor(ProjectileStyle.EnemyNeedle),
              new Vector3(0f, 0.1f, -width * 0.42f), 0.22f);
         return root;
     }
@@ -147,7 +147,7 @@ public static class SpriteKit
         var root = Root(name, out var visual);
         var body = Quad(name, width);
         visual.AddChild(body);
-        Glow(visual, BulletRenderer.EnemyColor(ProjectileStyle.Warden),
+        Glow(visual, BulletRenderer.EnemyColor(ProjectileStyle.EnemyOrb),
              new Vector3(0f, 0.2f, -width * 0.32f), 0.5f);
         return root;
     }
@@ -194,7 +194,7 @@ public static class SpriteKit
             var gun = Quad(DreadDir + "turret.png", part.Shape.Radius * 2.1f / 0.35f, priority: 2, nodeName: "Gun");
             gun.Position = Vector3.Up * 0.04f;
             turret.AddChild(gun);
-            Glow(anchor, BulletRenderer.EnemyColor(ProjectileStyle.Turret), Vector3.Up * 0.3f, part.Shape.Radius * 0.6f);
+            Glow(anchor, BulletRenderer.EnemyColor(ProjectileStyle.EnemyFlak), Vector3.Up * 0.3f, part.Shape.Radius * 0.6f);
         }
 
         foreach (var (partName, part) in new[] { ("engine_l", BossLayout.Mirror(layout.Engine)), ("engine_r", layout.Engine) })

@@ -4,7 +4,6 @@ using Stormbreak.Core.Content;
 using Stormbreak.Core.Math;
 using Stormbreak.Core.Persistence;
 using Stormbreak.Core.Sim;
-using Stormbreak.Game.Core;
 using Stormbreak.Game.Presentation;
 
 namespace Stormbreak.Game.Flow;
@@ -82,7 +81,7 @@ public partial class MissionController : Node3D
 			_benchTimer = 0;
 		}
 		if (Cmd.Has("--outro") && mission.HasBoss)
-			Session.DebugEnterBossPhase(BossPhase.Epilogue);
+			Session.DebugEnterBossPhase(BossPhase.Defeated);
 		a.SettingsChanged += OnSettingsChanged;
 		Input.JoyConnectionChanged += OnJoyConnectionChanged;
 		OnSettingsChanged();
@@ -214,7 +213,7 @@ public partial class MissionController : Node3D
 			int ticks = 0;
 			if (TicksPerFrameOverride > 0)
 			{
-				for (int i = 0; i < TicksPerFrameOverride && Session.State == SessionState.Playing; i++) { Tick(); ticks++; }
+				for (int i = 0; i < TicksPerFrameOverride && Session.State == SessionState.Running; i++) { Tick(); ticks++; }
 				_acc = 0;
 			}
 			else
@@ -264,7 +263,7 @@ public partial class MissionController : Node3D
 				0.24f, 1f, (ProjectileStyle)rng.RandiRange(2, 4), TargetCategory.Player, 720);
 		while (Session.PlayerShots.Count < 500)
 			Session.PlayerShots.Spawn(new Vec2(rng.RandfRange(-12, 12), -16), new Vec2(0, rng.RandfRange(20, 40)),
-				0.18f, 0.01f, ProjectileStyle.Vulcan, TargetCategory.Enemy, 720);
+				0.18f, 0.01f, ProjectileStyle.PlayerFocus, TargetCategory.AllEnemies, 720);
 	}
 
 	// ---------- event dispatch ----------
@@ -280,15 +279,15 @@ public partial class MissionController : Node3D
 			Vector3 at = e.Surface ? CombatSpace.ProjectedToHeight(e.Position, -5.7f) : CombatSpace.ToWorld(e.Position);
 			switch (e.Type)
 			{
-				case GameEventType.EnemyKilled:
+				case GameEventType.EnemyDestroyed:
 					_fx.Explosion(at, e.Size, e.Surface);
 					if (++_kills == 3 && Cmd.Has("--fx-shots")) { _fxShotFrom = _time; _fxShotAt = at; }
 					break;
-				case GameEventType.BossPartDestroyed:
+				case GameEventType.BossComponentDestroyed:
 					_fx.Explosion(at, e.Size, false);
 					break;
-				case GameEventType.CoreExplosion:
-					_fx.Explosion(at, EffectSize.Major, false);
+				case GameEventType.BossDefeated:
+					_fx.Explosion(at, EffectSize.Large, false);
 					_fx.Shockwave(at);
 					Vibrate(0.8f, 0.4f);
 					break;
@@ -297,25 +296,25 @@ public partial class MissionController : Node3D
 					_fx.Sparks(at);
 					Vibrate(0.5f, 0.2f);
 					break;
-				case GameEventType.BulletHit:
+				case GameEventType.EnemyHit:
 					_fx.Sparks(at, e.Surface);
 					break;
-				case GameEventType.BulletDeflected:
+				case GameEventType.ArmourDeflect:
 					_fx.Deflect(at);
 					break;
 				case GameEventType.PlayerFired:
 					_fx.Muzzle(at);
 					break;
-				case GameEventType.BombUsed:
+				case GameEventType.BombDetonated:
 					_fx.BombWave(at);
 					Vibrate(1f, 0.5f);
 					break;
-				case GameEventType.PowerUpGained:
+				case GameEventType.PickupCollected when (PickupKind)e.C == PickupKind.Power:
 					_fx.Pop(at, new Color(0.5f, 1, 0.6f, 0.9f));
 					break;
-				case GameEventType.BossIntro:
-					_fx.Explosion(at, EffectSize.Boss, false);
-					_fx.Explosion(at + new Vector3(6, 0, 1), EffectSize.Boss, true);
+				case GameEventType.BossWarning when e.A == -1:
+					_fx.Explosion(at, EffectSize.Huge, false);
+					_fx.Explosion(at + new Vector3(6, 0, 1), EffectSize.Huge, true);
 					break;
 				case GameEventType.PickupCollected:
 					if (e.A > 20) _fx.Pop(at, new Color(1, 0.6f, 0.8f, 0.6f));
@@ -372,7 +371,7 @@ public partial class MissionController : Node3D
 		_env.Update(scroll, Session.Weather.Value, _mode == Mode.Playing || _outro != null ? delta : 0);
 		if (_outro != null) _views.BossDrift = _outro.ExtraScroll;
 		if (_outro?.Boosting == true)
-			_fx.Fire(_views.PlayerPose.pos + new Vector3(0, -0.2f, 1.1f), 0.9f);
+			_fx.Fire(_views.PlayerPose.Position + new Vector3(0, -0.2f, 1.1f), 0.9f);
 		_views.Update(Session, _alpha, _time, dt);
 		_bullets.Update(Session, _alpha, _time);
 		_debug.Draw(Session, _alpha);
@@ -557,9 +556,9 @@ public partial class MissionController : Node3D
 				_hud.Toast("Invulnerable " + (Session.DebugInvulnerable ? "ON" : "OFF"));
 				break;
 			case Key.F4: Session.DebugJumpToSection(Session.BossSectionIndex()); _fx.Clear(); break;
-			case Key.F5: Session.DebugEnterBossPhase(BossPhase.Phase1); break;
-			case Key.F6: Session.DebugEnterBossPhase(BossPhase.Phase2); break;
-			case Key.F7: Session.DebugEnterBossPhase(BossPhase.Core); break;
+			case Key.F5: Session.DebugEnterBossPhase(BossPhase.DefensiveScreen); break;
+			case Key.F6: Session.DebugEnterBossPhase(BossPhase.EngineAssault); break;
+			case Key.F7: Session.DebugEnterBossPhase(BossPhase.CoreExposure); break;
 			case Key.F8: Session.DebugClearBullets(); break;
 			case Key.F9: Session.DebugSpawn("interceptor", GD.RandRange(-10, 10)); break;
 			case Key.F10:
@@ -742,8 +741,8 @@ public partial class MissionController : Node3D
 		row.Alignment = BoxContainer.AlignmentMode.Center;
 		MissionDefinition? next = App.Instance.CampaignMission;
 		Button? cue = null;
-		if (final) { row.AddChild(cue = Ui.Primary("EPILOGUE", () => ToStory("epilogue"), Ui.Compact ? 440 : 520f)); }
-		else if (next != null) { row.AddChild(cue = Ui.Primary($"NEXT: {next.Name.ToUpperInvariant()}", () => ToStory("briefing"), Ui.Compact ? 460 : 600f)); }
+		if (final) { row.AddChild(cue = Ui.Primary("EPILOGUE", () => ToStory("epilogue"), Ui.Compact ? 440 : 520)); }
+		else if (next != null) { row.AddChild(cue = Ui.Primary($"NEXT: {next.Name.ToUpperInvariant()}", () => ToStory("briefing"), Ui.Compact ? 460 : 600)); }
 		if (Ui.Compact) cue?.AddThemeFontSizeOverride("font_size", 30);
 		row.AddChild(Ui.Button("Main menu", QuitToMenu, Ui.Compact ? 200 : 240));
 		box.AddChild(row);
@@ -765,7 +764,7 @@ public partial class MissionController : Node3D
 		var opts = Launch.Options with
 		{
 			// A challenge run always replays the same seed; other modes take a new one.
-			Seed = Launch.Options.Mode == GameMode.Challenge ? Launch.Options.Seed : (ulong)DateTime.UtcNow.Ticks,
+			Seed = Launch.Options.Mode == GameMode.ScoreAttack ? Launch.Options.Seed : (ulong)DateTime.UtcNow.Ticks,
 		};
 		App.Instance.Launch(Launch with { Options = opts });
 	}

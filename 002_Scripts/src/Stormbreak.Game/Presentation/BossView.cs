@@ -21,7 +21,7 @@ public partial class BossView : Node3D
     private float _smokeTimer;
     private float _defeatTimer;
     public float Drift;
-    private BossPhase _lastPhase = BossPhase.Sortie;
+    private BossPhase _lastPhase = BossPhase.Inactive;
     private bool _sprite;
 
     public void Setup(EffectsDirector fx, Material flash, Node3D root, float scale, bool sprite)
@@ -84,7 +84,7 @@ public partial class BossView : Node3D
     public void UpdateView(MissionSession s, float alpha, double time, float dt)
     {
         BossState b = s.Boss;
-        bool shown = b.Phase != BossPhase.Sortie && b.Phase != BossPhase.Aftermath && (b.Phase != BossPhase.Defeated || _defeatTimer <= 3f);
+        bool shown = b.Phase != BossPhase.Inactive && b.Phase != BossPhase.Defeated && (b.Phase != BossPhase.Defeat || _defeatTimer <= 3f);
         _root.Visible = shown;
         if (b.Phase != _lastPhase)
         {
@@ -148,7 +148,7 @@ public partial class BossView : Node3D
             {
                 int phase = (c == b.TurretL ? 0 : 1);
                 int fireTick = (b.PhaseTick + phase * 45) % 90;
-                tele.Visible = !dead && b.Phase == BossPhase.Gunfight && !b.InTransition && fireTick < 30;
+                tele.Visible = !dead && b.Phase == BossPhase.DefensiveScreen && !b.InTransition && fireTick < 30;
                 tele.Scale = Vector3.One * (0.6f + fireTick / 30f);
             }
         }
@@ -156,13 +156,13 @@ public partial class BossView : Node3D
         foreach (Node3D spin in _spinners)
         {
             bool dead = spin.GetParent<Node3D>().Rotation != Vector3.Zero;
-            spin.RotateObjectLocal(Vector3.Up, dt * (dead ? 0.3f : b.Phase == BossPhase.Overclock ? 2.4f : 0.9f));
+            spin.RotateObjectLocal(Vector3.Up, dt * (dead ? 0.3f : b.Phase == BossPhase.CoreExposure ? 2.4f : 0.9f));
         }
         foreach ((Node3D node, float offset) in _exhausts)
         {
             float flicker = (float)time * 31f + offset;
             float pulse = 0.85f + 0.12f * Mathf.Sin(flicker) + 0.08f * Mathf.Sin(flicker * 2.7f + 1.3f);
-            node.Scale = new Vector3(pulse, pulse, pulse * (b.Phase == BossPhase.Barrage ? 1.35f : 1f));
+            node.Scale = new Vector3(pulse, pulse, pulse * (b.Phase == BossPhase.EngineAssault ? 1.35f : 1f));
         }
         foreach (MeshInstance3D mi in _meshes["hull"])
         {
@@ -170,7 +170,7 @@ public partial class BossView : Node3D
         }
 
         Node3D core = _anchors["core"];
-        bool corePoint = b.Phase == BossPhase.Overclock && b.Core == CoreCycle.Point && !b.InTransition;
+        bool corePoint = b.Phase == BossPhase.CoreExposure && b.Core == CoreCycle.Open && !b.InTransition;
         _shutter = Mathf.MoveToward(_shutter, corePoint ? 1f : 0f, dt * 3f);
         core.GetNode<Node3D>("ShutterL").Position = new Vector3(-0.72f - _shutter * 1.3f, 0.6f, 0f);
         core.GetNode<Node3D>("ShutterR").Position = new Vector3(0.72f + _shutter * 1.3f, 0.6f, 0f);
@@ -197,11 +197,11 @@ public partial class BossView : Node3D
             glowN.Scale = Vector3.One * (0.7f + _shutter * 0.35f + (corePoint ? 0.05f * Mathf.Sin(t * 8f) : 0f));
         }
         Node3D tele2 = core.GetNode<Node3D>("Telegraph");
-        tele2.Visible = b.Phase == BossPhase.Overclock && b.Core == CoreCycle.Lane && !b.InTransition;
+        tele2.Visible = b.Phase == BossPhase.CoreExposure && b.Core == CoreCycle.Telegraph && !b.InTransition;
         tele2.Scale = Vector3.One * (1f + 0.15f * Mathf.Sin(t * 5f));
 
         int ageLane = s.Tick - b.LaneTelegraphTick;
-        _lane.Visible = b.Phase == BossPhase.Barrage && !b.InTransition && ageLane >= 0 && ageLane < 108;
+        _lane.Visible = b.Phase == BossPhase.EngineAssault && !b.InTransition && ageLane >= 0 && ageLane < 108;
         if (_lane.Visible)
         {
             _lane.Position = CombatSpace.ToWorld(new Vec2(b.LaneSide * 6.4f, bossPos.Y - 20.5f), 0.02f);
@@ -222,14 +222,14 @@ public partial class BossView : Node3D
             }
         }
 
-        if (b.Phase == BossPhase.Defeated || b.Phase == BossPhase.Failed)
+        if (b.Phase == BossPhase.Defeat || b.Phase == BossPhase.Escaped)
         {
             _defeatTimer += dt;
             _visual.Rotation = new Vector3(0.25f * _defeatTimer, 0f, 0.18f * _defeatTimer);
             _root.Position += Vector3.Down * _defeatTimer * _defeatTimer * 0.8f;
             if (GD.Randf() < dt * 10f)
             {
-                _fx.Explosion(_root.GlobalPosition + new Vector3((float)GD.RandRange(-8.5, 8.5), 1f, (float)GD.RandRange(-2, 2)), EffectSize.Big);
+                _fx.Explosion(_root.GlobalPosition + new Vector3((float)GD.RandRange(-8.5, 8.5), 1f, (float)GD.RandRange(-2, 2)), EffectSize.Large);
             }
         }
     }

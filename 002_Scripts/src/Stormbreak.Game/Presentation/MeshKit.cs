@@ -137,29 +137,29 @@ public static class MeshKit
     // Interceptor (or its escort variant). No prop.
     public static Node3D Interceptor(bool escort, Color? paint = null) => Aircraft(
         escort ? "Escort" : "Interceptor", escort ? "escort" : "interceptor",
-        telegraph: BulletRenderer.EnemyColor(ProjectileStyle.Streak), telegraphPos: new Vector3(0, 0.05f, -1.05f), telegraphRadius: 0.20f,
+        telegraph: BulletRenderer.EnemyColor(ProjectileStyle.EnemyNeedle), telegraphPos: new Vector3(0, 0.05f, -1.05f), telegraphRadius: 0.20f,
         propRadius: 0f, paint: paint);
 
     // Bomber: one prop on the nose.
     public static Node3D Bomber(Color? paint = null) => Aircraft("Bomber", "bomber",
-        telegraph: BulletRenderer.EnemyColor(ProjectileStyle.Pellet), telegraphPos: new Vector3(0, -0.3f, -0.2f), telegraphRadius: 0.34f,
+        telegraph: BulletRenderer.EnemyColor(ProjectileStyle.EnemyOrb), telegraphPos: new Vector3(0, -0.3f, -0.2f), telegraphRadius: 0.34f,
         propRadius: 0.36f, paint: paint);
 
     // Attack Dart. No prop.
     public static Node3D Dart() => Aircraft("Dart", "dart",
-        telegraph: BulletRenderer.EnemyColor(ProjectileStyle.Streak), telegraphPos: new Vector3(0, 0.05f, -0.95f), telegraphRadius: 0.22f,
+        telegraph: BulletRenderer.EnemyColor(ProjectileStyle.EnemyNeedle), telegraphPos: new Vector3(0, 0.05f, -0.95f), telegraphRadius: 0.22f,
         propRadius: 0f);
 
     // Strafer: attack plane with prop blur discs at its prop anchors.
     public static Node3D Strafer() => Aircraft("Strafer", "strafer",
-        telegraph: BulletRenderer.EnemyColor(ProjectileStyle.Orb), telegraphPos: new Vector3(0, 0.05f, -0.9f), telegraphRadius: 0.24f,
+        telegraph: BulletRenderer.EnemyColor(ProjectileStyle.EnemyOrb), telegraphPos: new Vector3(0, 0.05f, -0.9f), telegraphRadius: 0.24f,
         propRadius: 0.3f);
 
     // Gunship: heavy craft carrying turrets at its turret anchors.
     public static Node3D Gunship(Color? paint = null)
     {
         var root = Aircraft("Gunship", "gunship",
-            telegraph: BulletRenderer.EnemyColor(ProjectileStyle.Pellet), telegraphPos: new Vector3(0, 0.6f, -2f), telegraphRadius: 0.45f,
+            telegraph: BulletRenderer.EnemyColor(ProjectileStyle.EnemyOrb), telegraphPos: new Vector3(0, 0.6f, -2f), telegraphRadius: 0.45f,
             propRadius: 0.42f, paint: paint);
         MountTurrets(root, 0.55f);
         return root;
@@ -173,7 +173,7 @@ public static class MeshKit
         ApplyPaint(model, 0.35f, 0.6f, 0.5f, paint);
         visual.AddChild(model);
         MountTurrets(root, 1f);
-        Glow(visual, BulletRenderer.EnemyColor(ProjectileStyle.Pellet), new Vector3(0, 1.4f, -0.6f), 0.4f);
+        Glow(visual, BulletRenderer.EnemyColor(ProjectileStyle.EnemyOrb), new Vector3(0, 1.4f, -0.6f), 0.4f);
         _wake ??= new ShaderMaterial { Shader = GD.Load<Shader>("res://Art/Shaders/wake.gdshader") };
         Part(visual, new QuadMesh { Size = new Vector2(3.4f, 5.5f) }, _wake,
             new Vector3(0, -0.12f, 6.2f), new Vector3(-90, 0, 0), shadows: false, name: "Wake").Visible = true;
@@ -209,7 +209,7 @@ public static class MeshKit
         visual.AddChild(turret);
         Part(turret, Cyl(0.22f, 0.25f, 0.2f, 16), dark, Vector3.Zero);
         Part(turret, Box(0.08f, 0.08f, 0.6f), dark, new Vector3(0, 0.05f, -0.35f));
-        Glow(turret, BulletRenderer.EnemyColor(ProjectileStyle.Pellet), new Vector3(0, 0.08f, -0.7f), 0.17f);
+        Glow(turret, BulletRenderer.EnemyColor(ProjectileStyle.EnemyOrb), new Vector3(0, 0.08f, -0.7f), 0.17f);
         _wake ??= new ShaderMaterial { Shader = GD.Load<Shader>("res://Art/Shaders/wake.gdshader") };
         Part(visual, new QuadMesh { Size = new Vector2(2.4f, 4.5f) }, _wake,
             new Vector3(0, -0.12f, 3.35f), new Vector3(-90, 0, 0), shadows: false, name: "Wake").Visible = true;
@@ -283,7 +283,7 @@ public static class MeshKit
             var gun = new Node3D { Name = "Turret" };
             turret.AddChild(gun);
             gun.AddChild(Model("tempest_turret_gun"));
-            Glow(turret, BulletRenderer.EnemyColor(ProjectileStyle.Orb), new Vector3(0, 0.8f, 0.6f), 0.4f);
+            Glow(turret, BulletRenderer.EnemyColor(ProjectileStyle.EnemyOrb), new Vector3(0, 0.8f, 0.6f), 0.4f);
         }
 
         var core = new Node3D { Name = "core", Position = new Vector3(0, 1.9f, 1.6f) };

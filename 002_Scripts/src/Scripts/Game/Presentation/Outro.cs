@@ -129,4 +129,77 @@ public sealed partial class Outro
                * Basis.FromScale(Vector3.One * scale), pos);
 
     private static readonly float LaneAngle = Mathf.DegToRad(9f);
+    private static readonly Vector3 Hold = new(-1.3f, 0f, 8f);  // in line with the deck lane
+    private static readonly Vector3 SpaceHold = new(0f, 0f, 8f);
+    private const float LoopRadius = 3f;
+    private const float Rollout = 5f;
+
+    /// Poses the plane, the camera and the engine for time t of the beats.
+    private void Apply(float t)
+    {
+        if (_carrier == null)
+        {
+            // Level out low over the field, then boost off the top of the screen.
+            if (t >= BoostStart && !_boosted) { _boosted = true; _whoosh(); }
+            float k = Mathf.Clamp((t - BoostStart) / (BoostEnd - BoostStart), 0f, 1f);
+            var at = _start.Lerp(SpaceHold, Smooth(0f, BoostStart, t)) + new Vector3(0f, 0f, -45f * k * k);
+            _pose(Pose(at, 0f, 0f, _bank0 * (1f - Smooth(0f, 1f, t)), 1f), true);
+            Throttle = t < BoostStart ? 0.6f : 1f;
+            CameraSize = Mathf.Lerp(32f, 36f, Smooth(BoostStart, SpaceEnd, t));
+            return;
+        }
+
+        Vector3 deck = _carrier.Position;
+        Vector3 touch = deck + Lane(0f, DeckY);
+        float yaw = 0f, pitch = 0f, roll = 0f, scale = 1f;
+        Vector3 p;
+        if (t >= GlideEnd && !_rolled) { _rolled = true; _whoosh(); }
+        if (t < GlideEnd)
+        {
+            // glide into line with the deck lane, levelling the wings
+            p = _start.Lerp(Hold, Smooth(0f, GlideEnd, t));
+            roll = _bank0 * (1f - Smooth(0f, GlideEnd, t));
+            Throttle = 0.7f;
+        }
+        else if (t < RollEnd)
+        {
+            p = Hold;
+            roll = -Mathf.Tau * Smooth(GlideEnd, RollEnd, t);
+            Throttle = 0.9f;
+        }
+        else if (t < LoopEnd)
+        {
+            pitch = Mathf.Tau * Smooth(RollEnd, LoopEnd, t);
+            p = Hold + LoopRadius * new Vector3(0f, 1f - Mathf.Cos(pitch), -Mathf.Sin(pitch));
+            Throttle = 1f;
+        }
+        else if (t < TouchDown)
+        {
+            // the approach: down behind the stern and onto the deck lane
+            float u = Smooth(LoopEnd, TouchDown, t);
+            var behind = new Vector3(4f * Mathf.Sin(LaneAngle), 1.2f, 4f * Mathf.Cos(LaneAngle));
+            p = Bezier(Hold, Hold + new Vector3(0f, 0f, -3f), touch + behind, touch, u);
+            yaw = LaneAngle * u;
+            pitch = -0.15f * Mathf.Sin(Mathf.Pi * u);
+            scale = Mathf.Lerp(1f, DeckScale, u);
+            Throttle = 0.4f;
+        }
+        else
+        {
+            if (!_touched) { _touched = true; _touchdown(touch); }
+            float u = Mathf.Clamp((t - TouchDown) / (RolloutEnd - TouchDown), 0f, 1f);
+            p = deck + Lane(Rollout * (1f - (1f - u) * (1f - u)), DeckY);
+            yaw = LaneAngle;
+            scale = DeckScale;
+            Throttle = 0.3f * (1f - u);
+            EngineOn = t < RolloutEnd;
+        }
+        _pose(Pose(p, yaw, pitch, roll, scale), EngineOn);
+
+        // The camera closes in on the deck for the landing.
+        float close = Smooth(LoopEnd, RolloutEnd, t);
+        Vector3 focus = deck + Lane(Rollout * 0.5f, DeckY);
+        CameraOffset = new Vector3(focus.X, 0f, focus.Z - CombatSpace.ZShift(focus.Y)) * close;
+        CameraSize = Mathf.Lerp(32f, 22f, close);
+    }
 }

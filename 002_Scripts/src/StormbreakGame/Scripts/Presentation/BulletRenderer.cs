@@ -66,8 +66,8 @@ public partial class BulletRenderer : Node3D
 
     public static Color EnemyColor(ProjectileStyle s, bool hc = false) => s switch
     {
-        ProjectileStyle.Needle => hc ? new Color(1f, 0.85f, 0.1f) : new Color(1f, 0.42f, 0.12f),
-        ProjectileStyle.Flak   => hc ? new Color(1f, 0.2f, 1f) : new Color(1f, 0.16f, 0.32f),
+        ProjectileStyle.EnemyNeedle => hc ? new Color(1f, 0.85f, 0.1f) : new Color(1f, 0.42f, 0.12f),
+        ProjectileStyle.EnemyFlak  => hc ? new Color(1f, 0.2f, 1f) : new Color(1f, 0.16f, 0.32f),
         _                      => hc ? new Color(1f, 0.3f, 0.95f) : new Color(1f, 0.24f, 0.62f),
     };
 
@@ -95,7 +95,7 @@ public partial class BulletRenderer : Node3D
             Basis basis; Color cd; Vector3 wp = CombatSpace.ToWorld(pos, 0.05f);
             switch (pool.Style[i])
             {
-                case ProjectileStyle.Needle:
+                case ProjectileStyle.EnemyNeedle:
                 {
                     var v = pool.Vel[i]; float ang = Mathf.Atan2(v.Y, v.X) - Mathf.Pi * 0.5f;
                     float L = r * 6.2f * breathe;
@@ -104,7 +104,7 @@ public partial class BulletRenderer : Node3D
                     var up = basis.Y.Normalized(); wp -= up * L * 0.14f; cd = Rect(Cell.Needle, false);
                     break;
                 }
-                case ProjectileStyle.Flak:
+                case ProjectileStyle.EnemyFlak:
                 {
                     float size = r * 3.1f * breathe;
                     basis = _cam * new Basis(Vector3.Back, t * 2.5f + i).Scaled(new Vector3(size, size, 1));
@@ -133,7 +133,7 @@ public partial class BulletRenderer : Node3D
         {
             var pos = Vec2.Lerp(pool.Prev[i], pool.Pos[i], alpha);
             var v = pool.Vel[i]; float ang = Mathf.Atan2(v.Y, v.X) - Mathf.Pi * 0.5f;
-            bool spread = pool.Style[i] == ProjectileStyle.Spread;
+            bool spread = pool.Style[i] == ProjectileStyle.PlayerSpread;
             float dmg = pool.Damage[i]; bool heavy = !spread && dmg >= 1.3f;
             float charge = 1f + Mathf.Max(0f, dmg - 1f) * 0.9f;
             Cell cell; float length, width;
@@ -161,7 +161,7 @@ public partial class BulletRenderer : Node3D
             float diameter = pool.Radius[i] * 2f;
             float drawLen = diameter * 1.75f * hcScale * breathe;
             float drawW = drawLen, angle = 0f;
-            if (style == ProjectileStyle.Needle)
+            if (style == ProjectileStyle.EnemyNeedle)
             {
                 var v = pool.Vel[i];
                 angle = Mathf.Atan2(v.Y, v.X) - Mathf.Pi * 0.5f;
@@ -183,7 +183,7 @@ public partial class BulletRenderer : Node3D
             var pos = Vec2.Lerp(pool.Prev[i], pool.Pos[i], alpha);
             var v = pool.Vel[i];
             float angle = Mathf.Atan2(v.Y, v.X) - Mathf.Pi * 0.5f;
-            bool spread = pool.Style[i] == ProjectileStyle.Spread;
+            bool spread = pool.Style[i] == ProjectileStyle.PlayerSpread;
             var size = spread ? new Vector2(0.42f, 1f) : new Vector2(0.36f, 1.5f);
             var basis = _cam * new Basis(Vector3.Back, angle).Scaled(new Vector3(size.X, size.Y, 1));
             _player.SetInstanceTransform(i, new Transform3D(basis, CombatSpace.ToWorld(pos, -0.05f)));

@@ -70,10 +70,10 @@ public partial class Hud : Control
         switch (e.Type)
         {
             case GameEventType.PlayerHit: _damageFlash = 1.0; break;
-            case GameEventType.Checkpoint:
+            case GameEventType.CheckpointReached:
                 if (e.A > 0) Toast("CHECKPOINT", Cool);
                 break;
-            case GameEventType.Pickup:
+            case GameEventType.PickupCollected:
             {
                 string label;
                 if (e.B > 0) label = $"MAX  +{e.B:N0}";
@@ -87,7 +87,7 @@ public partial class Hud : Control
                 Toast(label, (PickupKind)e.C == PickupKind.Shield ? ShieldBlue : (PickupKind)e.C == PickupKind.Bomb ? new Color(1f, 0.55f, 0.5f) : new Color(0.5f, 1f, 0.6f), 2.2);
                 break;
             }
-            case GameEventType.BossPhase:
+            case GameEventType.BossWarning:
                 if (e.A == -1)
                     Banner("WARNING  ·  " + s.Boss.Name.ToUpperInvariant() + " APPROACHING", 4.0);
                 else if (e.A == 2)
@@ -96,11 +96,11 @@ public partial class Hud : Control
                          && s.Boss.Phase == BossPhase.EngineAssault)
                     Banner(e.A < 0 ? "◀  LANE BARRAGE  LEFT" : "LANE BARRAGE  RIGHT  ▶", 1.8);
                 break;
-            case GameEventType.ComponentDestroyed:
+            case GameEventType.BossComponentDestroyed:
                 if ((BossComponentKind)e.A == BossComponentKind.TurretL) Toast("TURRETS DOWN — HIT THE ENGINES", Accent, 3.0);
                 else if ((BossComponentKind)e.A == BossComponentKind.EngineL) Toast("ENGINES DOWN — STRIKE THE CORE WHEN IT OPENS", Accent, 3.5);
                 break;
-            case GameEventType.BossDestroyed: Banner(s.Boss.Name.ToUpperInvariant() + " DESTROYED", 3.0); break;
+            case GameEventType.BossDefeated: Banner(s.Boss.Name.ToUpperInvariant() + " DESTROYED", 3.0); break;
             case GameEventType.BossEscaped: Banner(s.Boss.Name.ToUpperInvariant() + " ESCAPED", 3.0); break;
             case GameEventType.PlayerDestroyed:
                 if (s.Player.Lives > 0) Toast("AIRCRAFT LOST — " + s.Player.Lives + " LEFT", Danger);
@@ -376,15 +376,15 @@ public partial class Hud : Control
     void DrawBoss(MissionSession s, Vector2 size)
     {
         var b = s.Boss;
-        if (b.Phase == BossPhase.Inactive || b.Phase == BossPhase.Victory || b.Phase == BossPhase.Defeated) return;
+        if (b.Phase == BossPhase.Inactive || b.Phase == BossPhase.Defeated || b.Phase == BossPhase.Defeated) return;
         float w = size.X - 56; float x = 28; float y = 200;
         string p = b.InTransition ? "REGROUPING" : b.Phase switch
         {
-            BossPhase.Entering => "INBOUND",
-            BossPhase.Screen => "DEFENSIVE SCREEN",
+            BossPhase.Arrival => "INBOUND",
+            BossPhase.DefensiveScreen => "DEFENSIVE SCREEN",
             BossPhase.EngineAssault => "ENGINE ASSAULT",
-            BossPhase.CoreExposed => (b.Core == CoreCycle.Vulnerable ? "CORE EXPOSED" : "CORE SEALED"),
-            BossPhase.Dying => "GOING DOWN",
+            BossPhase.CoreExposure => (b.Core == CoreCycle.Open ? "CORE EXPOSED" : "CORE SEALED"),
+            BossPhase.Defeat => "GOING DOWN",
             BossPhase.Escaping => "ESCAPING",
             _ => ""
         };

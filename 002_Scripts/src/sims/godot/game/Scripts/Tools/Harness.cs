@@ -111,7 +111,7 @@ public partial class Harness : Node
 
         // Completing a mission shows the results screen.
         var baselineNodes = (long)Performance.GetMonitor(Performance.Monitor.ObjectNodeCount);
-        var opts = new SessionOptions { Seed = 7, Mode = GameMode.Medium };
+        var opts = new SessionOptions { Seed = 7, Mode = GameMode.Campaign };
         var mc = await EnterMission(new MissionLaunch(ContentDb.Reefbreak.Id, opts, true, false, false, false));
         mc.HarnessMode = true; mc.TicksPerFrameOverride = 30;
         for (var i = 0; i < 3000 && !mc.ResultsShown; i++)
@@ -155,11 +155,11 @@ public partial class Harness : Node
 
         // A new campaign carries the loadout from stage 1 into stage 2.
         await ToMenu();
-        App.Instance.NewCampaign(Ruleset.Arcade);
+        App.Instance.NewCampaign(Ruleset.Standard);
         var first = ContentDb.AllMissions[0];
         Check(App.Instance.CampaignMission?.Id == first.Id, "new campaign starts at stage 1");
         mc = await EnterMission(new MissionLaunch(first.Id,
-            opts with { Mode = GameMode.Easy }, true, false, false, true));
+            opts with { Mode = GameMode.Campaign }, true, false, false, true));
         mc.HarnessMode = true; mc.TicksPerFrameOverride = 30;
         for (var i = 0; i < 3000 && !mc.ResultsShown; i++)
             await Frames(1);
@@ -178,7 +178,7 @@ public partial class Harness : Node
 
         // Do a pre-boss checkpoint and then the death-to-game-over-to-continue path.
         mc = await EnterMission(new MissionLaunch(ContentDb.Reefbreak.Id,
-            opts with { Mode = GameMode.Easy }, false, false, true, false));
+            opts with { Mode = GameMode.Campaign }, false, false, true, false));
         mc.HarnessMode = true; mc.TicksPerFrameOverride = 10;
         await Frames(5);
         Check(mc.Session.LastCheckpoint != null, "pre-boss checkpoint recorded");
@@ -188,17 +188,17 @@ public partial class Harness : Node
         for (var i = 0; i < 400 && !mc.GameOverShown; i++)
         {
             if (s.Player.Alive && !s.Player.HasGeneralImmunity)
-                s.EnemyShots.Spawn(s.Player.Pos, Vec2.Zero, 0.30f, 1f, ProjectileStyle.Burst, TargetCategory.Player, 720);
+                s.EnemyShots.Spawn(s.Player.Pos, Vec2.Zero, 0.30f, 1f, ProjectileStyle.EnemyFlak, TargetCategory.Player, 720);
             await Frames(1);
         }
-        Check(mc.GameOverShown && s.State == SessionState.Dying, "player death leads to game over");
+        Check(mc.GameOverShown && s.State == SessionState.GameOver, "player death leads to game over");
         mc.ContinueFromCheckpoint();
         await Frames(3);
         Check(s.State == SessionState.Running && s.Player.Alive && !s.CleanRun, "continue from checkpoint");
 
         // Each later boss phase can be entered and runs.
         s.DebugInvulnerable = true;
-        foreach (var phase in new[] { BossPhase.Escalate, BossPhase.Desperation, BossPhase.Finale })
+        foreach (var phase in new[] { BossPhase.DefensiveScreen, BossPhase.EngineAssault, BossPhase.CoreExposure })
         {
             s.DebugEnterBossPhase(phase);
             await Frames(40);
