@@ -222,7 +222,7 @@ public partial class BossView : Node3D
             }
         }
 
-        if (b.Phase == BossPhase.Defeat || b.Phase == BossPhase.Escaped)
+        if (b.Phase == BossPhase.Defeat)
         {
             _defeatTimer += dt;
             _visual.Rotation = new Vector3(0.25f * _defeatTimer, 0f, 0.18f * _defeatTimer);
