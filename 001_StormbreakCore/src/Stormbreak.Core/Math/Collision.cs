@@ -22,15 +22,17 @@ public static class Collision
         float cu = System.Math.Clamp(u0, -hl, hl);
         if ((u0 - cu) * (u0 - cu) + w0 * w0 <= r * r) return true;
 
-        float best = float.MaxValue;
-        // the two long sides, then the two end caps
-        if (dw != 0f)
+        float best = RayCircle(u0 - hl, w0, du, dw, r, out float tc) ? tc : float.MaxValue;
+        if (hl > 0f)
         {
-            Side((r - w0) / dw);
-            Side((-r - w0) / dw);
+            // a capsule adds its other end cap and its two long sides
+            if (RayCircle(u0 + hl, w0, du, dw, r, out tc)) best = MathF.Min(best, tc);
+            if (dw != 0f)
+            {
+                Side((r - w0) / dw);
+                Side((-r - w0) / dw);
+            }
         }
-        if (RayCircle(u0 - hl, w0, du, dw, r, out float tc)) best = MathF.Min(best, tc);
-        if (RayCircle(u0 + hl, w0, du, dw, r, out tc)) best = MathF.Min(best, tc);
         void Side(float ts)
         {
             if (ts >= 0f && ts <= 1f && MathF.Abs(u0 + du * ts) <= hl) best = MathF.Min(best, ts);
