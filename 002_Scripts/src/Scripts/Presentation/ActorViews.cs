@@ -73,11 +73,11 @@ public partial class ActorViews : Node3D
         _bound = new View[s.Enemies.Slots.Length];
         _flashMat = new StandardMaterial3D { AlbedoColor = new Color(0.55f, 0.42f, 0.25f, 1f), ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, BlendMode = BaseMaterial3D.BlendModeEnum.Add, Transparency = BaseMaterial3D.TransparencyEnum.Alpha };
         _bossFlashMat = new StandardMaterial3D { AlbedoColor = new Color(0.16f, 0.12f, 0.07f, 1f), ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, BlendMode = BaseMaterial3D.BlendModeEnum.Add, Transparency = BaseMaterial3D.TransparencyEnum.Alpha };
-        _player = Wrap(MeshKit.Kestrel());
+        _player = Wrap(_sprites ? SpriteKit.Player() : MeshKit.Kestrel());
         AddChild(_player.Root);
         for (int i = 0; i < s.Pickups.Length; i++)
         {
-            var p = Wrap(MeshKit.PowerUp());
+            var p = Wrap(_sprites ? SpriteKit.PickupSprite() : MeshKit.PowerUp());
             // Readable letter so the pickup kind is obvious at a glance, not just by colour.
             var letter = new Label3D { Name = "Letter", Text = "P", FontSize = 96, OutlineSize = 24, PixelSize = 0.008f,
                 Billboard = BaseMaterial3D.BillboardModeEnum.Enabled, NoDepthTest = true, Shaded = false,
@@ -123,6 +123,10 @@ public partial class ActorViews : Node3D
         foreach (var n in root.FindChildren("Turret?", "", true, false))
             if (n is Node3D tn) turrets.Add(tn);
         v.Turrets = turrets.ToArray();
+        var levels = new List<Node3D>();
+        foreach (var n in root.FindChildren("Lvl?", "", true, false))
+            if (n is Node3D ln) levels.Add(ln);
+        if (levels.Count > 0) v.Levels = levels.ToArray();
         v.Damaged = root.FindChild("Damaged", true, false) as Node3D;
         v.Normal = v.Damaged is null ? null : root.FindChild("Sprite", true, false) as Node3D;
         Collect(root, v.Meshes);
