@@ -376,7 +376,7 @@ public partial class Hud : Control
     void DrawBoss(MissionSession s, Vector2 size)
     {
         var b = s.Boss;
-        if (b.Phase == BossPhase.Inactive || b.Phase == BossPhase.Defeated || b.Phase == BossPhase.Defeated) return;
+        if (b.Phase == BossPhase.Inactive || b.Phase == BossPhase.Defeated || b.Phase == BossPhase.Escaped) return;
         float w = size.X - 56; float x = 28; float y = 200;
         string p = b.InTransition ? "REGROUPING" : b.Phase switch
         {
