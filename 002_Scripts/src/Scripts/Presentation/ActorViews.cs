@@ -119,18 +119,21 @@ public partial class ActorViews : Node3D
         v.Telegraph = root.FindChild("Telegraph", true, false) as Node3D;
         v.Turret = root.FindChild("Turret", true, false) as Node3D;
         v.Prop = root.FindChild("Prop", true, false) as Node3D;
-        var turrets = new List<Node3D>();
-        foreach (var n in root.FindChildren("Turret?", "", true, false))
-            if (n is Node3D tn) turrets.Add(tn);
-        v.Turrets = turrets.ToArray();
-        var levels = new List<Node3D>();
-        foreach (var n in root.FindChildren("Lvl?", "", true, false))
-            if (n is Node3D ln) levels.Add(ln);
-        if (levels.Count > 0) v.Levels = levels.ToArray();
+        v.Turrets = Children(root, "Turret?");
+        var levels = Children(root, "Lvl?");
+        if (levels.Length > 0) v.Levels = levels;
         v.Damaged = root.FindChild("Damaged", true, false) as Node3D;
         v.Normal = v.Damaged is null ? null : root.FindChild("Sprite", true, false) as Node3D;
         Collect(root, v.Meshes);
         return v;
+    }
+
+    // Every Node3D below root whose name matches the pattern, in tree order.
+    private static Node3D[] Children(Node root, string pattern) {
+        var found = new List<Node3D>();
+        foreach (var n in root.FindChildren(pattern, "", true, false))
+            if (n is Node3D n3) found.Add(n3);
+        return found.ToArray();
     }
 
     private static void Collect(Node n, List<MeshInstance3D> into) {
