@@ -156,7 +156,7 @@ public partial class AudioDirector : Node
         _musicVictory.Play();
     }
 
-    public void Handle(in GameEvent e)
+    public void Handle(in GameEvent e, MissionSession s)
     {
         float pitch = (float)GD.RandRange(0.93, 1.07);
         switch (e.Type)
@@ -218,13 +218,13 @@ public partial class AudioDirector : Node
             case GameEventType.PickupCollected:
                 Play("ui", Sfx("pickup"), -6f, steal: true);
                 break;
-            case GameEventType.BossWarning when e.A == -1:
+            case GameEventType.BossWarning when e.A == -1 && s.Boss.Phase == BossPhase.Arrival:
                 PlayPriority(Sfx("alarm"), 2f, 1f);
                 break;
             case GameEventType.BossPhaseChanged:
                 var phase = (BossPhase)(byte)e.A;
                 if (phase == BossPhase.Arrival) RequestIntense(true);
-                if (phase == BossPhase.Defeated || phase == BossPhase.Defeat) RequestIntense(false);
+                if (phase == BossPhase.Defeat || phase == BossPhase.Escaping) RequestIntense(false);
                 break;
         }
     }

@@ -274,7 +274,7 @@ public partial class MissionController : Node3D
 		for (int i = 0; i < list.Count; i++)
 		{
 			GameEvent e = list[i];
-			_audio.Handle(e);
+			_audio.Handle(e, Session);
 			_hud.Handle(e, Session);
 			Vector3 at = e.Surface ? CombatSpace.ProjectedToHeight(e.Position, -5.7f) : CombatSpace.ToWorld(e.Position);
 			switch (e.Type)
@@ -287,7 +287,7 @@ public partial class MissionController : Node3D
 					_fx.Explosion(at, e.Size, false);
 					break;
 				case GameEventType.BossDefeated:
-					_fx.Explosion(at, EffectSize.Large, false);
+					_fx.Explosion(at, e.Size, false);
 					_fx.Shockwave(at);
 					Vibrate(0.8f, 0.4f);
 					break;
@@ -312,12 +312,12 @@ public partial class MissionController : Node3D
 				case GameEventType.PickupCollected when (PickupKind)e.C == PickupKind.Power:
 					_fx.Pop(at, new Color(0.5f, 1, 0.6f, 0.9f));
 					break;
-				case GameEventType.BossWarning when e.A == -1:
+				case GameEventType.BossWarning when e.A == -1 && Session.Boss.Phase == BossPhase.Arrival:
 					_fx.Explosion(at, EffectSize.Huge, false);
 					_fx.Explosion(at + new Vector3(6, 0, 1), EffectSize.Huge, true);
 					break;
 				case GameEventType.PickupCollected:
-					if (e.A > 20) _fx.Pop(at, new Color(1, 0.6f, 0.8f, 0.6f));
+					if (e.B > 0) _fx.Pop(at, new Color(1, 0.6f, 0.8f, 0.6f));
 					break;
 			}
 		}

@@ -26,6 +26,7 @@ public partial class Hud : Control
 
     double _bannerUntil;
     double _damageFlash;
+    int _pairDownTick = -1;
 
     public bool ShowDebug;
     public bool Cinematic;
@@ -88,7 +89,7 @@ public partial class Hud : Control
                 break;
             }
             case GameEventType.BossWarning:
-                if (e.A == -1)
+                if (e.A == -1 && s.Boss.Phase == BossPhase.Arrival)
                     Banner("WARNING  ·  " + s.Boss.Name.ToUpperInvariant() + " APPROACHING", 4.0);
                 else if (e.A == 2)
                     Banner("CORE SWEEP INCOMING", 1.6);
@@ -97,9 +98,17 @@ public partial class Hud : Control
                     Banner(e.A < 0 ? "◀  LANE BARRAGE  LEFT" : "LANE BARRAGE  RIGHT  ▶", 1.8);
                 break;
             case GameEventType.BossComponentDestroyed:
-                if ((BossComponentKind)e.A == BossComponentKind.TurretL) Toast("TURRETS DOWN — HIT THE ENGINES", Accent, 3.0);
-                else if ((BossComponentKind)e.A == BossComponentKind.EngineL) Toast("ENGINES DOWN — STRIKE THE CORE WHEN IT OPENS", Accent, 3.5);
+            {
+                // A pair is down when its second part falls; both parts can fall in one tick.
+                var b = s.Boss;
+                var kind = (BossComponentKind)e.A;
+                if (s.Tick == _pairDownTick) break;
+                if (kind is BossComponentKind.TurretL or BossComponentKind.TurretR && b.TurretL.Destroyed && b.TurretR.Destroyed) Toast("TURRETS DOWN — HIT THE ENGINES", Accent, 3.0);
+                else if (kind is BossComponentKind.EngineL or BossComponentKind.EngineR && b.EngineL.Destroyed && b.EngineR.Destroyed) Toast("ENGINES DOWN — STRIKE THE CORE WHEN IT OPENS", Accent, 3.5);
+                else break;
+                _pairDownTick = s.Tick;
                 break;
+            }
             case GameEventType.BossDefeated: Banner(s.Boss.Name.ToUpperInvariant() + " DESTROYED", 3.0); break;
             case GameEventType.BossEscaped: Banner(s.Boss.Name.ToUpperInvariant() + " ESCAPED", 3.0); break;
             case GameEventType.PlayerDestroyed:
