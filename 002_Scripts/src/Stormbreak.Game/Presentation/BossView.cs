@@ -111,7 +111,7 @@ public partial class BossView : Node3D
             }
             bool dead = c.Destroyed;
             node.Rotation = dead ? new Vector3(0.35f, 0f, 0.25f) : Vector3.Zero;
-            if (node.FindChild("HitGlow", false) is Node3D glow)
+            if (node.FindChild("HitGlow", false, false) is Node3D glow)
             {
                 glow.Visible = c.HitFlashTicks > 0;
             }
@@ -122,29 +122,29 @@ public partial class BossView : Node3D
                     ActorViews.Flash(mi, c.HitFlashTicks > 0, _flash);
                 }
             }
-            if (node.FindChild("Exhaust", false) is Node3D ex)
+            if (node.FindChild("Exhaust", false, false) is Node3D ex)
             {
                 ex.Visible = !dead;
             }
 
-            if (node.FindChild("Prop", false) is Node3D prop)
+            if (node.FindChild("Prop", false, false) is Node3D prop)
             {
                 prop.Visible = !dead;
             }
 
-            if (_sprite && c.Kind == BossPartKind.Turret && node.FindChild("Turret", false) is Node3D tur)
+            if (_sprite && c.Kind == BossPartKind.Turret && node.FindChild("Turret", false, false) is Node3D tur)
             {
                 tur.Visible = !dead;
             }
 
-            if (c.Kind == BossPartKind.Turret && node.FindChild("Turret", false) is Node3D turret && !dead && s.Player.Alive)
+            if (c.Kind == BossPartKind.Turret && node.FindChild("Turret", false, false) is Node3D turret && !dead && s.Player.Alive)
             {
                 Vec2 worldAnchor = bossPos + c.Offset;
                 Vec2 to = s.Player.Pos - worldAnchor;
                 turret.Rotation = new Vector3(0f, Mathf.Atan2(-to.X, to.Y) + Mathf.Pi, 0f);
             }
 
-            if (c.Kind == BossPartKind.Turret && node.FindChild("Telegraph", false) is Node3D tele)
+            if (c.Kind == BossPartKind.Turret && node.FindChild("Telegraph", false, false) is Node3D tele)
             {
                 int phase = (c == b.TurretL ? 0 : 1);
                 int fireTick = (b.PhaseTick + phase * 45) % 90;
