@@ -314,7 +314,7 @@ public partial class ActorViews : Node3D
                 _fx.Smoke(p, 1.3f);
                 if (GD.Randf() < 0.4f) _fx.Fire(p, 1f);
             }
-            if (v.Telegraph is not null) v.Telegraph.Visible = false;
+            if (v.Telegraph is not null) v.Telegraph.Visible = e.State == EnemyState.Telegraph;
             if (v.Damaged is not null && v.Normal is not null)
             {
                 bool hurt = e.Health < e.Def.Health * 0.5f;
