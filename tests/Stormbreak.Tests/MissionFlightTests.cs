@@ -15,23 +15,18 @@ public class MissionFlightTests
     {
         var mission = ContentDb.FindMission(id)!;
         var session = new MissionSession(mission, new SessionOptions { Seed = 2026 });
-        var pilot = new Autopilot();
         session.DebugInvulnerable = true;
-        for (int i = 0; i < 90_000 && session.State != SessionState.Complete; i++)
-        {
-            var cmd = pilot.Next(session);
-            session.Step(in cmd);
-            session.Events.Clear();
-        }
+        Fly(session, new Autopilot().Next, x => x.State == SessionState.Complete, 90_000);
         Assert.Equal(SessionState.Complete, session.State);
         Assert.Equal(mission.HasBoss, session.Stats.BossDefeated);
         Assert.Equal(0, session.EnemyShots.OverflowCount);
     }
 
-    private static void Fly(MissionSession s, PlayerCommand cmd, Func<MissionSession, bool> until, int maxTicks = 40_000)
+    private static void Fly(MissionSession s, Func<MissionSession, PlayerCommand> pilot, Func<MissionSession, bool> until, int maxTicks = 40_000)
     {
         for (int i = 0; i < maxTicks && !until(s); i++)
         {
+            var cmd = pilot(s);
             s.Step(in cmd);
             s.Events.Clear();
         }
@@ -41,7 +36,7 @@ public class MissionFlightTests
     public void PlayerWhoNeverDodgesLosesEveryLife()
     {
         var s = new MissionSession(ContentDb.AllMissions[0], new SessionOptions { Seed = 3 });
-        Fly(s, new PlayerCommand { Fire = true }, x => x.State != SessionState.Running);
+        Fly(s, _ => new PlayerCommand { Fire = true }, x => x.State != SessionState.Running);
 
         Assert.Equal(SessionState.GameOver, s.State);
         Assert.Equal(0, s.Player.Lives);
@@ -59,7 +54,7 @@ public class MissionFlightTests
         int leader = s.Mission.Sections.Count - 2;
         s.DebugJumpToSection(leader);
         var cp = s.LastCheckpoint!;
-        Fly(s, new PlayerCommand { Fire = true }, x => x.State != SessionState.Running);
+        Fly(s, _ => new PlayerCommand { Fire = true }, x => x.State != SessionState.Running);
         Assert.Equal(SessionState.GameOver, s.State);
         Assert.NotEqual(cp.Tick, s.Tick);
 
@@ -121,7 +116,7 @@ public class MissionFlightTests
     public void BossEscapesWhenItsTimeRunsOut()
     {
         var s = AtBoss();
-        Fly(s, new PlayerCommand(), x => x.State == SessionState.Complete);
+        Fly(s, _ => new PlayerCommand(), x => x.State == SessionState.Complete);
 
         Assert.Equal(BossPhase.Escaped, s.Boss.Phase);
         Assert.True(s.Stats.BossEscaped);
@@ -132,14 +127,8 @@ public class MissionFlightTests
     private static ulong Checksum(ulong seed)
     {
         var s = new MissionSession(ContentDb.Reefbreak, new SessionOptions { Seed = seed });
-        var pilot = new Autopilot();
         s.DebugInvulnerable = true;
-        for (int i = 0; i < 3000; i++)
-        {
-            var cmd = pilot.Next(s);
-            s.Step(in cmd);
-            s.Events.Clear();
-        }
+        Fly(s, new Autopilot().Next, _ => false, 3000);
         return s.Checksum();
     }
 
@@ -154,7 +143,7 @@ public class MissionFlightTests
     private static (int Armour, float ShotSpeed, float FirstKill, bool LateRollImmune) Probe(SessionOptions options)
     {
         var s = new MissionSession(ContentDb.AllMissions[0], options);
-        Fly(s, new PlayerCommand(), x => x.EnemyShots.Count > 0);
+        Fly(s, _ => new PlayerCommand(), x => x.EnemyShots.Count > 0);
         float speed = s.EnemyShots.Vel[0].Length;
         var bomb = new PlayerCommand { BombPressed = true };
         s.Step(in bomb);
