@@ -309,7 +309,7 @@ public partial class MissionController : Node3D
 					_fx.BombWave(at);
 					Vibrate(1f, 0.5f);
 					break;
-				case GameEventType.PickupCollected when (PickupKind)e.C == PickupKind.Power:
+				case GameEventType.PickupCollected when (PickupKind)e.C == PickupKind.Power && e.B == 0:
 					_fx.Pop(at, new Color(0.5f, 1, 0.6f, 0.9f));
 					break;
 				case GameEventType.BossWarning when e.A == -1 && Session.Boss.Phase == BossPhase.Arrival:
