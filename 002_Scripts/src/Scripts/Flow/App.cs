@@ -221,7 +221,7 @@ public partial class App : Node
         {
             Seed = (ulong)DateTime.UtcNow.Ticks,
             WeaponId = c.WeaponId,
-            WeaponLevel = 1,
+            WeaponLevel = c.WeaponLevel,
             Bombs = c.Bombs,
             Ruleset = c.Ruleset,
             Mode = GameMode.Campaign,
