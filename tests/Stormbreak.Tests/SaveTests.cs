@@ -22,10 +22,11 @@ public sealed class SaveTests : IDisposable
     public void SettingsAndProgressRoundTrip()
     {
         var settings = SaveSchemas.Settings(Path);
-        Assert.True(settings.Save(new SettingsDocument { MasterVolume = 0.33f, Bindings = { ["fire"] = new() { "key:Z" } } }));
+        Assert.True(settings.Save(new SettingsDocument { MasterVolume = 0.33f, Bindings = { ["fire"] = new() { "key:Z" }, ["roll_left"] = new() } }));
         var s = settings.Load();
         Assert.Equal(LoadStatus.Loaded, s.Status);
         Assert.Equal((0.33f, "key:Z"), (s.Document.MasterVolume, s.Document.Bindings["fire"].Single()));
+        Assert.Empty(Game.Flow.Bindings.Current(s.Document, Game.Flow.Bindings.RollLeft));   // its only key was taken by a rebind
 
         var store = SaveSchemas.Progress(System.IO.Path.Combine(_dir, "progress.json"));
         var progress = new ProgressDocument { UnlockedMissions = { "reefbreak_2" } };

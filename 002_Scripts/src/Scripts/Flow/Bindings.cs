@@ -53,7 +53,7 @@ public static class Bindings
         {
             if (!InputMap.HasAction(action)) InputMap.AddAction(action, 0.35f);
             InputMap.ActionEraseEvents(action);
-            var tokens = settings.Bindings.TryGetValue(action, out var saved) && saved.Count > 0 ? (IEnumerable<string>)saved : Defaults[action];
+            var tokens = settings.Bindings.TryGetValue(action, out var saved) ? (IEnumerable<string>)saved : Defaults[action];
             foreach (var t in tokens)
             {
                 if (TouchControls.Enabled && t.StartsWith("mouse")) continue;   // stick owns touch
@@ -63,7 +63,7 @@ public static class Bindings
     }
 
     public static List<string> Current(SettingsDocument settings, string action) =>
-        settings.Bindings.TryGetValue(action, out var saved) && saved.Count > 0
+        settings.Bindings.TryGetValue(action, out var saved)
             ? new(saved) : new(Defaults[action]);
 
     public static InputEvent? Parse(string token)
