@@ -53,8 +53,7 @@ public static class Bindings
         {
             if (!InputMap.HasAction(action)) InputMap.AddAction(action, 0.35f);
             InputMap.ActionEraseEvents(action);
-            var tokens = settings.Bindings.TryGetValue(action, out var saved) ? (IEnumerable<string>)saved : Defaults[action];
-            foreach (var t in tokens)
+            foreach (var t in Current(settings, action))
             {
                 if (TouchControls.Enabled && t.StartsWith("mouse")) continue;   // stick owns touch
                 if (Parse(t) is { } ev) InputMap.ActionAddEvent(action, ev);
