@@ -1,6 +1,6 @@
 namespace Stormbreak.Core.Content;
 
-/// <summary>§1: finite mission definition — named ordered sections with entry thresholds and completion rules.</summary>
+/// <summary>Finite mission definition — named ordered sections with entry thresholds and completion rules.</summary>
 public sealed record MissionDefinition
 {
     public required string Id { get; init; }
@@ -8,18 +8,18 @@ public sealed record MissionDefinition
     public required IReadOnlyList<SectionDefinition> Sections { get; init; }
     public required MedalThresholds Medals { get; init; }
     public MissionTheme Theme { get; init; } = MissionTheme.Ocean;
-    /// <summary>Per-boss encounter feel + part geometry (patent doc §12). Tempest default = the graybox encounter.</summary>
+    /// <summary>Per-boss encounter feel + part geometry. Tempest default = the graybox encounter.</summary>
     public BossLayout Boss { get; init; } = BossLayout.Tempest;
 
-    /// <summary>TASK-51: the world this capsule belongs to. Different capsules may share one world (e.g. an endless biome run).</summary>
+    /// <summary>The world this capsule belongs to. Different capsules may share one world (e.g. an endless biome run).</summary>
     public string Biome { get; init; } = "tropical";
 
-    /// <summary>TASK-51: the player-facing briefing (shown on the HUD before the capsule starts). Empty hides it.</summary>
+    /// <summary>The player-facing briefing (shown on the HUD before the capsule starts). Empty hides it.</summary>
     public string Briefing { get; init; } = "";
 
     /// <summary>
-    /// The backdrop id — which art asset fills this capsule's background parallax layer (TASK-51 non-negotiable:
-    /// real textures). The editor drops an art asset straight onto the backdrop strip and this records its id.
+    /// The backdrop id — which art asset fills this capsule's background parallax layer (real
+    /// textures). The editor drops an art asset straight onto the backdrop strip and this records its id.
     /// Empty = no theatre set for this capsule, so it falls back to the stable id-equivalent backdrop keyed off
     /// <see cref="Id"/> and <see cref="Stage"/> (see <see cref="TheatreId"/>) — so every capsule reads as its own
     /// place without the designer having to set anything. Authored here (not derived at render time) so a designer's

@@ -1,7 +1,7 @@
 namespace Stormbreak.Core.Content;
 
-/// <summary>Patent doc §19.5: Assist and Ace are behaviour presets, not a fork. Values apply on the fixed core.
-/// Ace is experimental until the <i>GDD.md</i> promotion thresholds are met; it is never merged into the
+/// <summary>Assist and Ace are behaviour presets, not a fork. Values apply on the fixed core.
+/// Ace is experimental until the promotion thresholds are met; it is never merged into the
 /// shipped campaign record — its medals and runs live in competition mode and their own leaderboard reader, and a
 /// record it writes could be stranded if Ace were ever promoted. Ruleset effects are bounded and declared: only the
 /// named multipliers below, carried in each record / score hash / replay's Dynamic &amp; dynamic ruleset section.</summary>
@@ -13,7 +13,7 @@ public sealed record RulesetModifiers
     public int RollWindowBonusTicks { get; init; }
     public float ScoreScale { get; init; } = 1f;
 
-    /// <summary>Score rules version per §19.5.</summary>
+    /// <summary>Score rules version.</summary>
     public const int ScoreRulesVersion = 1;
 
     public static RulesetModifiers For(Ruleset r) => r switch

@@ -2,8 +2,8 @@ using Stormbreak.Core.Math;
 
 namespace Stormbreak.Core.Sim;
 
-// Gameplay-critical serialized state (spec §61): deliberately small, and never a
-// field-for-field clone of Simulation — all of §61's what-to-restore fields. Not a
+// Gameplay-critical serialized state: deliberately small, and never a
+// field-for-field clone of Simulation — only the what-to-restore fields. Not a
 // save/replay format: this does not version or migrate, only restores an in-memory resume
 // point.
 public sealed record Checkpoint(

@@ -3,7 +3,7 @@ using Stormbreak.Core.Math;
 
 namespace Stormbreak.Core.Sim;
 
-// One slot of the enemy pool (spec §71.1 / §18): identity, lifecycle, motion,
+// One slot of the enemy pool: identity, lifecycle, motion,
 // health, old+new position for interpolation, and the per-enemy parameters the
 // approved pattern templates need.
 public sealed class Enemy
@@ -18,14 +18,14 @@ public sealed class Enemy
     public EnemyDefinition Def = ContentDb.Interceptor;
     public bool Surface => Def.Category == TargetCategory.EnemySurface;
 
-    // ---- pattern parameters (spec §46 templates) ------------------------
+    // ---- pattern parameters ---------------------------------------------
     public int Path;               // straight-flyer headings: 0..NumPaths-1
-    public float Mirror = 1f;      // ±1 left/right mirror (spec §46.2/.4)
-    public float HoldV;            // swoop hold speed (spec §46.4)
+    public float Mirror = 1f;      // ±1 left/right mirror
+    public float HoldV;            // swoop hold speed
     public Vec2 AimDir = Vec2.Down; // straight-flyer aim direction (fixed units/tick)
     public float Facing;            // radians
     public int ShotsFired;         // repeating-attack shot counter
-    public int CyclesDone;         // loop-to-entry cycle counter (bounded — spec §19.5)
+    public int CyclesDone;         // loop-to-entry cycle counter (bounded)
     public int EngagedAt = -1;     // entry/loop: fixed tick the motion engaged
     public Vec2 Slot;              // the entry-attack position it holds
     public int SectionSerial;      // which section spawned it

@@ -1,8 +1,8 @@
 namespace Stormbreak.Core.Sim;
 
-// Fixed-size, allocation-free enemy pool (spec §71.1). A full pool discards the
+// Fixed-size, allocation-free enemy pool. A full pool discards the
 // new spawn and counts it — standing in for the original array's "silently
-// overwrite the oldest enemy" (engine-inventory §3.5).
+// overwrite the oldest enemy".
 public sealed class EnemyPool
 {
     public readonly Enemy[] Slots;

@@ -1,8 +1,8 @@
 namespace Stormbreak.Core.Sim;
 
-// The per-tick event list the host consumes each frame (spec §71.4). Overflow
+// The per-tick event list the host consumes each frame. Overflow
 // beyond Capacity is dropped AND COUNTED — the original either overwrote
-// old events or ran out of room silently (engine-inventory §6.3, §7.3).
+// old events or ran out of room silently.
 public sealed class EventBuffer
 {
     public const int Capacity = 4096;

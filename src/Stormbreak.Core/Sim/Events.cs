@@ -2,7 +2,7 @@ using Stormbreak.Core.Math;
 
 namespace Stormbreak.Core.Sim;
 
-// One gameplay happening, for the event pipeline (spec §71). A, B and C carry
+// One gameplay happening, for the event pipeline. A, B and C carry
 // event-specific data; Entity carries the subject. Unused fields stay
 // zero/default.
 public readonly record struct GameEvent(
