@@ -96,7 +96,7 @@ public static class ContentValidator
         // Pool budget: do not permit sustained firing that exceeds half the pool per second.
         int worstMuzzles = 0;
         foreach (var lvl in w.Levels) worstMuzzles = System.Math.Max(worstMuzzles, lvl.Muzzles.Count);
-        int peakPerSecond = (int)(worstMuzzles * (60f / w.CooldownTicks));
+        int peakPerSecond = (int)(worstMuzzles * ((float)Sim.Ticks.PerSecond / w.CooldownTicks));
         if (peakPerSecond > 512) errors.Add($"{p}: estimated peak {peakPerSecond} exceeds half the player bullet pool");
     }
 

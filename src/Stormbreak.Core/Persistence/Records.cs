@@ -1,3 +1,4 @@
+using Stormbreak.Core.Content;
 using Stormbreak.Core.Sim;
 
 namespace Stormbreak.Core.Persistence;
@@ -8,7 +9,7 @@ public static class Records {
         if (!result.RecordEligible || !result.Completed) return false;
 
         if (!progress.Records.TryGetValue(result.RecordKey, out var record)) {
-            record = new ScoreRecord { RulesVersion = 1 };
+            record = new ScoreRecord { RulesVersion = RulesetModifiers.ScoreRulesVersion };
             progress.Records[result.RecordKey] = record;
         }
 

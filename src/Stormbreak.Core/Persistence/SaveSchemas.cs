@@ -25,7 +25,7 @@ public static class SaveSchemas {
     }
 
     public static JsonDocumentStore<SettingsDocument> Settings(string path)
-        => new(path, 2, SaveJson.Default.SettingsDocument,
+        => new(path, SettingsDocument.CurrentSchema, SaveJson.Default.SettingsDocument,
                SettingsMigration);
 
     /// Campaign, unlock, record and aircraft progress.

@@ -510,7 +510,7 @@ public sealed partial class MissionSession
         e.EngagedAt = -1;
         // enters above the top edge; boats a little higher, bosses higher still
         e.Pos = e.Prev = new Vec2(u,
-            17.5f + (def.Archetype == EnemyArchetype.PatrolBoat ? 0.8f : def.Boss ? 3f : 0f));
+            Playfield.SpawnV + (def.Archetype == EnemyArchetype.PatrolBoat ? 0.8f : def.Boss ? 3f : 0f));
         e.HoldV = def.Archetype switch
         {
             EnemyArchetype.Interceptor => (path == 0 ? 8.5f : 5.5f) + _rng.Range(-0.8f, 0.8f),
@@ -560,10 +560,10 @@ public sealed partial class MissionSession
         {
             case BossPhase.Arrival:
             {
-                float u = System.Math.Min(1f, b.PhaseTick / 240f);
+                float u = System.Math.Min(1f, b.PhaseTick / (float)BossState.ArrivalTicks);
                 float eased = 1f - (1f - u) * (1f - u) * (1f - u);
                 b.Pos = Vec2.Lerp(BossEntryFrom, BossStation, eased);
-                if (b.PhaseTick >= 240) EnterPhase(BossPhase.DefensiveScreen);
+                if (b.PhaseTick >= BossState.ArrivalTicks) EnterPhase(BossPhase.DefensiveScreen);
                 break;
             }
             case BossPhase.DefensiveScreen:
@@ -583,7 +583,7 @@ public sealed partial class MissionSession
                 break;
             case BossPhase.Defeat:
                 b.Pos += new Vec2(0.9f, -1.4f) * Ticks.Step;
-                if (b.PhaseTick >= 240)
+                if (b.PhaseTick >= BossState.DefeatTicks)
                 {
                     b.Phase = BossPhase.Defeated;
                     Emit(GameEventType.BossDefeated, b.Pos, size: EffectSize.Huge);
@@ -744,7 +744,7 @@ public sealed partial class MissionSession
         var b = Boss;
         if (b.InTransition) return;
         b.PendingPhase = next;
-        b.TransitionRemaining = 100;
+        b.TransitionRemaining = BossState.TransitionTicks;
         ClearEnemyShots(b.Pos);
         DismissEscorts();
         b.UpdateVulnerability();
@@ -772,7 +772,7 @@ public sealed partial class MissionSession
             case BossPhase.EngineAssault:
                 // once enough engine damage is dealt, any engine still standing
                 // is destroyed
-                if (b.EngineDamageDealt < 340f) break;
+                if (b.EngineDamageDealt < BossState.EngineDamageRequired) break;
                 if (!b.EngineL.Destroyed) DestroyComponent(b.EngineL);
                 if (!b.EngineR.Destroyed) DestroyComponent(b.EngineR);
                 RequestTransition(BossPhase.CoreExposure);
@@ -944,7 +944,7 @@ public sealed partial class MissionSession
             if (!e.Active) continue;
             bool gone = e.Def.Archetype == EnemyArchetype.PatrolBoat
                 ? e.Pos.Y < -18f || e.Pos.Y > 21.5f
-                : e.Age > 30 && Playfield.IsOutside(e.Pos, 4f);
+                : e.Age > 30 && Playfield.IsOutside(e.Pos, Playfield.RetireMargin);
             if (gone) Enemies.Release(e);
         }
     }
@@ -991,8 +991,8 @@ public sealed partial class MissionSession
             next += new Vec2(p.RollDir * Tuning.RollDodgeDistance * eased, 0f);
         }
         p.Pos = new Vec2(
-            System.Math.Clamp(next.X, -11.2f, 11.2f),
-            System.Math.Clamp(next.Y, -14.4f, 12f));
+            System.Math.Clamp(next.X, Playfield.PlayerMinU, Playfield.PlayerMaxU),
+            System.Math.Clamp(next.Y, Playfield.PlayerMinV, Playfield.PlayerMaxV));
 
         if ((cmd.RollPressed || cmd.RollDir != 0) && p.RollCooldown == 0 && !p.Rolling)
         {
@@ -1091,12 +1091,12 @@ public sealed partial class MissionSession
         foreach (var e in Enemies.Slots)
         {
             if (!e.Active || !Playfield.IsVisible(e.Pos, 0.5f)) continue;
-            DamageEnemy(e, e.Def.Boss ? MathF.Min(40f, e.Def.Health * 0.06f) : 40f, e.Pos);
+            DamageEnemy(e, e.Def.Boss ? MathF.Min(40f, e.Def.Health * BossState.BombDamageFraction) : 40f, e.Pos);
         }
         if (Boss.Solid)
             foreach (var c in Boss.Components)
                 if (c.Vulnerable)
-                    DamageComponent(c, MathF.Min(40f, c.MaxHealth * 0.06f), Boss.WorldPos(c));
+                    DamageComponent(c, MathF.Min(40f, c.MaxHealth * BossState.BombDamageFraction), Boss.WorldPos(c));
     }
 
     private void ClearEnemyShots(Vec2 at)
@@ -1143,7 +1143,7 @@ public sealed partial class MissionSession
     }
 
     private void SpawnPickup(float u, PickupKind kind = PickupKind.Power)
-        => SpawnPickupAt(new Vec2(u, 17.5f), kind);
+        => SpawnPickupAt(new Vec2(u, Playfield.SpawnV), kind);
 
     private void SpawnPickupAt(Vec2 at, PickupKind kind)
     {
