@@ -1,6 +1,3 @@
-using Stormbreak.Core.Content.Missions;
-using Stormbreak.Core.Math;
-using Stormbreak.Core.Sim;
 namespace Stormbreak.Core.Content;
 
 public enum MissionTheme : byte

@@ -1,5 +1,3 @@
-using Stormbreak.Core.Persistence;
-
 namespace Stormbreak.Core.Persistence;
 
 /// Wires concrete documents to their schema-version history.

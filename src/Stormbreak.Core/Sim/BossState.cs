@@ -73,7 +73,7 @@ public sealed class BossState
     public readonly BossComponent Hull, WingL, WingR, TurretL, TurretR, EngineL, EngineR, CoreComp;
     public readonly BossComponent[] Components;
 
-    public Content.BossLayout Layout { get; }
+    public BossLayout Layout { get; }
 
     public float EngineDamageDealt => (EngineL.MaxHealth - EngineL.Health) + (EngineR.MaxHealth - EngineR.Health);
 

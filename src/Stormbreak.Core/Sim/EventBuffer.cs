@@ -7,9 +7,9 @@ public sealed class EventBuffer
 {
     public const int Capacity = 4096;
 
-    private readonly System.Collections.Generic.List<GameEvent> _events = new(512);
+    private readonly List<GameEvent> _events = new(512);
     public int Dropped { get; private set; }
-    public System.Collections.Generic.IReadOnlyList<GameEvent> Items => _events;
+    public IReadOnlyList<GameEvent> Items => _events;
     public int Count => _events.Count;
 
     public void Add(in GameEvent e)

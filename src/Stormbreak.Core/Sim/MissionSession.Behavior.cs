@@ -83,9 +83,9 @@ public sealed partial class MissionSession
 
     private static float LerpAngle(float a, float b, float t)
     {
-        float d = (b - a) % (System.MathF.PI * 2f);
-        if (d > System.MathF.PI) d -= System.MathF.PI * 2f;
-        if (d < -System.MathF.PI) d += System.MathF.PI * 2f;
+        float d = (b - a) % (MathF.PI * 2f);
+        if (d > MathF.PI) d -= MathF.PI * 2f;
+        if (d < -MathF.PI) d += MathF.PI * 2f;
         return a + d * t;
     }
 
@@ -259,10 +259,9 @@ public sealed partial class MissionSession
                 e.Vel *= 0.82f;
                 if (e.StateTick >= d.TelegraphTicks)
                 {
-                    var slot = e.Slot;
-                    slot = new Vec2(
-                        System.Math.Clamp(slot.X, -11f, 11f),
-                        System.Math.Max(slot.Y, -13.5f));
+                    var slot = new Vec2(
+                        System.Math.Clamp(e.Slot.X, -11f, 11f),
+                        System.Math.Max(e.Slot.Y, -13.5f));
                     e.Slot = slot;
                     SetState(e, EnemyState.Attack);
                     FireAttack(e, d.AttackFor(e.CyclesDone));

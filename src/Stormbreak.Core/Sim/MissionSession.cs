@@ -782,7 +782,7 @@ public sealed partial class MissionSession
                 Stats.BossDefeated = true;
                 float elapsed = Stats.BossTicks / (float)Ticks.PerSecond;
                 Score.AwardBoss(20000, Rules.ScoreScale);
-                Score.AwardBonus((long)(System.MathF.Max(0f, 180f - elapsed) * 100f * Rules.ScoreScale));
+                Score.AwardBonus((long)(MathF.Max(0f, 180f - elapsed) * 100f * Rules.ScoreScale));
                 EnterPhase(BossPhase.Defeat);
                 break;
         }
@@ -1022,7 +1022,7 @@ public sealed partial class MissionSession
         var level = p.Weapon.Levels[System.Math.Clamp(p.WeaponLevel, 1, p.Weapon.MaxLevel) - 1];
         foreach (var m in level.Muzzles)
         {
-            var dir = Vec2.Up.Rotated(-m.AngleDegrees * (System.MathF.PI / 180f));
+            var dir = Vec2.Up.Rotated(-m.AngleDegrees * (MathF.PI / 180f));
             PlayerShots.Spawn(
                 p.Pos + new Vec2(m.OffsetU, 0.55f),
                 dir * m.Speed,
