@@ -193,7 +193,7 @@ public partial class MainMenu : Node3D
         title.SetAnchorsPreset(Control.LayoutPreset.CenterTop);
         title.GrowHorizontal = Control.GrowDirection.Both;
         float width = Mathf.Min(1400f, Ui.LogicalSize.X);
-        title.Position = new Vector2(-width / 2f, 120f + Ui.SafeInsets().Item1);
+        title.Position = new Vector2(-width / 2f, 120f + Ui.SafeInsets().top);
         title.Size = new Vector2(width, 0f);
         title.MouseFilter = Control.MouseFilterEnum.Ignore;
 
@@ -241,17 +241,16 @@ public partial class MainMenu : Node3D
     private static string Stars(string missionId, out long best)
     {
         best = 0L;
-        int num = 0;
-        foreach (var item in App.Instance.Progress.Records)
+        int medals = 0;
+        foreach (var (key, scoreRecord) in App.Instance.Progress.Records)
         {
-            var (text, scoreRecord) = item;
-            if (text.StartsWith(missionId + "/", StringComparison.Ordinal))
+            if (key.StartsWith(missionId + "/", StringComparison.Ordinal))
             {
                 best = Math.Max(best, scoreRecord.BestScore);
-                num = Math.Max(num, scoreRecord.Medals.Count);
+                medals = Math.Max(medals, scoreRecord.Medals.Count);
             }
         }
-        return new string('★', Math.Min(num, 6)) + new string('☆', Math.Max(0, 6 - Math.Min(num, 6)));
+        return new string('★', Math.Min(medals, 6)) + new string('☆', Math.Max(0, 6 - Math.Min(medals, 6)));
     }
 
     private void BuildMenu()
@@ -262,7 +261,7 @@ public partial class MainMenu : Node3D
         {
             margin.AddThemeConstantOverride("margin_" + n, Ui.Compact ? 16 : 120);
         }
-        margin.AddThemeConstantOverride("margin_bottom", (int)(Ui.Compact ? 40f + Ui.SafeInsets().Item2 : 90f));
+        margin.AddThemeConstantOverride("margin_bottom", (int)(Ui.Compact ? 40f + Ui.SafeInsets().bottom : 90f));
         margin.MouseFilter = Control.MouseFilterEnum.Ignore;
         _root.AddChild(margin);
 
@@ -284,14 +283,13 @@ public partial class MainMenu : Node3D
 
         App instance = App.Instance;
         MissionDefinition nextMission = instance.CampaignMission;
-        box.AddChild(Ui.TabTitle("Operation Stormbreak".ToUpperInvariant()));
+        box.AddChild(Ui.TabTitle(Campaign.Title.ToUpperInvariant()));
         if (Skin.Available)
         {
             box.AddChild(new Control { CustomMinimumSize = new Vector2(0f, 8f) });
         }
         if (nextMission != null)
         {
-            Campaign.For(nextMission.Id);
             _primary = Ui.Primary($"CONTINUE  ·  STAGE {instance.Campaign.MissionIndex + 1}: {nextMission.Name.ToUpperInvariant()}", () =>
             {
                 ShowBriefing(prologue: false);
@@ -436,17 +434,17 @@ public partial class MainMenu : Node3D
 
     private static Control Divider()
     {
-        var centerContainer = new CenterContainer
+        var centre = new CenterContainer
         {
             MouseFilter = Control.MouseFilterEnum.Ignore
         };
-        centerContainer.AddChild(new ColorRect
+        centre.AddChild(new ColorRect
         {
             Color = new Color(0.35f, 0.7f, 0.95f, 0.35f),
             CustomMinimumSize = new Vector2(Ui.Fit(820f), 2f),
             MouseFilter = Control.MouseFilterEnum.Ignore,
         });
-        return centerContainer;
+        return centre;
     }
 
     private static Label Section(string text)
@@ -558,12 +556,12 @@ public partial class MainMenu : Node3D
 
         for (int i = 0; i < ContentDb.AllMissions.Count; i++)
         {
-            MissionDefinition missionDefinition = ContentDb.AllMissions[i];
-            bool unlocked = App.Instance.IsUnlocked(missionDefinition.Id);
-            string stars = Stars(missionDefinition.Id, out long best);
+            MissionDefinition mission = ContentDb.AllMissions[i];
+            bool unlocked = App.Instance.IsUnlocked(mission.Id);
+            string stars = Stars(mission.Id, out long best);
             string text = !unlocked
-                ? $"{i + 1} · LOCKED\nClear stage {i} first\n{(missionDefinition.HasBoss ? "★ Fortress" : " ")}"
-                : $"{i + 1} · {missionDefinition.Name.ToUpperInvariant()}\n{(missionDefinition.HasBoss ? "★ vs " + missionDefinition.Boss.Name : Biome.For(missionDefinition.Biome).Label)}\n{stars}  {(best > 0L ? $"{best:N0}" : "new")}";
+                ? $"{i + 1} · LOCKED\nClear stage {i} first\n{(mission.HasBoss ? "★ Fortress" : " ")}"
+                : $"{i + 1} · {mission.Name.ToUpperInvariant()}\n{(mission.HasBoss ? "★ vs " + mission.Boss.Name : Biome.For(mission.Biome).Label)}\n{stars}  {(best > 0L ? $"{best:N0}" : "new")}";
             int idx = i;
             Button button = Ui.Choice(text, buttons, () =>
             {
@@ -576,7 +574,7 @@ public partial class MainMenu : Node3D
             };
             button.ClipText = true;
             button.Disabled = !unlocked;
-            button.TooltipText = missionDefinition.Briefing;
+            button.TooltipText = mission.Briefing;
             if (!compact && i == Math.Clamp(_missionIndex, 0, ContentDb.AllMissions.Count - 1) && unlocked)
             {
                 button.ButtonPressed = true;
@@ -640,7 +638,7 @@ public partial class MainMenu : Node3D
         box.AddChild(Ui.ImageHeader(Ui.StageArt(mission), new Vector2(1244f, 700f), $"{story.Chapter.ToUpperInvariant()}  ·  STAGE {(replay ? _missionIndex : campaignState.MissionIndex) + 1} OF {ContentDb.AllMissions.Count}", story.Codename.ToUpperInvariant(), story.Theatre + "  ·  " + Biome.For(mission.Biome).Label, 96));
         if (prologue)
         {
-            box.AddChild(Ui.Wrap(Ui.Label("The Ashen Dominion's flying fortresses are taking the free islands. Stormbreak Squadron is all that's left.", 22, Ui.Muted, HorizontalAlignment.Center)));
+            box.AddChild(Ui.Wrap(Ui.Label(Campaign.Prologue, 22, Ui.Muted, HorizontalAlignment.Center)));
         }
         box.AddChild(Ui.Wrap(Ui.Label(story.Briefing, 30, Ui.Ink, HorizontalAlignment.Center)));
 
@@ -669,17 +667,17 @@ public partial class MainMenu : Node3D
                 CustomMinimumSize = new Vector2(610f, 305f),
                 ClipContents = true
             };
-            var textureRect = new TextureRect
+            var picture = new TextureRect
             {
                 Texture = art,
                 ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
                 StretchMode = TextureRect.StretchModeEnum.KeepAspectCovered
             };
-            textureRect.SetAnchorsPreset(Control.LayoutPreset.FullRect);
-            frame.AddChild(textureRect);
+            picture.SetAnchorsPreset(Control.LayoutPreset.FullRect);
+            frame.AddChild(picture);
             if (!mission.HasBoss)
             {
-                textureRect.Modulate = new Color(0.55f, 0.55f, 0.6f, 1f);
+                picture.Modulate = new Color(0.55f, 0.55f, 0.6f, 1f);
                 Label label = Ui.Label($"AHEAD · STAGE {ContentDb.MissionIndex(theatreMission.Id) + 1} · {theatreMission.Boss.Name.ToUpperInvariant()}", 18, Ui.Accent, HorizontalAlignment.Center);
                 label.Position = new Vector2(0f, 265f);
                 label.Size = new Vector2(610f, 32f);
@@ -755,21 +753,21 @@ public partial class MainMenu : Node3D
 
     private void ShowEpilogue()
     {
-        var (root, vBoxContainer) = Ui.Overlay("", 0.85f, 1300f);
-        vBoxContainer.AddThemeConstantOverride("separation", 22);
+        var (root, box) = Ui.Overlay("", 0.85f, 1300f);
+        box.AddThemeConstantOverride("separation", 22);
         CampaignState campaign = App.Instance.Campaign;
-        vBoxContainer.AddChild(Ui.ImageHeader(Ui.BriefingArt("starfall"), new Vector2(1244f, 700f), "Operation Stormbreak".ToUpperInvariant(), "THE WAR IS OVER", $"Campaign score {campaign.TotalScore:N0}  ·  {campaign.Ruleset}", 88));
-        vBoxContainer.AddChild(Ui.Wrap(Ui.Label("The fortresses are wrecks and the war is over. Stormbreak Squadron stands down at sunrise.", 28, Ui.Ink, HorizontalAlignment.Center)));
-        Action action = () =>
+        box.AddChild(Ui.ImageHeader(Ui.BriefingArt("starfall"), new Vector2(1244f, 700f), Campaign.Title.ToUpperInvariant(), "THE WAR IS OVER", $"Campaign score {campaign.TotalScore:N0}  ·  {campaign.Ruleset}", 88));
+        box.AddChild(Ui.Wrap(Ui.Label(Campaign.Epilogue, 28, Ui.Ink, HorizontalAlignment.Center)));
+        Action onBack = () =>
         {
             CloseScreen(root);
         };
-        Button primary = Ui.Primary("RETURN TO THE RESOLUTE", action, 640);
+        Button primary = Ui.Primary("RETURN TO THE RESOLUTE", onBack, 640);
         primary.SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter;
-        vBoxContainer.AddChild(primary);
+        box.AddChild(primary);
         root.AddChild(new PauseInput
         {
-            OnBack = action
+            OnBack = onBack
         });
         _root.AddChild(root);
         _menu.Visible = false;
@@ -794,25 +792,25 @@ public partial class MainMenu : Node3D
     {
         _time += delta;
         _scroll += (float)delta * 5f;
-        float num = 0.15f + 0.15f * Mathf.Sin((float)_time * 0.05f);
-        _env.Update(_scroll, num, delta);
-        float num2 = (float)_time;
+        float storm = 0.15f + 0.15f * Mathf.Sin((float)_time * 0.05f);
+        _env.Update(_scroll, storm, delta);
+        float t = (float)_time;
         for (int i = 0; i < _planes.Length; i++)
         {
-            float num3 = ((i == 0) ? 0f : 0.6f);
-            float num4 = Mathf.Sin((num2 - num3) * 0.45f) * 3.2f;
-            Vector3 offset = Formation[i] + new Vector3(num4, 0f, Mathf.Sin((num2 - num3) * 0.3f) * 1.2f + ((i == 0) ? 0f : (Mathf.Sin(num2 * 0.9f + i) * 0.25f)));
+            float lag = i == 0 ? 0f : 0.6f;
+            float sway = Mathf.Sin((t - lag) * 0.45f) * 3.2f;
+            Vector3 offset = Formation[i] + new Vector3(sway, 0f, Mathf.Sin((t - lag) * 0.3f) * 1.2f + ((i == 0) ? 0f : (Mathf.Sin(t * 0.9f + i) * 0.25f)));
             _planes[i].Position = offset;
-            _planes[i].GetNode<Node3D>("Visual").Rotation = new Vector3(0f, 0f, -Mathf.Cos((num2 - num3) * 0.45f) * 0.4f);
-            if (_planes[i].FindChild("Prop", true, false) is Node3D node3D)
+            _planes[i].GetNode<Node3D>("Visual").Rotation = new Vector3(0f, 0f, -Mathf.Cos((t - lag) * 0.45f) * 0.4f);
+            if (_planes[i].FindChild("Prop", true, false) is Node3D prop)
             {
-                node3D.Scale = new Vector3(1f, 1f, 0.8f + 0.25f * Mathf.Sin(num2 * 40f + i));
+                prop.Scale = new Vector3(1f, 1f, 0.8f + 0.25f * Mathf.Sin(t * 40f + i));
             }
         }
-        string text = Cmd.Get("--menu-shot");
-        if (text != null && text.Length > 0 && _time > Cmd.GetFloat("--shot-at", 3f))
+        string shotPath = Cmd.Get("--menu-shot");
+        if (shotPath != null && shotPath.Length > 0 && _time > Cmd.GetFloat("--shot-at", 3f))
         {
-            GetViewport().GetTexture().GetImage().SavePng(text);
+            GetViewport().GetTexture().GetImage().SavePng(shotPath);
             GetTree().Quit();
         }
     }
