@@ -86,9 +86,9 @@ public sealed class InputAdapter
         float y = Input.GetActionStrength(Bindings.MoveUp) - Input.GetActionStrength(Bindings.MoveDown);
         var key = new MathV(x, y).LimitLength(1f);
         var pad = MathV.Zero;
-        foreach (int pad1 in Input.GetConnectedJoypads())
+        foreach (int device in Input.GetConnectedJoypads())
         {
-            var stick = new MathV(Input.GetJoyAxis(pad1, JoyAxis.LeftX), -Input.GetJoyAxis(pad1, JoyAxis.LeftY));
+            var stick = new MathV(Input.GetJoyAxis(device, JoyAxis.LeftX), -Input.GetJoyAxis(device, JoyAxis.LeftY));
             // Clamp at 0.05 — anything lower and a resting thumb generates phantom motion.
             float dead = Mathf.Clamp(_settings.StickDeadZone, 0.05f, 0.6f);
             float len = stick.Length;

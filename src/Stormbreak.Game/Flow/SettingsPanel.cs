@@ -215,11 +215,11 @@ public partial class SettingsPanel : Control
 		{
 			var tokens = Bindings.Current(S, action);
 			var keyboard = tokens.Find(t => Bindings.Kind(t) == "key") ?? "";
-			var raw = tokens.Find(t => Bindings.Kind(t) == "mouse") ?? "";
-			var paddle = tokens.Find(Bindings.IsPad) ?? "";
+			var mouseButton = tokens.Find(t => Bindings.Kind(t) == "mouse") ?? "";
+			var gamepad = tokens.Find(Bindings.IsPad) ?? "";
 			key.Text = keyboard.Length > 0 ? Bindings.Describe(keyboard) : "—";
-			mouse.Text = raw.Length > 0 ? Bindings.Describe(raw) : "—";
-			pad.Text = paddle.Length > 0 ? Bindings.Describe(paddle) : "—";
+			mouse.Text = mouseButton.Length > 0 ? Bindings.Describe(mouseButton) : "—";
+			pad.Text = gamepad.Length > 0 ? Bindings.Describe(gamepad) : "—";
 		}
 	}
 

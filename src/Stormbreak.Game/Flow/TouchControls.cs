@@ -48,11 +48,11 @@ public partial class TouchControls : Control {
         _font = ThemeDB.FallbackFont;
 
         _buttons.Add(new Btn { Label = "FIRE", Action = "fire", Radius = 125f, Tint = new Color(1f, 0.45f, 0.3f),
-            Center = s => Band is { } b ? new Vector2(220f, b.Item2) : new Vector2(230f, s.Y - 360f) });
+            Center = s => Band is { } b ? new Vector2(220f, b.Mid) : new Vector2(230f, s.Y - 360f) });
         _buttons.Add(new Btn { Label = "BOMB", Action = "bomb", Radius = 72f, Tint = Ui.Accent,
-            Center = s => Band is { } b ? new Vector2(470f, b.Item2 + 155f) : new Vector2(530f, s.Y - 190f) });
+            Center = s => Band is { } b ? new Vector2(470f, b.Mid + 155f) : new Vector2(530f, s.Y - 190f) });
         _buttons.Add(new Btn { Label = "ROLL", Action = "roll", Radius = 72f, Tint = new Color(0.4f, 1f, 0.6f),
-            Center = s => Band is { } b ? new Vector2(470f, b.Item2 - 155f) : new Vector2(130f, s.Y - 610f) });
+            Center = s => Band is { } b ? new Vector2(470f, b.Mid - 155f) : new Vector2(130f, s.Y - 610f) });
 
         // With visible bands, PAUSE drops into the top band, centred horizontally.
         _pauseBtn = new Btn { Label = "II", Radius = 48f, Tint = Ui.Ink,
@@ -81,11 +81,11 @@ public partial class TouchControls : Control {
 
     /// Where the stick rests while no finger holds it: the right side, level
     /// with the FIRE button on the left.
-    Vector2 StickRest => Band is { } b ? new Vector2(Size2.X - 280f, b.Item2) : new Vector2(Size2.X - 300f, Size2.Y - 380f);
+    Vector2 StickRest => Band is { } b ? new Vector2(Size2.X - 280f, b.Mid) : new Vector2(Size2.X - 300f, Size2.Y - 380f);
 
     /// The bottom thumb band's top edge and its middle (where FIRE sits), or
     /// null where ScreenLayout puts no controls band.
-    (float, float)? Band {
+    (float Top, float Mid)? Band {
         get {
             var l = ScreenLayout.Of(GetViewport());
             if (!l.ControlsInBand) return null;

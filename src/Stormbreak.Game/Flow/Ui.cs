@@ -541,12 +541,12 @@ public static partial class Ui
         // On phone a wide desktop dialog would overrun the screen: the panel fits the column and
         // tall bodies scroll; desktop dims and sizes are untouched.
         bool wide = Compact && minWidth >= 1000;
-        var (inL, inR) = SafeInsets();
+        var (inTop, inBottom) = SafeInsets();
         if (Compact)
         {
             // Keep the centred panel clear of the top and bottom safe areas.
-            centre.OffsetTop = inL;
-            centre.OffsetBottom = -inR;
+            centre.OffsetTop = inTop;
+            centre.OffsetBottom = -inBottom;
         }
         var panel = new PanelContainer
         {
@@ -593,7 +593,7 @@ public static partial class Ui
             body.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             scroll.AddChild(body);
             page.AddChild(scroll);
-            float maxH = LogicalSize.Y - inL - inR - reserved;
+            float maxH = LogicalSize.Y - inTop - inBottom - reserved;
             // The scroll grows with its body up to the room left on screen.
             body.MinimumSizeChanged += () =>
                 scroll.CustomMinimumSize = new Vector2(0, Mathf.Min(body.GetCombinedMinimumSize().Y, maxH));

@@ -259,8 +259,8 @@ public partial class ActorViews : Node3D
             if (v.Prop is not null) v.Prop.Scale = new Vector3(1f, 1f, 0.8f + 0.25f * Mathf.Sin((float)time * 40f) + (p.Velocity.Y > 1f ? 0.3f : 0f));
         }
         // Big immunity flickers fast so the zero-damage state is unmistakable at a glance.
-        bool bm = p.HasGeneralImmunity;
-        SetTransparency(v, bm ? 0.35f + 0.25f * Mathf.Sin((float)time * 9f) : 0f);
+        bool immune = p.HasGeneralImmunity;
+        SetTransparency(v, immune ? 0.35f + 0.25f * Mathf.Sin((float)time * 9f) : 0f);
     }
 
     private void UpdateEnemies(MissionSession s, float alpha, double time, bool snap, float dt) {

@@ -174,12 +174,12 @@ public partial class BossView : Node3D
         _shutter = Mathf.MoveToward(_shutter, corePoint ? 1f : 0f, dt * 3f);
         core.GetNode<Node3D>("ShutterL").Position = new Vector3(-0.72f - _shutter * 1.3f, 0.6f, 0f);
         core.GetNode<Node3D>("ShutterR").Position = new Vector3(0.72f + _shutter * 1.3f, 0.6f, 0f);
-        Node3D glowN = core.GetNode<Node3D>("CoreGlow");
+        Node3D coreGlow = core.GetNode<Node3D>("CoreGlow");
         if (_sprite)
         {
-            glowN.Visible = _shutter > 0.02f;
+            coreGlow.Visible = _shutter > 0.02f;
             float amount = Mathf.Max(0.01f, _shutter * (1f + (corePoint ? 0.18f * Mathf.Sin(t * 8f) : 0f)));
-            foreach (Node child in glowN.GetChildren())
+            foreach (Node child in coreGlow.GetChildren())
             {
                 if (child is Node3D n)
                 {
@@ -194,11 +194,11 @@ public partial class BossView : Node3D
         }
         else
         {
-            glowN.Scale = Vector3.One * (0.7f + _shutter * 0.35f + (corePoint ? 0.05f * Mathf.Sin(t * 8f) : 0f));
+            coreGlow.Scale = Vector3.One * (0.7f + _shutter * 0.35f + (corePoint ? 0.05f * Mathf.Sin(t * 8f) : 0f));
         }
-        Node3D tele2 = core.GetNode<Node3D>("Telegraph");
-        tele2.Visible = b.Phase == BossPhase.CoreExposure && b.Core == CoreCycle.Telegraph && !b.InTransition;
-        tele2.Scale = Vector3.One * (1f + 0.15f * Mathf.Sin(t * 5f));
+        Node3D coreTelegraph = core.GetNode<Node3D>("Telegraph");
+        coreTelegraph.Visible = b.Phase == BossPhase.CoreExposure && b.Core == CoreCycle.Telegraph && !b.InTransition;
+        coreTelegraph.Scale = Vector3.One * (1f + 0.15f * Mathf.Sin(t * 5f));
 
         int ageLane = s.Tick - b.LaneTelegraphTick;
         _lane.Visible = b.Phase == BossPhase.EngineAssault && !b.InTransition && ageLane >= 0 && ageLane < 108;

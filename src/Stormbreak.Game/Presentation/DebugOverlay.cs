@@ -65,10 +65,10 @@ public partial class DebugOverlay : MeshInstance3D {
 					var cp = Vec2.Lerp(s.Boss.Prev, s.Boss.Pos, alpha) + c.Offset;
 					Shape(cp, c.Shape, c.Vulnerable ? new Color(1f, 0.2f, 1f) : new Color(.6f, .6f, .7f));
 				}
-		var ep2 = s.EnemyShots;
-		for (int i = 0; i < ep2.Count; i++) Circle(Vec2.Lerp(ep2.Prev[i], ep2.Pos[i], alpha), ep2.Radius[i], new Color(1, .9f, .2f), 8);
-		var pp2 = s.PlayerShots;
-		for (int i = 0; i < pp2.Count; i++) Circle(Vec2.Lerp(pp2.Prev[i], pp2.Pos[i], alpha), pp2.Radius[i], new Color(.3f, .9f, 1f, 0.7f), 6);
+		var enemyShots = s.EnemyShots;
+		for (int i = 0; i < enemyShots.Count; i++) Circle(Vec2.Lerp(enemyShots.Prev[i], enemyShots.Pos[i], alpha), enemyShots.Radius[i], new Color(1, .9f, .2f), 8);
+		var playerShots = s.PlayerShots;
+		for (int i = 0; i < playerShots.Count; i++) Circle(Vec2.Lerp(playerShots.Prev[i], playerShots.Pos[i], alpha), playerShots.Radius[i], new Color(.3f, .9f, 1f, 0.7f), 6);
 		var gl = new Color(1f, 1f, 1f, 0.4f);
 		float w = 12f, hh = 16f;
 		Line(new Vec2(-w, -hh), new Vec2(w, -hh), gl); Line(new Vec2(w, -hh), new Vec2(w, hh), gl);

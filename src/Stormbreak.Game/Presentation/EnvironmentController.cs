@@ -43,15 +43,15 @@ public partial class EnvironmentController : Scenery
     float _scroll;
     const float CloudParallax = 1.3f;
     public float Flash => _flash;
-    string _exp = "";
+    string _experiments = "";
 
-    Biome _b = Biome.Tropical;
+    Biome _biome = Biome.Tropical;
 
     public void Setup(SettingsDocument settings, ulong seed, bool withCarrier,
         Biome biome = null)
     {
         _settings = settings;
-        _b = biome ?? Biome.Tropical;
+        _biome = biome ?? Biome.Tropical;
         _rng.Seed = seed ^ 0xC0FFEEul;
 
         _sky = new ProceduralSkyMaterial();
@@ -87,11 +87,11 @@ public partial class EnvironmentController : Scenery
         var oceanMesh = new PlaneMesh
             { Size = new Vector2(60f, 82f), SubdivideWidth = 100, SubdivideDepth = 140 };
         _ocean = new ShaderMaterial { Shader = GD.Load<Shader>("res://Art/Shaders/ocean.gdshader") };
-        _ocean.SetShaderParameter("deep_color", _b.Deep);
-        _ocean.SetShaderParameter("mid_color", _b.Mid);
-        _ocean.SetShaderParameter("shallow_color", _b.Shallow);
-        _ocean.SetShaderParameter("storm_deep", _b.StormDeep);
-        _ocean.SetShaderParameter("storm_shallow", _b.StormShallow);
+        _ocean.SetShaderParameter("deep_color", _biome.Deep);
+        _ocean.SetShaderParameter("mid_color", _biome.Mid);
+        _ocean.SetShaderParameter("shallow_color", _biome.Shallow);
+        _ocean.SetShaderParameter("storm_deep", _biome.StormDeep);
+        _ocean.SetShaderParameter("storm_shallow", _biome.StormShallow);
         var ocean = new MeshInstance3D
         {
             Name = "Ocean", Mesh = oceanMesh, MaterialOverride = _ocean,
@@ -140,12 +140,12 @@ public partial class EnvironmentController : Scenery
         front.SetShaderParameter("shade_color", new Color(0.12f, 0.13f, 0.16f));
         AddChild(_stormFront);
 
-        _rain = BuildPrecip(_b.Precip, heavy: true);
+        _rain = BuildPrecip(_biome.Precip, heavy: true);
         AddChild(_rain);
         // Biome calm-skies precipitation, always on but light.
-        if (_b.CalmPrecip > 0f)
+        if (_biome.CalmPrecip > 0f)
         {
-            _ambientPrecip = BuildPrecip(_b.Precip, heavy: false);
+            _ambientPrecip = BuildPrecip(_biome.Precip, heavy: false);
             AddChild(_ambientPrecip);
         }
 
@@ -156,18 +156,18 @@ public partial class EnvironmentController : Scenery
         }
 
         ApplyQuality();
-        _exp = Flow.Cmd.Get("--exp") ?? "";     // experiments
-        if (_exp.Contains("noclouds"))
+        _experiments = Flow.Cmd.Get("--exp") ?? "";     // experiments
+        if (_experiments.Contains("noclouds"))
         {
             foreach (var c in _clouds) c.Node.Visible = false;
             _stormFront.Visible = false;
         }
-        if (_exp.Contains("nofog")) _env.FogEnabled = false;
-        if (_exp.Contains("noglow")) _env.GlowEnabled = false;
-        if (_exp.Contains("noshadow")) _sun.ShadowEnabled = false;
-        if (_exp.Contains("noocean")) GetNode<Node3D>("Ocean").Visible = false;
-        if (_exp.Contains("oceandbg1")) _ocean.SetShaderParameter("debug_view", 1);
-        if (_exp.Contains("oceandbg2")) _ocean.SetShaderParameter("debug_view", 2);
+        if (_experiments.Contains("nofog")) _env.FogEnabled = false;
+        if (_experiments.Contains("noglow")) _env.GlowEnabled = false;
+        if (_experiments.Contains("noshadow")) _sun.ShadowEnabled = false;
+        if (_experiments.Contains("noocean")) GetNode<Node3D>("Ocean").Visible = false;
+        if (_experiments.Contains("oceandbg1")) _ocean.SetShaderParameter("debug_view", 1);
+        if (_experiments.Contains("oceandbg2")) _ocean.SetShaderParameter("debug_view", 2);
         Update(0f, 0f, 0.0);    // initial mood
     }
 
@@ -299,13 +299,13 @@ public partial class EnvironmentController : Scenery
     void PlaceIsland(Island isl, float v)
     {
         isl.Node?.QueueFree();
-        isl.Radius = _rng.RandfRange(_b.IslandMin, _b.IslandMax);
+        isl.Radius = _rng.RandfRange(_biome.IslandMin, _biome.IslandMax);
         float side = _rng.Randf() < 0.5f ? -1 : 1;
         isl.U = _landing
             ? side * _rng.RandfRange(9.5f + isl.Radius * 0.5f, 15f)   // keep the landing lane clear
             : _rng.Randf() < 0.2f ? _rng.RandfRange(-5f, 5f) : side * _rng.RandfRange(7f, 14.5f);
         isl.V = v;
-        isl.Node = MeshKit.Island(isl.Radius, _rng.Randi(), _b.IslandSet);
+        isl.Node = MeshKit.Island(isl.Radius, _rng.Randi(), _biome.IslandSet);
         AddChild(isl.Node);
     }
 
@@ -337,7 +337,7 @@ public partial class EnvironmentController : Scenery
 
         _ocean.SetShaderParameter("scroll", scroll);
         _ocean.SetShaderParameter("storm", storm);
-        _ocean.SetShaderParameter("sky_tint", _b.SkyTint.Lerp(_b.StormSkyTint, storm));
+        _ocean.SetShaderParameter("sky_tint", _biome.SkyTint.Lerp(_biome.StormSkyTint, storm));
         _ocean.SetShaderParameter("islands", _islandUniform);
         MeshKit.SetIslandStorm(storm);
 
@@ -351,25 +351,25 @@ public partial class EnvironmentController : Scenery
             }
             c.Node.Position = new Vector3(c.U, -3.2f, cloudBase - c.V + CombatSpace.ZShift(-3.2f));
         }
-        _cloudMat.SetShaderParameter("density", Mathf.Lerp(_b.CloudDensity, _b.StormCloudDensity, storm));
-        _cloudMat.SetShaderParameter("lit_color", _b.CloudLit.Lerp(_b.StormCloudLit, storm));
-        _cloudMat.SetShaderParameter("shade_color", _b.CloudShade.Lerp(_b.StormCloudShade, storm));
-        _stormFront.Visible = storm > 0.05f && !_exp.Contains("noclouds");
+        _cloudMat.SetShaderParameter("density", Mathf.Lerp(_biome.CloudDensity, _biome.StormCloudDensity, storm));
+        _cloudMat.SetShaderParameter("lit_color", _biome.CloudLit.Lerp(_biome.StormCloudLit, storm));
+        _cloudMat.SetShaderParameter("shade_color", _biome.CloudShade.Lerp(_biome.StormCloudShade, storm));
+        _stormFront.Visible = storm > 0.05f && !_experiments.Contains("noclouds");
         _stormFront.Position = new Vector3(0f, -2.7f, Mathf.Lerp(-40f, -25f, storm));
 
         UpdateLightning(dt);
 
         // The mood, resolved — everything follows one scalar.
         float flash = _flash;
-        _sun.LightEnergy = Mathf.Lerp(_b.SunEnergy, _b.StormSunEnergy, storm) + flash * 1.2f;
-        _sun.LightColor = _b.Sun.Lerp(_b.StormSun, storm).Lerp(_b.FlashColor, flash * 0.6f);
+        _sun.LightEnergy = Mathf.Lerp(_biome.SunEnergy, _biome.StormSunEnergy, storm) + flash * 1.2f;
+        _sun.LightColor = _biome.Sun.Lerp(_biome.StormSun, storm).Lerp(_biome.FlashColor, flash * 0.6f);
         _sun.RotationDegrees = new Vector3(
-            Mathf.Lerp(_b.SunPitch, _b.SunPitch - 12f, storm), _b.SunYaw, 0f);
-        _env.AmbientLightEnergy = Mathf.Lerp(_b.Ambient, _b.StormAmbient, storm) + flash * 0.6f;
-        _env.FogDensity = Mathf.Lerp(_b.FogDensity, _b.StormFogDensity, storm);
-        _env.FogLightColor = _b.Fog.Lerp(_b.StormFog, storm);
-        _sky.SkyTopColor = _b.SkyTop.Lerp(_b.StormSkyTop, storm);
-        _sky.SkyHorizonColor = _b.SkyHorizon.Lerp(_b.StormSkyHorizon, storm);
+            Mathf.Lerp(_biome.SunPitch, _biome.SunPitch - 12f, storm), _biome.SunYaw, 0f);
+        _env.AmbientLightEnergy = Mathf.Lerp(_biome.Ambient, _biome.StormAmbient, storm) + flash * 0.6f;
+        _env.FogDensity = Mathf.Lerp(_biome.FogDensity, _biome.StormFogDensity, storm);
+        _env.FogLightColor = _biome.Fog.Lerp(_biome.StormFog, storm);
+        _sky.SkyTopColor = _biome.SkyTop.Lerp(_biome.StormSkyTop, storm);
+        _sky.SkyHorizonColor = _biome.SkyHorizon.Lerp(_biome.StormSkyHorizon, storm);
         _sky.GroundBottomColor = _sky.SkyHorizonColor;
         _sky.GroundHorizonColor = _sky.SkyHorizonColor;
         _rain.AmountRatio = Mathf.Clamp((storm - 0.45f) / 0.55f, 0f, 1f);
@@ -379,7 +379,7 @@ public partial class EnvironmentController : Scenery
     void UpdateLightning(float dt)
     {
         bool reduced = _settings.ReducedFlashes;
-        if (_storm > 0.75f && _b.Lightning)
+        if (_storm > 0.75f && _biome.Lightning)
         {
             _lightningTimer -= dt;
             if (_lightningTimer <= 0f)

@@ -10,7 +10,7 @@ public partial class Hud : Control
 
     SettingsDocument _settings = new();
 
-    MissionSession? _s;
+    MissionSession? _session;
     Camera3D? _camera;
     Font? _font;
     float _alpha;
@@ -119,7 +119,7 @@ public partial class Hud : Control
 
     public void UpdateHud(MissionSession s, float alpha, double time)
     {
-        _s = s;
+        _session = s;
         _alpha = alpha;
         _time = time;
         if (s.Director.ObjectiveSerial != _objectiveSerial)
@@ -143,7 +143,7 @@ public partial class Hud : Control
 
     public override void _Draw()
     {
-        var s = _s;
+        var s = _session;
         if (s == null) return;
         var size = Size / Scale;
         var p = s.Player;

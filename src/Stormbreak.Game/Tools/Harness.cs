@@ -163,12 +163,12 @@ public partial class Harness : Node
         mc.HarnessMode = true; mc.TicksPerFrameOverride = 30;
         for (var i = 0; i < 3000 && !mc.ResultsShown; i++)
             await Frames(1);
-        var camp0 = App.Instance.Campaign;
-        Check(mc.ResultsShown && camp0.MissionIndex == 1 && App.Instance.CampaignMission?.Id == ContentDb.AllMissions[1].Id,
+        var campaign = App.Instance.Campaign;
+        Check(mc.ResultsShown && campaign.MissionIndex == 1 && App.Instance.CampaignMission?.Id == ContentDb.AllMissions[1].Id,
               "story debrief advances the campaign to stage 2");
-        Check(camp0.WeaponLevel == mc.Session.Player.WeaponLevel && camp0.WeaponId == mc.Session.Player.Weapon.Id
-              && camp0.TotalScore == mc.Session.Score.Score,
-              $"loadout carried forward ({camp0.WeaponId} L{camp0.WeaponLevel}, {camp0.Bombs} bombs, {camp0.TotalScore:N0})");
+        Check(campaign.WeaponLevel == mc.Session.Player.WeaponLevel && campaign.WeaponId == mc.Session.Player.Weapon.Id
+              && campaign.TotalScore == mc.Session.Score.Score,
+              $"loadout carried forward ({campaign.WeaponId} L{campaign.WeaponLevel}, {campaign.Bombs} bombs, {campaign.TotalScore:N0})");
         // A pending story screen is consumed by the menu.
         App.Instance.PendingStoryScreen = "briefing";
         await ToMenu();
