@@ -24,7 +24,7 @@ public partial class Boot : Node
         var id = Cmd.Get("--mission") ?? Stormbreak.Core.Content.ContentDb.Reefbreak.Id;
         if (Cmd.Has("--stress")) App.Instance.Launch(new MissionLaunch(id, options with { Mode = Stormbreak.Core.Content.GameMode.ScoreAttack }, Stress: true));
         else if (Cmd.Has("--autoplay") || Cmd.Has("--boss")) App.Instance.Launch(new MissionLaunch(id, options with { Mode = Stormbreak.Core.Content.GameMode.ScoreAttack }, Cmd.Has("--autoplay"), StartAtBoss: Cmd.Has("--boss")));
-        else App.Instance.GoTo("res://Scenes/Menus/MainMenu.tscn");
+        else App.Instance.GoTo(App.MainMenuScene);
     }
 }
 

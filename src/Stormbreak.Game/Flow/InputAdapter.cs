@@ -53,9 +53,9 @@ public sealed class InputAdapter
         {
             // Clamp the target to the playable area so the pending offset never exceeds what the ship can reach.
             var target = player.Pos + _mousePending;
-            target = new MathV(System.Math.Clamp(target.X, -11.2f, 11.2f), System.Math.Clamp(target.Y, -14.4f, 12f));
+            target = new MathV(System.Math.Clamp(target.X, Playfield.PlayerMinU, Playfield.PlayerMaxU), System.Math.Clamp(target.Y, Playfield.PlayerMinV, Playfield.PlayerMaxV));
             _mousePending = target - player.Pos;
-            float s = (focusHeld ? focusSpeed : speed) * (1 / 60f);
+            float s = (focusHeld ? focusSpeed : speed) * Ticks.Step;
             var want = (_mousePending / s).LimitLength(1f);
             move = want;
             _mousePending -= want * s;

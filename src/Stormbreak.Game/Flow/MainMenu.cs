@@ -40,7 +40,7 @@ public partial class MainMenu : Node3D
         var camera = new Camera3D
         {
             Projection = Camera3D.ProjectionType.Orthogonal,
-            Size = 32f,
+            Size = CombatSpace.OrthoSize,
             KeepAspect = Camera3D.KeepAspectEnum.Height,
             Current = true,
             Far = 200f,
@@ -59,7 +59,7 @@ public partial class MainMenu : Node3D
         AudioSetup.EnsureBuses();
         var stream = GD.Load<AudioStreamOggVorbis>("res://Audio/Music/menu_orch.ogg");
         stream.Loop = true;
-        _music = new AudioStreamPlayer { Stream = stream, Bus = "Music", VolumeDb = -6f };
+        _music = new AudioStreamPlayer { Stream = stream, Bus = AudioSetup.Music, VolumeDb = -6f };
         AddChild(_music);
         _music.Play();
         var layer = new CanvasLayer();

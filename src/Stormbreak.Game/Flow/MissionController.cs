@@ -102,7 +102,7 @@ public partial class MissionController : Node3D
 		_camera = new Camera3D
 		{
 			Projection = Camera3D.ProjectionType.Orthogonal,
-			Size = 24,
+			Size = CombatSpace.OrthoWidth,
 			KeepAspect = Camera3D.KeepAspectEnum.Width,
 			Near = 1, Far = 200, Current = true,
 			Transform = CombatSpace.CameraTransform(),
@@ -137,7 +137,7 @@ public partial class MissionController : Node3D
 		_views.Setup(Session, _fx, space, biome);
 		_bullets = new BulletRenderer { Name = "Bullets" };
 		AddChild(_bullets);
-		_bullets.Setup(_camera, 2048, 1024);
+		_bullets.Setup(_camera, MissionSession.EnemyBulletCapacity, MissionSession.PlayerBulletCapacity);
 		_debug = new DebugOverlay { Name = "DebugOverlay", Enabled = Cmd.Has("--hitboxes") };
 		AddChild(_debug);
 		_audio = new AudioDirector { Name = "Audio", Biome = biome };
@@ -220,17 +220,17 @@ public partial class MissionController : Node3D
 			{
 				float scale = Mathf.Clamp(App.Instance.Settings.GameSpeed, 0.6f, 1f);
 				_acc += delta * scale;
-				while (_acc >= 1 / 60f && ticks < 5) { Tick(); ticks++; _acc -= 1 / 60f; }
+				while (_acc >= Ticks.Step && ticks < 5) { Tick(); ticks++; _acc -= Ticks.Step; }
 				if (ticks == 5) _acc = 0; // didn't keep up; drop the backlog instead of spiralling
 			}
 
-			_alpha = (float)(_acc / (1 / 60f));
+			_alpha = (float)(_acc / Ticks.Step);
 
 			if (Session.State == SessionState.GameOver) ShowGameOver();
 			if (Session.State == SessionState.Complete)
 			{
 				_outro ??= StartOutro();
-				if (_outro.Time > 1 && (Input.IsActionJustPressed("fire") || Input.IsActionJustPressed("bomb") || Input.IsActionJustPressed("ui_accept")))
+				if (_outro.Time > 1 && (Input.IsActionJustPressed(Bindings.Fire) || Input.IsActionJustPressed(Bindings.Bomb) || Input.IsActionJustPressed("ui_accept")))
 					_outro.Skip();
 				if (_outro.Done) ShowResults();
 			}
@@ -378,10 +378,10 @@ public partial class MissionController : Node3D
 
 		_camera.Position = _cameraBase + (_outro?.CameraOffset ?? Vector3.Zero) + _fx.ShakeOffset(_time);
 
-		float size = _outro?.CameraSize ?? 32f;
-		float rel = size / 32f;
+		float size = _outro?.CameraSize ?? CombatSpace.OrthoSize;
+		float rel = size / CombatSpace.OrthoSize;
 		ScreenLayout layout = ScreenLayout.Of(GetViewport());
-		_camera.Size = 24f * rel;
+		_camera.Size = CombatSpace.OrthoWidth * rel;
 		float letter = Mathf.SmoothStep(0, 1, _outro?.Letterbox ?? 0);
 		_camera.VOffset = layout.CameraVOffset(rel) * (1 - letter);
 		_frame.Layout = layout;
@@ -442,7 +442,7 @@ public partial class MissionController : Node3D
 		{
 			$"FPS {Engine.GetFramesPerSecond():0}   frame avg {avg:0.0} ms  p95 {p95:0.0}  max {max:0.0}",
 			$"sim {_lastSimMsPerTick:0.000} ms/tick   tick {s.Tick}",
-			$"section {s.CurrentSection.Id} ({s.Director.SectionTick / 60f:0.0}s)",
+			$"section {s.CurrentSection.Id} ({Ticks.ToSeconds(s.Director.SectionTick):0.0}s)",
 			$"boss {s.Boss.Phase}{(s.Boss.InTransition ? " (transition)" : "")}  core {s.Boss.Core}",
 			$"enemy bullets {s.EnemyShots.Count}/{s.EnemyShots.Capacity} peak {s.EnemyShots.PeakCount} overflow {s.EnemyShots.OverflowCount}",
 			$"player bullets {s.PlayerShots.Count} peak {s.PlayerShots.PeakCount}",
@@ -540,7 +540,7 @@ public partial class MissionController : Node3D
 
 	public override void _UnhandledInput(InputEvent ev)
 	{
-		if (_mode == Mode.Playing && ev.IsActionPressed("pause") && !ev.IsEcho())
+		if (_mode == Mode.Playing && ev.IsActionPressed(Bindings.Pause) && !ev.IsEcho())
 		{
 			Pause();
 			GetViewport().SetInputAsHandled();
@@ -560,7 +560,7 @@ public partial class MissionController : Node3D
 			case Key.F6: Session.DebugEnterBossPhase(BossPhase.EngineAssault); break;
 			case Key.F7: Session.DebugEnterBossPhase(BossPhase.CoreExposure); break;
 			case Key.F8: Session.DebugClearBullets(); break;
-			case Key.F9: Session.DebugSpawn("interceptor", GD.RandRange(-10, 10)); break;
+			case Key.F9: Session.DebugSpawn(ContentDb.Interceptor.Id, GD.RandRange(-10, 10)); break;
 			case Key.F10:
 				_benchTimer = 0;
 				_benchFrames.Clear();
@@ -755,7 +755,7 @@ public partial class MissionController : Node3D
 	{
 		GetTree().Paused = false;
 		App.Instance.PendingStoryScreen = screen;
-		App.Instance.GoTo("res://Scenes/Menus/MainMenu.tscn");
+		App.Instance.GoTo(App.MainMenuScene);
 	}
 
 	public void Restart()
@@ -772,6 +772,6 @@ public partial class MissionController : Node3D
 	public void QuitToMenu()
 	{
 		GetTree().Paused = false;
-		App.Instance.GoTo("res://Scenes/Menus/MainMenu.tscn");
+		App.Instance.GoTo(App.MainMenuScene);
 	}
 }

@@ -14,7 +14,7 @@ public partial class PauseInput : Node
 
 	public override void _UnhandledInput(InputEvent ev)
 	{
-		if (ev.IsActionPressed("pause") || ev.IsActionPressed("ui_cancel"))
+		if (ev.IsActionPressed(Bindings.Pause) || ev.IsActionPressed("ui_cancel"))
 		{
 			GetViewport().SetInputAsHandled();
 			OnBack?.Invoke();

@@ -235,7 +235,7 @@ public partial class SettingsPanel : Control
 		if (_listeningAction != null)
 		{
 			// Escape cancels the listen, unless the action being bound is pause.
-			if (ev is InputEventKey esc && esc.Pressed && esc.PhysicalKeycode == Key.Escape && _listeningAction != "pause")
+			if (ev is InputEventKey esc && esc.Pressed && esc.PhysicalKeycode == Key.Escape && _listeningAction != Bindings.Pause)
 			{
 				_listeningAction = null;
 				RefreshBindings();

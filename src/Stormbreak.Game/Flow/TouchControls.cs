@@ -47,11 +47,11 @@ public partial class TouchControls : Control {
         ProcessMode = ProcessModeEnum.Always;
         _font = ThemeDB.FallbackFont;
 
-        _buttons.Add(new Btn { Label = "FIRE", Action = "fire", Radius = 125f, Tint = new Color(1f, 0.45f, 0.3f),
+        _buttons.Add(new Btn { Label = "FIRE", Action = Bindings.Fire, Radius = 125f, Tint = new Color(1f, 0.45f, 0.3f),
             Center = s => Band is { } b ? new Vector2(220f, b.Mid) : new Vector2(230f, s.Y - 360f) });
-        _buttons.Add(new Btn { Label = "BOMB", Action = "bomb", Radius = 72f, Tint = Ui.Accent,
+        _buttons.Add(new Btn { Label = "BOMB", Action = Bindings.Bomb, Radius = 72f, Tint = Ui.Accent,
             Center = s => Band is { } b ? new Vector2(470f, b.Mid + 155f) : new Vector2(530f, s.Y - 190f) });
-        _buttons.Add(new Btn { Label = "ROLL", Action = "roll", Radius = 72f, Tint = new Color(0.4f, 1f, 0.6f),
+        _buttons.Add(new Btn { Label = "ROLL", Action = Bindings.Roll, Radius = 72f, Tint = new Color(0.4f, 1f, 0.6f),
             Center = s => Band is { } b ? new Vector2(470f, b.Mid - 155f) : new Vector2(130f, s.Y - 610f) });
 
         // With visible bands, PAUSE drops into the top band, centred horizontally.
@@ -159,8 +159,8 @@ public partial class TouchControls : Control {
     }
 
     static void SetMove(Vector2 v) {
-        Axis("move_right", "move_left", v.X);
-        Axis("move_down",  "move_up",   v.Y);
+        Axis(Bindings.MoveRight, Bindings.MoveLeft, v.X);
+        Axis(Bindings.MoveDown, Bindings.MoveUp, v.Y);
     }
 
     static void Axis(string positive, string negative, float value) {

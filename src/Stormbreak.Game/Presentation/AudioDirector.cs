@@ -47,18 +47,18 @@ public partial class AudioDirector : Node
         AudioSetup.EnsureBuses();
         Prewarm();
         // Every simultaneous voice a bus may carry, each with its own instance.
-        AddPool("weapons", "Weapons", 6);
-        AddPool("impacts", "Impacts", 8);
-        AddPool("ui", "UI", 2);
-        _priority = Player("Impacts");
+        AddPool("weapons", AudioSetup.Weapons, 6);
+        AddPool("impacts", AudioSetup.Impacts, 8);
+        AddPool("ui", AudioSetup.UI, 2);
+        _priority = Player(AudioSetup.Impacts);
 
-        _musicCalm = Player("Music");
-        _musicIntense = Player("Music");
-        _musicVictory = Player("Music");
-        _thunder = Player("Ambience");
-        _ambCalm = Player("Ambience");
-        _ambStorm = Player("Ambience");
-        _engine = Player("Engines");
+        _musicCalm = Player(AudioSetup.Music);
+        _musicIntense = Player(AudioSetup.Music);
+        _musicVictory = Player(AudioSetup.Music);
+        _thunder = Player(AudioSetup.Ambience);
+        _ambCalm = Player(AudioSetup.Ambience);
+        _ambStorm = Player(AudioSetup.Ambience);
+        _engine = Player(AudioSetup.Engines);
 
         _musicCalm.Stream = Music(Biome.Music, loop: true);
         if (Biome.BossIntro == null)

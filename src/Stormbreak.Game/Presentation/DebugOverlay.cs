@@ -70,7 +70,7 @@ public partial class DebugOverlay : MeshInstance3D {
 		var playerShots = s.PlayerShots;
 		for (int i = 0; i < playerShots.Count; i++) Circle(Vec2.Lerp(playerShots.Prev[i], playerShots.Pos[i], alpha), playerShots.Radius[i], new Color(.3f, .9f, 1f, 0.7f), 6);
 		var gl = new Color(1f, 1f, 1f, 0.4f);
-		float w = 12f, hh = 16f;
+		float w = Playfield.HalfWidth, hh = Playfield.HalfHeight;
 		Line(new Vec2(-w, -hh), new Vec2(w, -hh), gl); Line(new Vec2(w, -hh), new Vec2(w, hh), gl);
 		Line(new Vec2(w, hh), new Vec2(-w, hh), gl); Line(new Vec2(-w, hh), new Vec2(-w, -hh), gl);
 		_im.SurfaceEnd();

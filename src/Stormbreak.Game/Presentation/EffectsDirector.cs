@@ -280,7 +280,7 @@ public partial class EffectsDirector : Node3D {
 
     public void Deflect(Vector3 at) {
         Sprite(Fam.Glow, Priority.Low, at, 0.09f, 0.6f, 1.1f,
-            new Color(0.8f, 0.88f, 1f, 0.9f * FlashScale), new Color(0.5f, 0.6f, 1f, 0f), frame: 5);
+            new Color(0.8f, 0.88f, 1f, 0.9f * FlashScale), new Color(0.5f, 0.6f, 1f, 0f), frame: GlowFlare);
     }
 
     public void Muzzle(Vector3 at) {
@@ -392,7 +392,7 @@ public partial class EffectsDirector : Node3D {
                 fx.Node.MaterialOverride = fx.Frames[k];
             } else if (fx.Kind == Kind.Debris) {
                 fx.Node.Rotation += fx.Spin * dt;
-                if (fx.Node.Position.Y < -6f) { fx.Active = false; fx.Node.Visible = false; continue; }
+                if (fx.Node.Position.Y < CombatSpace.SeaLevel) { fx.Active = false; fx.Node.Visible = false; continue; }
             }
             Apply(fx, fx.Age / fx.Life);
         }

@@ -95,7 +95,7 @@ public partial class EnvironmentController : Scenery
         var ocean = new MeshInstance3D
         {
             Name = "Ocean", Mesh = oceanMesh, MaterialOverride = _ocean,
-            Position = new Vector3(0f, -6f, -1.6f),
+            Position = new Vector3(0f, CombatSpace.SeaLevel, -1.6f),
             CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
         };
         AddChild(ocean);
@@ -349,7 +349,7 @@ public partial class EnvironmentController : Scenery
                 c.V = cloudBase + _rng.RandfRange(22f, 30f);
                 c.U = _rng.RandfRange(-13f, 13f);
             }
-            c.Node.Position = new Vector3(c.U, -3.2f, cloudBase - c.V + CombatSpace.ZShift(-3.2f));
+            c.Node.Position = new Vector3(c.U, CombatSpace.CloudLevel, cloudBase - c.V + CombatSpace.ZShift(CombatSpace.CloudLevel));
         }
         _cloudMat.SetShaderParameter("density", Mathf.Lerp(_biome.CloudDensity, _biome.StormCloudDensity, storm));
         _cloudMat.SetShaderParameter("lit_color", _biome.CloudLit.Lerp(_biome.StormCloudLit, storm));

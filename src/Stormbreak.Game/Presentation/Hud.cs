@@ -155,7 +155,7 @@ public partial class Hud : Control
         Text($"×{m:0.0}", new Vector2(28, 78), 22, m > 1.05f ? Accent : new Color(Ink, 0.6f));
         if (s.Score.ChainTimer > 0 && m > 1.05f)
         {
-            float wd = 120f * s.Score.ChainTimer / 150f;
+            float wd = 120f * s.Score.ChainTimer / ScoreState.ChainWindowTicks;
             DrawRect(new Rect2(92, 66, 120, 6), new Color(1, 1, 1, 0.15f));
             DrawRect(new Rect2(92, 66, wd, 6), Accent);
         }
@@ -201,7 +201,7 @@ public partial class Hud : Control
             var playerPos = Core.Math.Vec2.Lerp(p.Prev, p.Pos, _alpha);
             Vector3 w = CombatSpace.ToWorld(playerPos, 0);
             Vector2 c = (_camera!.UnprojectPosition(w) - Position) / Scale;
-            float viewHalfWorldWidth = GetViewportRect().Size.X / 24f / Scale.Y;
+            float viewHalfWorldWidth = GetViewportRect().Size.X / CombatSpace.OrthoWidth / Scale.Y;
             float r = Mathf.Max(3.5f, s.Tuning.HitRadius * viewHalfWorldWidth);
             if (p.Focusing)
             {
@@ -268,8 +268,8 @@ public partial class Hud : Control
         if (_keysAt >= 0 && (_time - _keysAt) < 1.0) return;
         _keysAt = _time;
         if (Flow.TouchControls.Enabled) { _bombKey = _rollKeys = ""; return; }
-        _bombKey = KeyFor("bomb");
-        string lk = KeyFor("roll_left"), rk = KeyFor("roll_right");
+        _bombKey = KeyFor(Flow.Bindings.Bomb);
+        string lk = KeyFor(Flow.Bindings.RollLeft), rk = KeyFor(Flow.Bindings.RollRight);
         _rollKeys = lk.Length > 0 && rk.Length > 0 ? lk + " / " + rk : lk + rk;
     }
 
@@ -326,7 +326,7 @@ public partial class Hud : Control
         if (bk.Length > 0)
         {
             float tw = _font!.GetStringSize(bk, HorizontalAlignment.Left, -1, 16).X + 20f;
-            var r = new Rect2(x + 360 - 16 - tw, r2 - 14, tw, 28);
+            var r = new Rect2(x + w - 16 - tw, r2 - 14, tw, 28);
             DrawRect(r, new Color(0.08f, 0.06f, 0.02f, 0.85f));
             DrawRect(r, new Color(Accent, p.Bombs > 0 ? 0.9f : 0.35f), false, 1.5f);
             DrawString(_font, r.Position + new Vector2(10, 20), bk, HorizontalAlignment.Left, -1, 16,

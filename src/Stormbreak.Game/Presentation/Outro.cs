@@ -49,7 +49,7 @@ public sealed partial class Outro
     public float Title => Mathf.Clamp((float)(Time - (Landing ? 6.5f : 2.5f)) / 0.8f, 0f, 1f);
     public float Letterbox => Mathf.Clamp((float)Time / 0.8f, 0f, 1f);
 
-    public float CameraSize { get; private set; } = 32f;
+    public float CameraSize { get; private set; } = CombatSpace.OrthoSize;
     public float Throttle { get; private set; } = 0.6f;
     public bool EngineOn { get; private set; } = true;
 
@@ -145,7 +145,7 @@ public sealed partial class Outro
             var at = _start.Lerp(SpaceHold, Smooth(0f, BoostStart, t)) + new Vector3(0f, 0f, -45f * k * k);
             _pose(Pose(at, 0f, 0f, _bank0 * (1f - Smooth(0f, 1f, t)), 1f), true);
             Throttle = t < BoostStart ? 0.6f : 1f;
-            CameraSize = Mathf.Lerp(32f, 36f, Smooth(BoostStart, SpaceEnd, t));
+            CameraSize = Mathf.Lerp(CombatSpace.OrthoSize, 36f, Smooth(BoostStart, SpaceEnd, t));
             return;
         }
 
@@ -200,6 +200,6 @@ public sealed partial class Outro
         float close = Smooth(LoopEnd, RolloutEnd, t);
         Vector3 focus = deck + Lane(Rollout * 0.5f, DeckY);
         CameraOffset = new Vector3(focus.X, 0f, focus.Z - CombatSpace.ZShift(focus.Y)) * close;
-        CameraSize = Mathf.Lerp(32f, 22f, close);
+        CameraSize = Mathf.Lerp(CombatSpace.OrthoSize, 22f, close);
     }
 }

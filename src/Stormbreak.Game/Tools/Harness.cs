@@ -66,7 +66,7 @@ public partial class Harness : Node
 
     private async Task ToMenu()
     {
-        App.Instance.GoTo("res://Scenes/Menus/MainMenu.tscn");
+        App.Instance.GoTo(App.MainMenuScene);
         for (var i = 0; i < 600; i++)
         {
             await Frames(1);
