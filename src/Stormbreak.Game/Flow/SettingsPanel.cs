@@ -13,7 +13,7 @@ public partial class SettingsPanel : Control
 {
 	private string? _listeningAction;
 	private Button? _listeningButton;
-	private readonly System.Collections.Generic.Dictionary<string, (Button Keyboard, Button Mouse, Button Pad)> _bindButtons = new();
+	private readonly Dictionary<string, (Button Keyboard, Button Mouse, Button Pad)> _bindButtons = new();
 	private Label? _hint;
 	private TabContainer? _tabs;
 

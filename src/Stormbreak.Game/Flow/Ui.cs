@@ -186,7 +186,7 @@ public static partial class Ui
     }
 
     static AudioStreamPlayer _uiPlayer, _uiHover;
-    static readonly System.Collections.Generic.Dictionary<string, AudioStream> _uiStreams = new();
+    static readonly Dictionary<string, AudioStream> _uiStreams = new();
 
     public static void ClearCache()
     {

@@ -75,9 +75,7 @@ public partial class AudioDirector : Node
         }
         _ambCalm.Stream = Looped("amb_calm");
         _ambStorm.Stream = Looped("amb_storm");
-        var eng = (AudioStreamOggVorbis)Sfx("engine_loop");
-        eng.Loop = true;
-        _engine.Stream = eng;
+        _engine.Stream = Looped("engine_loop");
 
         _musicIntense.VolumeDb = -80f;
         _ambStorm.VolumeDb = -80f;
@@ -192,7 +190,7 @@ public partial class AudioDirector : Node
                     Play("impacts", Sfx("explode_boat"), -3f, pitch, steal: true);
                     Play("impacts", Sfx("splash"), -10f, pitch);
                 }
-                else if ((int)e.Size >= (int)EffectSize.Medium)
+                else if (e.Size >= EffectSize.Medium)
                 {
                     // Gun cruisers break up with a deep hull-rupture report above the fire.
                     Play("impacts", Sfx("explode_ship"), -2f, pitch * 0.85f, steal: true);
@@ -222,7 +220,7 @@ public partial class AudioDirector : Node
                 PlayPriority(Sfx("alarm"), 2f, 1f);
                 break;
             case GameEventType.BossPhaseChanged:
-                var phase = (BossPhase)(byte)e.A;
+                var phase = (BossPhase)e.A;
                 if (phase == BossPhase.Arrival) RequestIntense(true);
                 if (phase == BossPhase.Defeat || phase == BossPhase.Escaping) RequestIntense(false);
                 break;

@@ -137,7 +137,7 @@ public partial class EffectsDirector : Node3D {
                 grab = fx;
             }
         }
-        if (grab == null) Dropped++;                   // nezobrazeno
+        if (grab == null) Dropped++;                   // not shown
         return grab;
     }
 
@@ -240,7 +240,7 @@ public partial class EffectsDirector : Node3D {
                 delay: 0.18f + _rng.RandfRange(0f, 0.15f),
                 spinRate: _rng.RandfRange(-0.6f, 0.6f), drag: 0.6f);
         }
-        // Úlomky házené s gravitací, které se za pádu roztáčejí.
+        // Debris thrown under gravity, spinning as it falls.
         var debrisNum = size switch {
             EffectSize.Small => 3, EffectSize.Medium => 5,
             EffectSize.Large => 8, _ => 12,
@@ -338,7 +338,7 @@ public partial class EffectsDirector : Node3D {
     // ---- animation ---------------------------------------------------------
 
     private void Apply(Fx f, float t) {
-        var k = 1f - (1f - t) * (1f - t); // růst s lehkým zpomalením
+        var k = 1f - (1f - t) * (1f - t); // growth that eases off slightly
 
         var c = f.Color0.Lerp(f.Color1, t);
         var size = Mathf.Lerp(f.Scale0, f.Scale1, k);
@@ -378,7 +378,7 @@ public partial class EffectsDirector : Node3D {
                 continue;
             }
             live++;
-            if (fx.Age < 0f) continue; // čeká na vyvrhnutí
+            if (fx.Age < 0f) continue; // waiting for its delay to run out
 
             if (fx.Kind == Kind.Sprite) {
                 fx.Node.Visible = true;

@@ -21,7 +21,7 @@ public partial class Hud : Control
 
     string _banner = "";
 
-    readonly System.Collections.Generic.List<(string text, double until, Color color)>
+    readonly List<(string text, double until, Color color)>
         _toasts = new();
 
     double _bannerUntil;

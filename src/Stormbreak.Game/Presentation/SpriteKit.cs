@@ -65,14 +65,13 @@ public static class SpriteKit
     {
         var texture = Texture(name);
         var aspect = texture != null ? (float)texture.GetHeight() / texture.GetWidth() : 1f;
-        var node = new MeshInstance3D
+        return new MeshInstance3D
         {
             Name = nodeName ?? "Sprite",
             Mesh = new PlaneMesh { Size = new Vector2(width, width * aspect * DepthStretch) },
             MaterialOverride = Material(name, additive, priority),
             CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
         };
-        return node;
     }
 
     /// <summary>Drops the cached textures, materials and shaders so the next use loads them again.</summary>
