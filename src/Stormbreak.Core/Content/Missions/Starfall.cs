@@ -5,7 +5,7 @@ using Stormbreak.Core.Sim;
 namespace Stormbreak.Core.Content.Missions;
 
 /// <summary>
-/// Mission 2 — a vertical orbital fight against the Dreadskull, authored through
+/// Starfall — a vertical orbital fight against the Dreadskull, authored through
 /// <see cref="MissionEvent"/> content; the storm arrives as a mid-mission Weather event.
 /// </summary>
 public static class Starfall
