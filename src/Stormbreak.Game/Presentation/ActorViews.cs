@@ -90,7 +90,7 @@ public partial class ActorViews : Node3D
         }
         _boss = new BossView();
         AddChild(_boss);
-        // Arena missions draw the boss as a sprite built from its layout; other themes keep the
+        // Space missions draw the boss as a sprite built from its layout; other themes keep the
         // generic tempest build.
         if (s.Mission.Theme == MissionTheme.Space)
             _boss.Setup(fx, _flashMat, SpriteKit.Boss(s.Boss.Layout, 18f), 1.0f, true);
