@@ -931,7 +931,7 @@ public sealed partial class MissionSession
         c.Health = 0f;
         c.Vulnerable = false;
         long awarded = Score.AwardBoss(c.Score, Rules.ScoreScale);
-        int index = System.Array.IndexOf(Boss.Components, c);
+        int index = Array.IndexOf(Boss.Components, c);
         Emit(GameEventType.BossComponentDestroyed, Boss.WorldPos(c), index, awarded,
             c.Kind == BossPartKind.Core ? EffectSize.Huge : EffectSize.Large);
     }
@@ -986,7 +986,7 @@ public sealed partial class MissionSession
         if (p.RollDodge && p.RollTick > 0)
         {
             float total = Tuning.RollTotalTicks;
-            float eased = EaseBurst((float)p.RollTick / total) -
+            float eased = EaseBurst(p.RollTick / total) -
                           EaseBurst((p.RollTick - 1f) / total);
             next += new Vec2(p.RollDir * Tuning.RollDodgeDistance * eased, 0f);
         }
