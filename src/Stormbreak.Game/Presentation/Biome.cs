@@ -2,14 +2,16 @@ namespace Stormbreak.Game.Presentation;
 
 using Godot;
 
-/// <summary>Visual presets for the sea, sky, and lighting. All values are tuned:</summary>
-/// <remarks>change something here, not scattered through World and Storm.</remarks>
+/// <summary>
+/// Visual presets for the sea, sky, and lighting. All values are tuned:
+/// change something here, not scattered through the environment code.
+/// </summary>
 public sealed record Biome
 {
-    /// <summary>Stable id saved in the profile (and, later, on the map).</summary>
+    /// <summary>Stable id, as a mission names its biome.</summary>
     public required string Id { get; init; }
 
-    /// <summary>Island model set from ArtManifest.IslandSets.</summary>
+    /// <summary>Island model set: its folder under res://Art/Models/Islands.</summary>
     public string IslandSet { get; init; } = "tropical";
 
     /// <summary>Island footprint radius range: peaks for islands, mounds for icebergs, dunes for sand.</summary>
@@ -92,7 +94,7 @@ public sealed record Biome
     /// <summary>Lightning flash color (warm for volcanic ash, pale elsewhere).</summary>
     public Color FlashColor { get; init; } = new(0.85f, 0.9f, 1f, 1f);
 
-    /// <summary>Per-biome hull tint; null uses ArtManifest defaults.</summary>
+    /// <summary>Per-biome hull tint; null keeps the model's own paint.</summary>
     public Color? Interceptor { get; init; }
 
     public Color? Veteran { get; init; } = new(0.12f, 0.12f, 0.14f, 1f);
@@ -114,7 +116,7 @@ public sealed record Biome
 
     public string BossIntro { get; init; } = "reefbreak_boss_intro";
 
-    /// <summary>Chart label (and future map tooltip).</summary>
+    /// <summary>Chart label.</summary>
     public string Label { get; init; } = "";
 
     public static readonly Biome Tropical = new() { Id = "tropical", Label = "Tropical reef" };
@@ -331,9 +333,10 @@ public sealed record Biome
         _ => Tropical,
     };
 
-    /// <summary>The same biome under a lighting state. "dawn" warms the</summary>
-    /// <remarks>light; "dusk" goes rose to blue; "overcast" desaturates and heavies the haze. Space is</remarks>
-    /// <remarks>a vacuum: every state reads as itself.</remarks>
+    /// <summary>
+    /// The same biome under a lighting state. "dawn" warms the light; "dusk" goes rose to blue;
+    /// "overcast" desaturates and heavies the haze. Space is a vacuum: every state reads as itself.
+    /// </summary>
     public Biome Lit(string lighting)
     {
         if (Id == "space")
