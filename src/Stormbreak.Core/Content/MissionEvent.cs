@@ -1,4 +1,3 @@
-using Stormbreak.Core.Math;
 using Stormbreak.Core.Sim;
 
 namespace Stormbreak.Core.Content;

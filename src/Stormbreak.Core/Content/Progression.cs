@@ -1,4 +1,3 @@
-using Stormbreak.Core.Persistence;
 
 namespace Stormbreak.Core.Content
 {

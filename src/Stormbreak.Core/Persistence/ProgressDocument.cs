@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Stormbreak.Core.Content;
-using Stormbreak.Core.Sim;
 
 namespace Stormbreak.Core.Persistence;
 

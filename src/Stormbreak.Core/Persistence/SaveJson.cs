@@ -1,7 +1,4 @@
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Text.Json.Serialization.Metadata;
-using Stormbreak.Core.Content;
 
 namespace Stormbreak.Core.Persistence;
 

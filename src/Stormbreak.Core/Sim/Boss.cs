@@ -1,5 +1,3 @@
-using Stormbreak.Core.Content;
-using Stormbreak.Core.Math;
 
 namespace Stormbreak.Core.Sim;
 

@@ -1,5 +1,4 @@
 using Stormbreak.Core.Content;
-using Stormbreak.Core.Math;
 
 namespace Stormbreak.Core.Sim;
 
