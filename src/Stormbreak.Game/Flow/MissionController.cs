@@ -340,15 +340,15 @@ public partial class MissionController : Node3D
 		// A player who died moments before the clear has no pose to fly from; start from a fixed point.
 		if (!Session.Player.Alive) pos = new Vector3(0, 0, 12);
 		_views.BeginOutro();
-		Node3D? liner = _env.BeginOutro();
+		Node3D? carrier = _env.BeginOutro();
 		_audio.Victory();
 		bool space = Session.Mission.Theme == MissionTheme.Space;
 		_hud.Cinematic = true;
 		_hud.CinematicTitle = Session.Mission.HasBoss ? "MISSION COMPLETE"
 			: $"STAGE {ContentDb.MissionIndex(Session.Mission.Id) + 1} CLEAR";
 		_hud.CinematicSub = space ? "Breaking orbit for home"
-			: liner != null ? "Welcome home, Kestrel — on the wire" : "";
-		return new Outro(liner, pos, roll, Session.ScrollSpeed,
+			: carrier != null ? "Welcome home, Kestrel — on the wire" : "";
+		return new Outro(carrier, pos, roll, Session.ScrollSpeed,
 			(t, prop) => _views.PosePlayer(t, prop),
 			at =>
 			{

@@ -1,5 +1,4 @@
 using Godot;
-using Godot.Bridge;
 
 namespace Stormbreak.Game.Presentation;
 

@@ -1,27 +1,25 @@
 using System;
 using Godot;
-using Godot.Bridge;
-using Stormbreak.Core;
 
 namespace Stormbreak.Game.Presentation;
 
 /// What flies past.
 ///
-/// Everything the run can ride on - the fixed sky, the city run, any future
-/// chapter - derives from this and is driven once per frame through Update.
+/// Everything the run can ride on - the ocean with its weather, deep space -
+/// derives from this and is driven once per frame through Update.
 public abstract partial class Scenery : Node3D
 {
-    /// Each scenery stores its own baked storm exposure; thunder
-    /// brightens every one of them, not just the one currently shown.
+    /// Raised with a thunder volume in dB a moment after a lightning
+    /// flash, for the audio to play.
     public Action<float> OnThunder;
 
     public abstract void Update(float scroll, float storm, double delta);
 
-    /// False for live-action footage - the ambience module still plays
+    /// False for deep space - elsewhere the ambience plays
     /// underneath.
     public virtual bool HasAmbience => true;
 
-    /// Re-read the live quality tier and cap. Called when either changes
+    /// Re-read the live quality tier and bloom. Called when either changes
     /// mid-scene (pause -> settings -> back), so dial-backs land immediately.
     public virtual void ApplyQuality() { }
 
