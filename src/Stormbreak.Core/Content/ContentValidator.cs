@@ -7,7 +7,7 @@ namespace Stormbreak.Core.Content;
 /// <summary>Maps and entries are content, not code: validation turns wiring mistakes into readable error lines.</summary>
 public static class ContentValidator
 {
-    /// <summary>Background and stage-brief vocabularies.</summary>
+    /// <summary>The biome ids a mission may name.</summary>
     public static readonly string[] KnownBiomes = { "tropical", "arctic", "desert", "volcanic", "night", "space" };
 
     /// <summary>Lighting variants; the empty string is the biome's default lighting.</summary>

@@ -4,14 +4,14 @@ namespace Stormbreak.Core.Content;
 /// One projectile owned by a muzzle.
 /// Adding a muzzle to a definition means appending an instance of this with a different offset
 /// and angle: a centre gun is <c>(0, 0, ...)</c>, an angled pair is <c>±x, ±angle</c>.
-/// Effective death comes from Speed, Radius and the arena, never from a lifetime counter.
+/// A shot dies at the arena edge or when its short lifetime runs out.
 /// </summary>
 public readonly record struct Muzzle(float OffsetU, float AngleDegrees, float Speed, float Damage, float Radius, ProjectileStyle Style);
 
-/// <summary>The ordered set of muzzles an upgrade stage grants. The design's cap is three.</summary>
+/// <summary>The ordered set of muzzles an upgrade stage grants.</summary>
 public sealed record WeaponLevel(IReadOnlyList<Muzzle> Muzzles);
 
-/// <summary>A weapon powered up in place: its name changes with level, its cadence never does.</summary>
+/// <summary>A weapon powered up in place: its muzzles change with level, its cadence never does.</summary>
 public sealed record WeaponDefinition
 {
     public required string Id { get; init; }

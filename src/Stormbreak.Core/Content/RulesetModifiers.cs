@@ -1,10 +1,8 @@
 namespace Stormbreak.Core.Content;
 
 /// <summary>Assist and Ace are behaviour presets, not a fork. Values apply on the fixed core.
-/// Ace is experimental until the promotion thresholds are met; it is never merged into the
-/// shipped campaign record — its medals and runs live in competition mode and their own leaderboard reader, and a
-/// record it writes could be stranded if Ace were ever promoted. Ruleset effects are bounded and declared: only the
-/// named multipliers below, carried in each record / score hash / replay's Dynamic &amp; dynamic ruleset section.</summary>
+/// Each ruleset keeps its own records (see <see cref="Sim.MissionResult.RecordKey"/>). Ruleset effects are
+/// bounded and declared: only the named multipliers below.</summary>
 public sealed record RulesetModifiers
 {
     public Ruleset Ruleset { get; init; } = Ruleset.Standard;

@@ -3,7 +3,7 @@ using Stormbreak.Core.Math;
 namespace Stormbreak.Core.Sim;
 
 // Gameplay-critical serialized state: deliberately small, and never a
-// field-for-field clone of Simulation — only the what-to-restore fields. Not a
+// field-for-field clone of MissionSession — only the what-to-restore fields. Not a
 // save/replay format: this does not version or migrate, only restores an in-memory resume
 // point.
 public sealed record Checkpoint(

@@ -5,7 +5,7 @@ namespace Stormbreak.Core.Sim;
 
 // One slot of the enemy pool: identity, lifecycle, motion,
 // health, old+new position for interpolation, and the per-enemy parameters the
-// approved pattern templates need.
+// archetype behaviours need.
 public sealed class Enemy
 {
     public EntityId Id;
@@ -19,15 +19,15 @@ public sealed class Enemy
     public bool Surface => Def.Category == TargetCategory.EnemySurface;
 
     // ---- pattern parameters ---------------------------------------------
-    public int Path;               // straight-flyer headings: 0..NumPaths-1
+    public int Path;               // approach path: interceptors weave on 0, slant otherwise
     public float Mirror = 1f;      // ±1 left/right mirror
-    public float HoldV;            // swoop hold speed
-    public Vec2 AimDir = Vec2.Down; // straight-flyer aim direction (fixed units/tick)
+    public float HoldV;            // height at which the approach ends
+    public Vec2 AimDir = Vec2.Down; // aim direction (unit length)
     public float Facing;            // radians
     public int ShotsFired;         // repeating-attack shot counter
-    public int CyclesDone;         // loop-to-entry cycle counter (bounded)
-    public int EngagedAt = -1;     // entry/loop: fixed tick the motion engaged
-    public Vec2 Slot;              // the entry-attack position it holds
+    public int CyclesDone;         // attack cycles completed
+    public int EngagedAt = -1;     // Age at which it arrived and engaged
+    public Vec2 Slot;              // station it moves to (a diver's dive target)
     public int SectionSerial;      // which section spawned it
     public int HitFlashTicks;
     public float Spin;             // roll/spin angle, rad

@@ -1,8 +1,7 @@
 namespace Stormbreak.Core.Sim;
 
 // Fixed-size, allocation-free enemy pool. A full pool discards the
-// new spawn and counts it — standing in for the original array's "silently
-// overwrite the oldest enemy".
+// new spawn and counts it.
 public sealed class EnemyPool
 {
     public readonly Enemy[] Slots;

@@ -1,8 +1,7 @@
 namespace Stormbreak.Core.Sim;
 
 // The per-tick event list the host consumes each frame. Overflow
-// beyond Capacity is dropped AND COUNTED — the original either overwrote
-// old events or ran out of room silently.
+// beyond Capacity is dropped AND COUNTED.
 public sealed class EventBuffer
 {
     public const int Capacity = 4096;
