@@ -300,7 +300,7 @@ public static partial class Ui
         return c;
     }
 
-    /// <summary>A small labelled statistic — "REP OK" — framed in the UI panel style.</summary>
+    /// <summary>A small labelled statistic — "BOMBS 3" — framed in the UI panel style.</summary>
     public static Control Chip(string label, string value)
     {
         var p = new PanelContainer();
@@ -409,7 +409,7 @@ public static partial class Ui
         };
 
     /// <summary>A brass call-to-action button: the gold Button-skin 9-slice at heavy hint with the
-    /// game's display face on its tiers — used for the parade's commit buttons — or flat when no
+    /// game's display face on its tiers — used for the menus' commit buttons — or flat when no
     /// skin is bound.</summary>
     public static Button Primary(string text, Action onPressed, int minWidth = 560)
     {
@@ -457,7 +457,7 @@ public static partial class Ui
         b.CustomMinimumSize = new Vector2(minWidth, minHeight);
         b.Alignment = HorizontalAlignment.Center;
         b.AddThemeFontSizeOverride("font_size", fontSize);
-        // Call-to-action segmented button: muted blue when idle, gold when the vector is set — the
+        // Call-to-action segmented button: muted blue when idle, gold when selected — the
         // game's one accent — with deeper hints so the frame never eats the wrapped label.
         if (Skin.Available)
         {
@@ -617,7 +617,7 @@ public static partial class Ui
         return (overlay, body);
     }
 
-    /// <summary>The parade's tab-page title: the game's display serif in cool command-space blue
+    /// <summary>A tab-page title: the game's display serif in cool command-space blue
     /// with a dark outline, so it reads as a heading that belongs to its page rather than a
     /// floating label.</summary>
     public static Label TabTitle(string text)

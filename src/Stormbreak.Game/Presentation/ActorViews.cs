@@ -9,7 +9,7 @@ namespace Stormbreak.Game.Presentation;
 
 // Persistent meshes for the player and live enemies, each wrapped in a banking/facing body node.
 // Weapon-level visibility and flash tint are driven here from sim state. A tick of restore
-// (clock sweep, debug skip) invalidates every binding and rebaselines, since slots and generations
+// (checkpoint continue, debug skip) invalidates every binding and rebaselines, since slots and generations
 // rebuild wholesale.
 public partial class ActorViews : Node3D
 {
@@ -201,7 +201,7 @@ public partial class ActorViews : Node3D
     }
 
     // Hit flash for anything the renderer may have turned into a sprite: the sprite shader adds
-    // its own brightening, the PSX look keeps the plain overlay tint.
+    // its own brightening, a mesh keeps the plain overlay tint.
     public static void Flash(MeshInstance3D mesh, bool on, Material overlay, float spriteStrength = 0.65f)
     {
         if (SpriteKit.IsSprite(mesh)) mesh.SetInstanceShaderParameter("flash", on ? spriteStrength : 0f);

@@ -101,7 +101,7 @@ public partial class EnvironmentController : Scenery
         AddChild(ocean);
 
         // Static camera: a few islands across depth, motionless in the path —
-        // what changes their perspective is the boat closing on them.
+        // what changes their perspective is the scroll closing on them.
         float v = 6f;
         for (int i = 0; i < 6; i++)
         {

@@ -60,7 +60,7 @@ public readonly record struct ScreenLayout(Vector2 Size, float SafeTop, float Sa
         return new ScreenLayout(size, top, bottom, hudTop, hudScale);
     }
 
-    /// Vertical arg for SpaceScroll.Follow: how far the play square's centre
+    /// The combat camera's VOffset: how far the play square's centre
     /// sits below the viewport's centre, in units of 64 screen pixels, scaled
     /// by `zoom`.
     public float CameraVOffset(float zoom = 1f)
