@@ -16,8 +16,8 @@ using Stormbreak.Game.Presentation;
 /// missing-touch-controls panic.
 /// </summary>
 public partial class TouchControls : Control {
-    /// Supplied by Hud while a level run is actually playing (not paused, not up
-    /// and down between levels, not in a death panel). Nothing to tap then.
+    /// Supplied by MissionController: true while a mission is actually playing (not
+    /// paused, not on the game-over or results panel). Nothing to tap otherwise.
     public System.Func<bool> Active = () => true;
     public System.Action OnPause;
 
