@@ -42,15 +42,15 @@ public partial class EffectsDirector : Node3D {
         if (_space) {
             _explosionFrames = LoadFrames("explosion");
             _shockFrames = LoadFrames("shockwave");
-            var quad0 = new PlaneMesh { Size = Vector2.One };
+            var flipbookQuad = new PlaneMesh { Size = Vector2.One };
             for (var i = 0; i < 48; i++) {
-                var node0 = new MeshInstance3D {
-                    Mesh = quad0,
+                var flipbook = new MeshInstance3D {
+                    Mesh = flipbookQuad,
                     CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
                     Visible = false,
                 };
-                AddChild(node0);
-                _pool.Add(new Fx { Node = node0, Kind = Kind.Flipbook });
+                AddChild(flipbook);
+                _pool.Add(new Fx { Node = flipbook, Kind = Kind.Flipbook });
             }
         }
         var sheetShader = GD.Load<Shader>("res://Art/Shaders/fx_sprite.gdshader");
