@@ -1,4 +1,3 @@
-
 namespace Stormbreak.Core.Content
 {
     /// <summary>Player-facing difficulty presets.</summary>

@@ -1,4 +1,3 @@
-
 namespace Stormbreak.Core.Sim;
 
 public sealed class ScoreState
