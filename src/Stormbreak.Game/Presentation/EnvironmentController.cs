@@ -156,7 +156,7 @@ public partial class EnvironmentController : Scenery
         }
 
         ApplyQuality();
-        _experiments = Flow.Cmd.Get("--exp") ?? "";     // experiments
+        _experiments = Flow.Cmd.Get("--exp") ?? "";
         if (_experiments.Contains("noclouds"))
         {
             foreach (var c in _clouds) c.Node.Visible = false;
