@@ -533,6 +533,7 @@ public partial class MainMenu : Node3D
         };
         int width = Ui.Compact ? (int)(Ui.ContentWidth - 12f) / 2 : 272;
         bool compact = Ui.Compact;
+        int chosen = _difficultyIndex;
         if (compact)
         {
             _difficultyIndex = (int)App.Instance.Campaign.Ruleset;
@@ -588,6 +589,10 @@ public partial class MainMenu : Node3D
         content.AddChild(grid);
         Action onBack = () =>
         {
+            if (compact)
+            {
+                _difficultyIndex = chosen;
+            }
             CloseScreen(root);
         };
         if (compact)

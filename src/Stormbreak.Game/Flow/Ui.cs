@@ -88,6 +88,8 @@ public static partial class Ui
             t.SetStylebox("focus", "HSlider", ThemeBox(new Color(0, 0, 0, 0), Accent, 2));
             t.SetStylebox("focus", "CheckButton", ThemeBox(new Color(0, 0, 0, 0), Accent, 2));
             t.SetStylebox("focus", "OptionButton", ThemeBox(new Color(0, 0, 0, 0), Accent, 3));
+            t.SetStylebox("normal", "OptionButton", ThemeBox(new Color(0.1f, 0.16f, 0.24f, 0.9f), new Color(0.3f, 0.42f, 0.55f, 1f), 1));
+            t.SetStylebox("hover", "OptionButton", ThemeBox(new Color(0.14f, 0.22f, 0.32f, 0.95f), new Color(0.5f, 0.65f, 0.8f, 1f), 1));
             if (Skin.Available)
             {
                 t.SetStylebox("normal", "Button", Skin.Button("btn_blue", 26, 8));
@@ -131,8 +133,6 @@ public static partial class Ui
                 t.SetIcon("checked", "CheckBox", Skin.Tex("toggle_on"));
                 t.SetIcon("unchecked", "CheckBox", Skin.Tex("toggle_off"));
             }
-            t.SetStylebox("normal", "OptionButton", ThemeBox(new Color(0.1f, 0.16f, 0.24f, 0.9f), new Color(0.3f, 0.42f, 0.55f, 1f), 1));
-            t.SetStylebox("hover", "OptionButton", ThemeBox(new Color(0.14f, 0.22f, 0.32f, 0.95f), new Color(0.5f, 0.65f, 0.8f, 1f), 1));
             _theme = t;
             return t;
         }
